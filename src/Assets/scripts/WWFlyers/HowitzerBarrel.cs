@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace WWFlyers
+{
+    public class HowitzerBarrel : MonoBehaviour
+    {
+        public float restDeg;
+    }
+}
