@@ -96,7 +96,7 @@ namespace WWFlyers
             float g = -Physics.gravity.y;
             Vector3 d = aim - from;
             var vel = new Vector3(d.x / time, d.y / time + 0.5f * g * time, d.z / time);
-            Grenade.Launch(from, vel, owner);
+            Grenade.Launch(from, vel, owner, false);
         }
 
         protected override void Fire(Damageable t)

@@ -210,7 +210,7 @@ namespace WWFlyers
         /// or a bot a human just knocked down answers back.</summary>
         public static void OnPlaneKill(Owner attacker, Damageable victim)
         {
-            if (!Authority() || victim == null || victim.kind != Damageable.Kind.Plane) return;
+            if (!Authority() || victim == null || victim.kind != TargetKind.Plane) return;
             bool victimHuman = IsHumanPilot(victim);
             bool attackerHuman = attacker != null && attacker.isHuman;
             bool attackerBot = attacker != null && !attacker.isHuman && attacker.team != victim.team;

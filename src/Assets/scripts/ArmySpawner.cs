@@ -31,7 +31,7 @@ public class ArmySpawner : MonoBehaviour {
     public void Stop() {
         running = false; trafficMode = false; pending.Clear();
         foreach (Damageable d in new List<Damageable>(Damageable.All))
-            if (d != null && d.kind != TargetKind.Building)
+            if (d != null && d.kind != TargetKind.Structure)
                 Destroy(d.gameObject);
     }
 
@@ -59,7 +59,7 @@ public class ArmySpawner : MonoBehaviour {
         RoadScenery.Rebuild(traffic);
         // Clear every unit left over from before.
         foreach (Damageable d in new List<Damageable>(Damageable.All))
-            if (d != null && d.kind != TargetKind.Building)
+            if (d != null && d.kind != TargetKind.Structure)
                 Destroy(d.gameObject);
         running = true;
         pending.Clear();
@@ -189,7 +189,7 @@ public class ArmySpawner : MonoBehaviour {
         GameObject tank = UnitFactory.Make(t == Team.Allies ? bc.AlliesTankFor(WWFlyers.Net.NetEntities.NextId) : bc.CentralTankFor(WWFlyers.Net.NetEntities.NextId),
                 (t == Team.Allies ? bc.AlliesLabel : bc.CentralLabel) + " Tank",
                 bc.tankHullScale, bc.tankYaw, at, Facing(t), t,
-                ground: true);
+                wreckable: true);
         Setup(tank, t, TargetKind.Tank, 320, 150, GunRespawnDelay).AddComponent<TankBot>().team = t;
     }
 
@@ -202,7 +202,7 @@ public class ArmySpawner : MonoBehaviour {
         float z = fromBack ? bc.TrenchZ(t) + side * BackOfField : dug;
         Vector3 at = new Vector3(x, BattleCatalog.TerrainHeight(x, z), z);
         GameObject gun = UnitFactory.Make(bc.artillery, "Artillery", bc.artilleryScale, bc.artilleryYaw,
-                at, Facing(t), t, ground: true);
+                at, Facing(t), t, wreckable: true);
         gun.AddComponent<BarrelTilt>().smooth = true;
         Setup(gun, t, TargetKind.Gun, 90f, 120, 0f);
         ArtilleryBot bot = gun.AddComponent<ArtilleryBot>();
@@ -254,7 +254,7 @@ public class ArmySpawner : MonoBehaviour {
         }
         Vector3 at = new Vector3(x, BattleCatalog.TerrainHeight(x, z), z);
         GameObject gun = UnitFactory.Make(bc.artillery, rec.name + "'s Cannon",
-                bc.artilleryScale, bc.artilleryYaw, at, Facing(t), t, ground: true);
+                bc.artilleryScale, bc.artilleryYaw, at, Facing(t), t, wreckable: true);
         Setup(gun, t, TargetKind.Gun, 90f, 120, 0f);
         Owner own = gun.GetComponent<Owner>();
         own.rec = rec; own.isHuman = true; own.playerName = rec.name;
@@ -298,7 +298,7 @@ public class ArmySpawner : MonoBehaviour {
             ? FootGear.I.BodyFor(MatchRules.CurrentEra, t, cls) : null;
         GameObject go = UnitFactory.Make(pb != null ? pb
                     : (t == Team.Allies ? bc.alliesSoldier : bc.centralSoldier),
-                rec.name, bc.unitScale, bc.soldierYaw, pos, rot, t, ground: false);
+                rec.name, bc.unitScale, bc.soldierYaw, pos, rot, t, wreckable: false);
         // WW1 clones keep only the era outfit; the class shows on the sleeves.
         if (pb == null && go.transform.childCount > 0)
             SoldierClasses.TintWW1(go.transform.GetChild(0).gameObject, t, cls);

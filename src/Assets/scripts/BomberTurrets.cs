@@ -58,7 +58,7 @@ namespace WWFlyers
         {
             if (mounts.Count == 0 || MatchManager.RoundOver || (dmg != null && dmg.Dead)) return;
             var net = Net.NetSession.IsClientMode;
-            if (!net && Time.time >= nextScan) { nextScan = Time.time + 0.25f; foe = Damageable.Nearest(owner != null ? owner.team : Team.Blue, transform.position, range, Damageable.Mask(TargetKind.Plane)); Attacked = (Time.time - lastHit < 2.5f) || (foe != null && (foe.transform.position - transform.position).sqrMagnitude < 450 * 450 && Vector3.Angle(foe.transform.forward, transform.position - foe.transform.position) < 30); }
+            if (!net && Time.time >= nextScan) { nextScan = Time.time + 0.25f; foe = Damageable.Nearest(owner != null ? owner.team : Team.Allies, transform.position, range, Damageable.Mask(TargetKind.Plane)); Attacked = (Time.time - lastHit < 2.5f) || (foe != null && (foe.transform.position - transform.position).sqrMagnitude < 450 * 450 && Vector3.Angle(foe.transform.forward, transform.position - foe.transform.position) < 30); }
             var fire = guns != null && guns.firing;
             foreach (var m in mounts)
             {

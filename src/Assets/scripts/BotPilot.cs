@@ -132,7 +132,7 @@ namespace WWFlyers
                 {
                     int groundMask = Damageable.Mask(TargetKind.Tank, TargetKind.Gun);
                     BotOrder ord = TeamOrders.Get(owner.team);
-                    var ordered = ord == BotOrder.None ? null : OrderTarget(ord, p);
+                    var ordered = ord == BotOrder.Free ? null : OrderTarget(ord, p);
                     var nearPlane = Damageable.Nearest(owner.team, p, groundAttacker ? 450f : 800f, AirMask);
                     Damageable avenge = null;   // a plane that hit us recently
                     if (!bomber && Time.time - lastHitAt < 5f && dmg.LastAttacker != null)

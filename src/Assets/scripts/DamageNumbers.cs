@@ -84,7 +84,7 @@ namespace WWFlyers
                 }
                 else if (!p.live && open == null) open = p;
             if (open == null) return;
-            float head = d.kind == TargetKind.Vehicle ? 6f : 7f;
+            float head = d.kind == TargetKind.Tank ? 6f : 7f;
             open.target = d;
             open.total = amount;
             open.live = true;

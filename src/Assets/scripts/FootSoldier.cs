@@ -244,7 +244,7 @@ namespace WWFlyers {
                 Cursor.visible = false;
             }
 
-            if (live && phase != Phase.Ground && human != null && human.role == PilotRole.Turret
+            if (live && phase != Phase.Ground && human != null && human.role == PlayerRole.Pilot
                 && JumpPressed && !ScreenFade.Busy) {
                 // back to the plane
                 var h = human;
@@ -838,7 +838,7 @@ namespace WWFlyers {
                 string top = phase == Phase.Falling ? "BAILED OUT" : (PadInput.Present
                     ? "PARACHUTE  -  steer with the left stick, pull back to drop faster, aim with the right stick and fire"
                     : "PARACHUTE  -  steer with W A S D, hold S to drop faster, aim and fire with the mouse");
-                if (human != null && human.role == PilotRole.Turret) {
+                if (human != null && human.role == PlayerRole.Pilot) {
                     var keys = Controls.KeyNames(PadInput.Present && Gamepad.current != null ? "A: back to your plane"
                                                  : Controls.JoystickOnly ? "Jump button: back to your plane"
                                                  : "SPACE: back to your plane");

@@ -388,14 +388,14 @@ namespace WWFlyers
         }
 
         // Attach a tip to `go` found by its on-screen `label` (or, if `isText`,
-        // use `labelOrText` itself as the tip). Returns false when there is no text.
-        public static bool Attach(GameObject go, string labelOrText, bool isText = false)
+        // use `labelOrText` itself as the tip, as `above` does, drawn above the cursor). Returns false when there is no text.
+        public static bool Attach(GameObject go, string labelOrText, bool isText = false, bool above = false)
         {
             if (go == null) return false;
-            string text = isText ? labelOrText : For(labelOrText);
+            string text = isText || above ? labelOrText : For(labelOrText);
             if (string.IsNullOrEmpty(text)) return false;
             var tip = go.GetComponent<HoverTip>() ?? go.AddComponent<HoverTip>();
-            tip.text = text;
+            tip.text = text; tip.above = above;
             return true;
         }
     }
@@ -407,6 +407,7 @@ namespace WWFlyers
     public class HoverTip : MonoBehaviour, UnityEngine.EventSystems.IPointerEnterHandler, UnityEngine.EventSystems.IPointerExitHandler
     {
         public string text;
+        public bool above;
 
         public void OnPointerEnter(UnityEngine.EventSystems.PointerEventData e) => TipDrawer.Show(this);
         public void OnPointerExit(UnityEngine.EventSystems.PointerEventData e) => TipDrawer.Hide(this);
@@ -465,7 +466,7 @@ namespace WWFlyers
             Vector2 m = Event.current != null ? Event.current.mousePosition : Vector2.zero;
             float x = Mathf.Min(m.x + 18f, Screen.width - w - 8f);
             float y = m.y + 22f;
-            if (y + h > Screen.height - 8f) y = m.y - h - 10f;
+            if (current.above || y + h > Screen.height - 8f) y = m.y - h - 10f;
             var old = GUI.backgroundColor;
             GUI.backgroundColor = new Color(0.95f, 0.89f, 0.72f, 0.97f);   // warm parchment box
             GUI.Box(new Rect(x, y, w, h), current.text, style);

@@ -46,7 +46,7 @@ namespace WWFlyers
             var chase = cam.GetComponent<ChaseCamera>();
             if (chase != null && chase.enabled && chase.target != null) return chase.target;
             var spec = cam.GetComponent<WWFlyers.SpectatorCam>();
-            if (spec != null && spec.enabled && spec.Following != null && spec.Following.kind == Aircraft.Kind.Aircraft)
+            if (spec != null && spec.enabled && spec.Following != null && spec.Following.kind == TargetKind.Plane)
                 return spec.Following.transform;
             return null;
         }

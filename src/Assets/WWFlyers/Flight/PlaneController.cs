@@ -146,7 +146,7 @@ namespace WWFlyers
                     && other.GetComponent<BomberFlight>() != null)
                     continue;   // escorts fly close to their own bombers
                 // bombers pass through other planes
-                if (bomber != null && other != null && other.kind == TargetKind.Plane) continue;
+                if (GetComponent<BomberFlight>() != null && other != null && other.kind == TargetKind.Plane) continue;
                 if (other != null && other.kind != TargetKind.Structure)
                 {
                     other.Hit(other.kind == TargetKind.Plane

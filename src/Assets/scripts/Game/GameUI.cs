@@ -202,7 +202,7 @@ namespace WWFlyers
         // ================= menus =================
         void CycleEra()
         {
-            MatchRules.SetEra(MatchRules.CurrentEra == Era.WWII ? Era.WWI : Era.WWII);
+            MatchRules.SetEra(MatchRules.CurrentEra == Era.WW2 ? Era.WW1 : Era.WW2);
             MatchRules.SavePreferences();
             if (MatchManager.I != null) MatchManager.I.RefreshBackdrop();
             if (NetSession.I != null) NetSession.I.PushLobby();

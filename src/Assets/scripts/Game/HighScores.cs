@@ -86,7 +86,7 @@ namespace WWFlyers {
         /// <summary>Where this game is running, as far as the scoreboard is concerned.</summary>
         public static Context CurrentContext() {
             NetSession s = NetSession.I;
-            if (s == null || s.Mode == NetMode.Off) return Context.SinglePlayer;
+            if (s == null || s.Mode == NetMode.Offline) return Context.SinglePlayer;
             return s.Mode == NetMode.Dedicated ? Context.Server : Context.Hosted;
         }
 

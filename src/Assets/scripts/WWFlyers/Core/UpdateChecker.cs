@@ -108,7 +108,7 @@ namespace WWFlyers
             if (checking) yield break;
             if (Time.realtimeSinceStartup - lastCheckAt < 20f) yield break; // lobby checks are throttled
             checking = true; lastCheckAt = Time.realtimeSinceStartup;
-            string manifestUrl = OnMac ? MacManifestUrl : ManifestUrl;
+            string manifestUrl = Net.NetSession.ArgValue("-updateurl") ?? (OnMac ? MacManifestUrl : ManifestUrl);
             using (var req = UnityWebRequest.Get(manifestUrl + "?t=" + DateTime.UtcNow.Ticks))
             {
                 req.timeout = 8;

@@ -129,13 +129,13 @@ namespace WWFlyers
             return img;
         }
 
-        public static TextMeshProUGUI Label(Transform parent, string text, float size, Color color,
+        public static TextMeshProUGUI Label(Transform parent, string text, float size, Color? color = null,
             TextAlignmentOptions align = TextAlignmentOptions.Center, FontStyles style = FontStyles.Normal)
         {
             var t = Fill(parent, "Label").gameObject.AddComponent<TextMeshProUGUI>();
             t.text = text;
             t.fontSize = size;
-            t.color = color;
+            t.color = color ?? Parchment;
             t.alignment = align;
             t.fontStyle = style;
             t.enableWordWrapping = true;

@@ -100,12 +100,12 @@ namespace WWFlyers
                             * (sp0.z < 120f ? 1.2f : 1f);
                         continue;
                     }
-                    if (d.kind != TargetKind.Airplane && d.kind != TargetKind.Tank) continue;
+                    if (d.kind != TargetKind.Plane && d.kind != TargetKind.Tank) continue;
                     // Crew plane wrecks (§10b) belong to the bomber cinematic, not the map.
                     if (EscortDirector.IsBomberPlane(d)) continue;
                     bool foe = !spect && d.team != me;
                     // Aim point: engine nozzles on a plane, turret height above a tank's hull pivot.
-                    var p = d.transform.position + Vector3.up * (d.kind == TargetKind.Airplane ? 7f : 9f);
+                    var p = d.transform.position + Vector3.up * (d.kind == TargetKind.Plane ? 7f : 9f);
                     var sp = cam.WorldToScreenPoint(p);
                     if (sp.z <= 0) continue;
                     float z = sp.z;
@@ -158,7 +158,7 @@ namespace WWFlyers
             for (int i = 0; i < used; i++)
             {
                 var t = tags[i];
-                if (t.target == null || t.target.kind != TargetKind.Airplane) continue;
+                if (t.target == null || t.target.kind != TargetKind.Plane) continue;
                 float d = ((Vector2)t.rt.position - pos).sqrMagnitude;
                 if (d < bestD) { bestD = d; best = t; }
             }

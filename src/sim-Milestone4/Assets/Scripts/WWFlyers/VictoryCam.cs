@@ -16,7 +16,7 @@ namespace WWFlyers
         public const int OnlineRows = 3;
         public static PilotRecord Featured { get; private set; }
 
-        static bool Online => NetSession.I != null && NetSession.I.Mode != NetSession.Role.Offline;
+        static bool Online => NetSession.I != null && NetSession.I.Mode != NetMode.Offline;
         public static int Rows(int records) => Mathf.Clamp(records, 1, Online ? OnlineRows : MaxRows);
         public static float TourSeconds(int records) => LeadIn + Rows(records) * ShotSeconds;
 
