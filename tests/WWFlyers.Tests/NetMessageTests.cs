@@ -18,6 +18,7 @@ using Xunit;
 
 namespace WWFlyers.Tests
 {
+    [Collection("Engine")]
     public class NetMessageTests
     {
         static NetMessageTests()

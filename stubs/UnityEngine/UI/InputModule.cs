@@ -122,35 +122,34 @@ namespace UnityEngine.InputSystem.UI
             Canvas.all.RemoveAll(c => c == null);
             foreach (var c in Canvas.all)
             {
-                if (!c.isActiveAndEnabled || !c.isRootCanvas || c.sortingOrder < order) continue;
+                if (!c.isActiveAndEnabled || !c.isRootCanvas || c.sortingOrder < order || !(c.transform is RectTransform rt)) continue;
                 var gr = c.GetComponent<GraphicRaycaster>();
-                if (gr == null || !gr.enabled) continue;
+                if (gr == null || !gr.enabled || !rt.Layout(out var r, out var o, out var s)) continue;
                 GameObject hit = null;
-                Walk(c.transform, pos, ref hit);
+                Walk(rt, pos, r, o, s, true, ref hit);
                 if (hit != null) { best = hit; order = c.sortingOrder; }
             }
             return best;
         }
 
-        static void Walk(Transform t, Vector2 pos, ref GameObject hit)
+        // Depth-first in draw order, laying rects out on the way down; RectMask2D clips, CanvasGroup.blocksRaycasts=false lets through.
+        static void Walk(RectTransform t, Vector2 pos, Rect r, Vector2 o, Vector2 s, bool open, ref GameObject hit)
         {
             if (!t.gameObject.activeSelf) return;
-            var cv = t.GetComponent<Canvas>();
-            if (cv != null && !cv.enabled) return;
-            foreach (var g in t.GetComponents<Graphic>())
-                if (g.enabled && g.raycastTarget && Hits(g.rectTransform, pos)) hit = g.gameObject;
-            for (int i = 0; i < t.childCount; i++) Walk(t.GetChild(i), pos, ref hit);
-        }
-
-        static bool Hits(RectTransform rt, Vector2 pos)
-        {
-            if (rt == null || !rt.ScreenRect().Contains(pos)) return false;
-            for (Transform p = rt; p != null; p = p.parent)
+            bool inside = new Rect(o + s * r.position, s * r.size).Contains(pos), graphic = false;
+            foreach (var c in t.GetComponents<Behaviour>())
             {
-                var mask = p.GetComponent<RectMask2D>();
-                if (mask != null && mask.enabled && p is RectTransform mr && !mr.ScreenRect().Contains(pos)) return false;
+                if (!c.enabled) { if (c is Canvas) return; continue; }
+                if (c is CanvasGroup g && !g.blocksRaycasts || c is RectMask2D && !inside) open = false;
+                graphic |= c is Graphic gr && gr.raycastTarget;
             }
-            return CanvasGroup.Allows(rt, false);
+            if (open && inside && graphic) hit = t.gameObject;
+            for (int i = 0; i < t.childCount; i++)
+                if (t.GetChild(i) is RectTransform ch)
+                {
+                    ch.Place(r, o, s, out var cr, out var co, out var cs);
+                    Walk(ch, pos, cr, co, cs, open, ref hit);
+                }
         }
     }
 }

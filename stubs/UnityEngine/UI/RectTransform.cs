@@ -25,37 +25,38 @@ namespace UnityEngine
         {
             get
             {
-                var c = GetComponent<Canvas>();
-                if (c != null && c.isRootCanvas) { var s = new Vector2(Screen.width, Screen.height) / c.scaleFactor; return new Rect(-s * 0.5f, s); }
-                var p = parent as RectTransform;
-                var sz = (p != null ? p.rect.size : Vector2.zero) * (aMax - aMin) + size;
+                if (Layout(out var r, out _, out _)) return r;
+                var sz = (parent is RectTransform p ? p.rect.size : Vector2.zero) * (aMax - aMin) + size;
                 return new Rect(-sz * piv, sz);
             }
         }
 
-        // Maps this rect's local space to screen pixels (origin bottom-left): screen = origin + scale * local.
-        internal bool Frame(out Vector2 origin, out Vector2 scale)
+        // Lays this rect out in its parent's local rect pr, whose local space maps to screen pixels as po + ps * local:
+        // gives this local rect r and its own mapping (o, s). Screen origin is bottom-left.
+        internal void Place(Rect pr, Vector2 po, Vector2 ps, out Rect r, out Vector2 o, out Vector2 s)
+        {
+            var sz = pr.size * (aMax - aMin) + size;
+            r = new Rect(-sz * piv, sz);
+            o = po + ps * (pr.position + pr.size * (aMin + (aMax - aMin) * piv) + pos);
+            s = ps * new Vector2(localScale.x, localScale.y);
+        }
+
+        internal bool Layout(out Rect r, out Vector2 o, out Vector2 s)
         {
             var c = GetComponent<Canvas>();
             if (c != null && c.isRootCanvas)
             {
-                origin = new Vector2(Screen.width, Screen.height) * 0.5f; scale = Vector2.one * c.scaleFactor;
+                float f = c.scaleFactor;
+                var screen = new Vector2(Screen.width, Screen.height);
+                r = new Rect(-screen / f * 0.5f, screen / f); o = screen * 0.5f; s = Vector2.one * f;
                 return true;
             }
-            origin = Vector2.zero; scale = Vector2.one;
-            if (!(parent is RectTransform p) || !p.Frame(out var po, out var ps)) return false;
-            var pr = p.rect;
-            var local = pr.position + pr.size * (aMin + (aMax - aMin) * piv) + pos;
-            origin = po + ps * local;
-            scale = ps * new Vector2(localScale.x, localScale.y);
+            r = default; o = s = Vector2.zero;
+            if (!(parent is RectTransform p) || !p.Layout(out var pr, out var po, out var ps)) return false;
+            Place(pr, po, ps, out r, out o, out s);
             return true;
         }
 
-        internal Rect ScreenRect()
-        {
-            if (!Frame(out var o, out var s)) return new Rect(-1e9f, -1e9f, 0, 0);
-            var r = rect;
-            return new Rect(o + s * r.position, s * r.size);
-        }
+        internal Rect ScreenRect() => Layout(out var r, out var o, out var s) ? new Rect(o + s * r.position, s * r.size) : new Rect(-1e9f, -1e9f, 0, 0);
     }
 }
