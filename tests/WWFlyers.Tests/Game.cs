@@ -35,6 +35,7 @@ namespace WWFlyers.Tests
         public void Dispose()
         {
             Engine.Shutdown();
+            Person.Reset();
             try { Directory.Delete(Data, true); } catch (IOException) { }
         }
     }

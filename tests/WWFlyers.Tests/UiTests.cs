@@ -1,0 +1,114 @@
+// The menus driven like a person at the keyboard and mouse, booted with a window (no -batchmode): title page, join form, key rebinding.
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using UnityEngine;
+using UnityEngine.Headless;
+using UnityEngine.InputSystem;
+using WWFlyers.Net;
+using Xunit;
+
+namespace WWFlyers.Tests
+{
+    [Collection("Engine")]
+    public class UiTests
+    {
+        // A launch check that no one answers, so no update dialog can cover the menus.
+        static Game Windowed() => new Game("-updateurl", "http://127.0.0.1:9/latest.json");
+
+        static bool Shows(string label) => Person.Find(label) != null;
+
+        // ---- title page ----
+        [Fact]
+        public void TitleButtonsOpenTheirPagesAndBackReturns()
+        {
+            using (Windowed())
+            {
+                foreach (var (button, heading) in new[] { ("Host Game", "HOST A GAME"), ("Join Game", "JOIN A GAME"), ("Settings", "RESET ALL CONTROLS") })
+                {
+                    Assert.True(Person.Click(button), button);
+                    Game.Frames(1);
+                    Assert.True(Shows(heading), heading);
+                    Assert.False(Shows("Single Player"));
+                    Assert.True(Person.Click("BACK"));
+                    Game.Frames(1);
+                    Assert.False(Shows(heading), heading);
+                    Assert.True(Shows("Single Player"));
+                }
+            }
+        }
+
+        [Fact]
+        public void QuitAsksFirstAndYesQuits()
+        {
+            using (Windowed())
+            {
+                Assert.True(Person.Click("Quit"));
+                Game.Frames(1);
+                Assert.True(Shows("QUIT TO DESKTOP?"));
+                Assert.True(Person.Click("KEEP PLAYING"));
+                Game.Frames(1);
+                Assert.False(Shows("QUIT TO DESKTOP?"));
+                Assert.False(Engine.QuitRequested);
+                Person.Click("Quit");
+                Game.Frames(1);
+                Assert.True(Person.Click("YES, QUIT"));
+                Assert.True(Engine.QuitRequested);
+            }
+        }
+
+        // ---- join form ----
+        [Fact]
+        public void TypedNameAndAddressWithEnterTryTheJoin()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();   // nothing listens there now
+            using (Windowed())
+            {
+                Person.Click("Join Game");
+                Game.Frames(1);
+                Assert.True(Person.Click("Pilot name"));
+                Person.Type("Ace");
+                Game.Frames(1);
+                Assert.True(Person.Click("game-server.example"));
+                Person.Type("127.0.0.1:" + port);
+                Game.Frames(1);
+                Assert.True(Shows("Ace"));
+                Person.Submit();
+                Assert.True(Game.Until(() => { Thread.Sleep(2); return NetSession.I.LastError.Length > 0 && Shows("JOIN A GAME"); }, 2000));
+                Assert.Equal("127.0.0.1:" + port, PlayerPrefs.GetString("ww_ip"));
+                Assert.StartsWith("cannot connect to 127.0.0.1:" + port, NetSession.I.LastError);
+                Assert.True(Shows(NetSession.I.LastError));
+                Assert.Equal(NetMode.Offline, NetSession.I.Mode);
+            }
+        }
+
+        // ---- settings ----
+        [Fact]
+        public void RebindingAKeyStoresItAndTheNewKeyDrivesTheAction()
+        {
+            using (Windowed())
+                try
+                {
+                    Person.Click("Settings");
+                    Game.Frames(1);
+                    Assert.True(Person.Click("Q"));   // "Rudder left" on the FLYING tab
+                    Game.Frames(1);
+                    Assert.True(Shows("PRESS A KEY..."));
+                    Game.Frames(10);
+                    Person.Press(Key.J);
+                    Game.Frames(1);
+                    Assert.Equal("kb:j", PlayerPrefs.GetString("ww_k_RudderLeft"));
+                    Assert.True(Shows("J"));
+                    Assert.True(Controls.Held(Act.RudderLeft));
+                    Person.Release(Key.J);
+                    Person.Press(Key.Q);
+                    Game.Frames(1);
+                    Assert.False(Controls.Held(Act.RudderLeft));
+                }
+                finally { Controls.ResetAll(); }
+        }
+    }
+}
