@@ -27,6 +27,7 @@ namespace WWFlyers
         static List<int>[] buckets;
         static readonly List<Box> boxes = new List<Box>();
         static readonly Queue<int> open = new Queue<int>();
+        static readonly List<int> path = new List<int>();
         static readonly Dictionary<long, Vector3> routes = new Dictionary<long, Vector3>();
 
         public static void Reset()
@@ -200,20 +201,20 @@ namespace WWFlyers
             return k;
         }
 
-        /// <summary>Breadth-first from the goal until the start turns up, then the farthest cell of the route
-        /// in plain view within 80 m gives the heading.</summary>
+        /// <summary>Breadth-first from the start to the goal (or, when that is out of reach, to the searched cell
+        /// nearest it); the farthest cell of that route within 40 cells in plain view gives the heading.</summary>
         static Vector3 Route(int s, int g, byte mask, Vector3 from)
         {
             if (s == g) return Vector3.zero;
             if (prev == null) { prev = new int[W * H]; mark = new int[W * H]; }
             if (++stamp == int.MaxValue) { System.Array.Clear(mark, 0, mark.Length); stamp = 1; }
-            open.Clear(); open.Enqueue(g); mark[g] = stamp; prev[g] = -1;
-            bool found = false;
-            for (int budget = 80000; open.Count > 0 && budget > 0; budget--)
+            open.Clear(); open.Enqueue(s); mark[s] = stamp; prev[s] = -1;
+            int end = s, gx = g % W, gz = g / W, near = int.MaxValue;
+            for (int budget = 60000; open.Count > 0 && budget > 0 && end != g; budget--)
             {
-                int k = open.Dequeue();
-                if (k == s) { found = true; break; }
-                int x = k % W, z = k / W;
+                int k = open.Dequeue(), x = k % W, z = k / W;
+                int dist = (x - gx) * (x - gx) + (z - gz) * (z - gz);
+                if (dist < near) { near = dist; end = k; }
                 for (int d = 0; d < 8; d++)
                 {
                     int nx = x + DX[d], nz = z + DZ[d], n = nz * W + nx;
@@ -222,10 +223,12 @@ namespace WWFlyers
                     mark[n] = stamp; prev[n] = k; open.Enqueue(n);
                 }
             }
-            if (!found) return Vector3.zero;
-            int best = prev[s];
-            for (int k = best, i = 0; k >= 0 && i < 40; k = prev[k], i++)
-                if (Clear(from, Centre(k), mask)) best = k;
+            path.Clear();
+            for (int k = end; k >= 0; k = prev[k]) path.Add(k);
+            if (path.Count < 2) return Vector3.zero;
+            int best = path[path.Count - 2];
+            for (int i = path.Count - 2; i >= 0 && i >= path.Count - 41; i--)
+                if (Clear(from, Centre(path[i]), mask)) best = path[i];
             Vector3 dir = Centre(best) - from;
             dir.y = 0f;
             return dir.normalized;

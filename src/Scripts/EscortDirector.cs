@@ -24,7 +24,7 @@ namespace WWFlyers
         public static EscortInfo Info { get { if (I != null && !MatchManager.RoundOver) I.Refresh(); return info; } set { info = value; } }
         static EscortInfo info;
 
-        const float StartZ = -700f, Altitude = 250f, Lead = 100f, CityZ = 609f, CityEnd = 1500f, GunBack = 30f;
+        const float StartZ = -700f, Altitude = 300f, Lead = 100f, CityZ = 609f, CityEnd = 1500f, GunBack = 30f;
         public bool Running { get; private set; }
         /// <summary>The bombers are gone or through the city: the round is over.</summary>
         public bool Done { get; private set; }
@@ -93,14 +93,14 @@ namespace WWFlyers
 
         void Update()
         {
+            var i = Info;
+            if (Done && !over) { over = true; BotTaunts.OnEscort(i.bombersAlive > 0 ? BotTaunts.EscortCall.DoneGood : BotTaunts.EscortCall.DoneBad); }
             if (MatchManager.RoundOver) return;   // Info stays as it was for the end screen
             if (Running) AnchorPos += AnchorForward * cruise * Time.deltaTime;
-            var i = Info;
             if (!greeted) { greeted = true; BotTaunts.OnEscort(BotTaunts.EscortCall.Start); }
             if (!bombRun && AnchorPos.z > CityZ - Lead) { bombRun = true; BotTaunts.OnEscort(BotTaunts.EscortCall.BombRun); }
             if (i.bombersAlive < lastAlive && i.bombersAlive > 0) BotTaunts.OnEscort(BotTaunts.EscortCall.BomberLost);
             lastAlive = i.bombersAlive;
-            if (Done && !over) { over = true; BotTaunts.OnEscort(i.bombersAlive > 0 ? BotTaunts.EscortCall.DoneGood : BotTaunts.EscortCall.DoneBad); }
             for (int k = lost.Count - 1; k >= 0; k--)   // a lost flak gun is replaced: the new one drives in
                 if (Time.time >= lost[k].Key) { guns.Add(FlakGun.Spawn(lost[k].Value, "Flak", true)); lost.RemoveAt(k); }
         }
@@ -150,7 +150,7 @@ namespace WWFlyers
             return best;
         }
 
-        /// <summary>Escorts go for the raiders nearest the bombers, then any near them, then (with bombs) the flak;
+        /// <summary>Escorts go for the raiders near the bombers (nearest them first), then any near them, then (with bombs) the flak;
         /// raiders go for the nearest bomber, now and then for an escort close by.</summary>
         public Damageable PickTarget(Team team, Vector3 from, bool hasBombs)
         {
@@ -158,10 +158,13 @@ namespace WWFlyers
             Damageable best = null;
             if (team == Team.Allies)
             {
-                float bd = 900f;
+                float bd = float.MaxValue;
                 foreach (var d in Damageable.All)
                     if (d != null && !d.Dead && d.kind == TargetKind.Plane && d.team == Team.Central)
-                    { float k = DistToBomber(d.transform.position); if (k < bd) { bd = k; best = d; } }
+                    {
+                        float k = DistToBomber(d.transform.position);   // near a bomber, and the nearer us the better
+                        if (k < 900f && k + 0.5f * Vector3.Distance(from, d.transform.position) < bd) { bd = k + 0.5f * Vector3.Distance(from, d.transform.position); best = d; }
+                    }
                 if (best == null) best = Damageable.Nearest(team, from, 1200f, planes);
                 if (best == null && hasBombs) best = Damageable.Nearest(team, from, 2500f, Damageable.Mask(TargetKind.Gun));
                 return best;

@@ -58,7 +58,9 @@ namespace WWFlyers.Tests
                 cache.SetValue(null, null);                         // as at a launch: nothing read yet
                 string r = HighScores.SubmitRound(GameMode.Classic, Era.WW1, new[] { new PilotRecord { isHuman = true, name = "Ace", score = 750 } });
                 Assert.Contains("NEW HIGH SCORE", r);
-                Assert.Contains("\"Ace\"", File.ReadAllText(Path.Combine(g.Data, "high_scores.json")));
+                string saved = File.ReadAllText(Path.Combine(g.Data, "high_scores.json"));
+                Assert.Contains("\"Ace\"", saved);
+                Assert.Contains("Classic|WW1|SinglePlayer|Air", saved);   // the enums' names are the saved key
                 cache.SetValue(null, null);
                 r = HighScores.SubmitRound(GameMode.Classic, Era.WW1, new[] { new PilotRecord { isHuman = true, name = "Rookie", score = 90 } });
                 Assert.StartsWith("HIGH SCORE  750 by Ace", r);

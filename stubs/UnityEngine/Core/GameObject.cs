@@ -67,7 +67,7 @@ namespace UnityEngine
             n.parentT = old.parentT;
             if (n.parentT != null) n.parentT.children[n.parentT.children.IndexOf(old)] = n;
             n.children.AddRange(old.children);
-            foreach (var ch in old.children) ch.parentT = n;
+            foreach (var ch in old.children) { ch.parentT = n; ch.Changed(); }
             old.children.Clear(); old.parentT = null;
             components[components.IndexOf(old)] = n;
             old.destroyed = true; tr = n;

@@ -12,25 +12,47 @@ namespace UnityEngine
         Vector3 lp, ls = Vector3.one;
         Quaternion lr = Quaternion.identity;
 
-        public Vector3 localPosition { get => lp; set => lp = value; }
-        public Quaternion localRotation { get => lr; set => lr = Norm(value); }
-        public Vector3 localScale { get => ls; set => ls = value; }
-        public Vector3 localEulerAngles { get => lr.eulerAngles; set => lr = Quaternion.Euler(value); }
+        bool dirty = true;
+        internal long stamp;   // new on every recompute of the cached world pose below
+        static long clock;
+        Vector3 wpos, wx, wy, wz, wls;
+        Quaternion wrot;
 
-        public Vector3 position { get => parentT == null ? lp : parentT.TransformPoint(lp); set => lp = parentT == null ? value : parentT.InverseTransformPoint(value); }
+        public Vector3 localPosition { get => lp; set { lp = value; Changed(); } }
+        public Quaternion localRotation { get => lr; set { lr = Norm(value); Changed(); } }
+        public Vector3 localScale { get => ls; set { ls = value; Changed(); } }
+        public Vector3 localEulerAngles { get => lr.eulerAngles; set => localRotation = Quaternion.Euler(value); }
+
+        // The world pose is cached; a change marks this subtree stale (a stale node's children are stale too).
+        internal void Changed() { if (dirty) return; dirty = true; foreach (var c in children) c.Changed(); }
+        internal void World()
+        {
+            if (!dirty) return;
+            Vector3 p = lp, x = lr * new Vector3(ls.x, 0, 0), y = lr * new Vector3(0, ls.y, 0), z = lr * new Vector3(0, 0, ls.z), s = ls;
+            Quaternion r = lr;
+            if (parentT != null)
+            {
+                var P = parentT; P.World();
+                p = P.wpos + P.Lin(p); x = P.Lin(x); y = P.Lin(y); z = P.Lin(z); r = P.wrot * r; s = Vector3.Scale(P.wls, s);
+            }
+            wpos = p; wx = x; wy = y; wz = z; wrot = r; wls = s; dirty = false; stamp = ++clock;
+        }
+        Vector3 Lin(Vector3 v) => wx * v.x + wy * v.y + wz * v.z;
+
+        public Vector3 position { get { World(); return wpos; } set => localPosition = parentT == null ? value : parentT.InverseTransformPoint(value); }
         public Quaternion rotation
         {
-            get { var q = lr; for (var t = parentT; t != null; t = t.parentT) q = t.lr * q; return q; }
+            get { World(); return wrot; }
             set => localRotation = parentT == null ? value : Quaternion.Inverse(parentT.rotation) * value;
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 lossyScale { get { var s = ls; for (var t = parentT; t != null; t = t.parentT) s = Vector3.Scale(t.ls, s); return s; } }
+        public Vector3 lossyScale { get { World(); return wls; } }
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.rotation = rotation; this.position = position; }
 
-        public Vector3 TransformPoint(Vector3 p) { for (var t = this; t != null; t = t.parentT) p = t.lp + t.lr * Vector3.Scale(t.ls, p); return p; }
+        public Vector3 TransformPoint(Vector3 p) { World(); return wpos + Lin(p); }
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             if (parentT != null) p = parentT.InverseTransformPoint(p);
@@ -38,7 +60,7 @@ namespace UnityEngine
         }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
+        public Vector3 TransformVector(Vector3 v) { World(); return Lin(v); }
         static Vector3 Div(Vector3 a, Vector3 b) => new Vector3(b.x == 0 ? 0 : a.x / b.x, b.y == 0 ? 0 : a.y / b.y, b.z == 0 ? 0 : a.z / b.z);
         static Quaternion Norm(Quaternion q)
         {
@@ -74,6 +96,7 @@ namespace UnityEngine
             parentT?.children.Remove(this);
             parentT = p;
             p?.children.Add(this);
+            Changed();
             if (worldPositionStays) { rotation = wr; position = wp; localScale = p == null ? ws : Div(ws, p.lossyScale); }
             Engine.Refresh(gameObject);
         }

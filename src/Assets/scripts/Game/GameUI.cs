@@ -1441,7 +1441,7 @@ namespace WWFlyers
                 (mm.State == MatchState.Playing || (mm.State == MatchState.Lobby && NetSession.I.ServerIsDedicated)))
             {
                 if (mm.Local != null && !mm.Local.inBattle)
-                { autoEnter = false; NetSession.I.SetLobbyChoice(autoTeam, 0, false, NetSession.ArgValue("-role") == "infantry" ? PlayerRole.Soldier : PlayerRole.Pilot); NetSession.I.EnterBattle(); }
+                { autoEnter = false; selTeam = autoTeam; selRole = NetSession.ArgValue("-role") == "infantry" ? PlayerRole.Soldier : PlayerRole.Pilot; selTouched = true; NetSession.I.SetLobbyChoice(selTeam, 0, false, selRole); NetSession.I.EnterBattle(); }
             }
             // test helper: bail out of the plane a few seconds into each flight
             if (autoBail && mm.State == MatchState.Playing && mm.Local != null && mm.Local.inBattle && mm.Local.plane != null && !mm.OnFoot)
