@@ -357,36 +357,47 @@ namespace WWFlyers
             return go;
         }
 
-        /// <summary>A fresh body for a human by role: a plane, the cannon, or a soldier at the line.</summary>
+        /// <summary>A human's next body on the authority, by role; his client hears of it.</summary>
         void Spawn(Human h, PlayerRole role, Vector3? at = null, Quaternion? rot = null)
         {
-            Despawn(h);
             bool first = !h.inBattle;
             if (MatchRules.Mode == GameMode.Escort) h.team = Team.Allies;
-            h.inBattle = true; h.diedAt = -1f; h.oob = -1f; h.deathCause = h.killerName = "";
             if (h.rec == null || !Records.Contains(h.rec)) h.rec = NewRecord(h.team, h.name, true);
             h.rec.team = h.team;
+            var list = PlaneCatalog.I.ForTeam(h.team);
+            var body = Body(h, role, list[h.planeIdx >= 0 && h.planeIdx < list.Length ? h.planeIdx : Random.Range(0, list.Length)],
+                            at, rot, h.isLocal ? PlayerGun.Mode.Local : PlayerGun.Mode.Remote);
+            if (!h.isLocal) NetSession.I.ServerSpawned(h, body);
+            if (first) BotTaunts.OnHumanJoined(h.name, role == PlayerRole.Gunner);
+        }
+
+        /// <summary>A fresh body: the cannon, a soldier (at the line unless placed) or a plane.</summary>
+        GameObject Body(Human h, PlayerRole role, PlaneDef def, Vector3? at, Quaternion? rot, PlayerGun.Mode gunMode)
+        {
+            Despawn(h);
+            h.inBattle = true; h.diedAt = h.oob = -1f; h.deathCause = h.killerName = "";
+            h.lastOnFoot = role == PlayerRole.Soldier;
             GameObject body;
             if (role == PlayerRole.Gunner)
-                body = h.gun = Spawner.SpawnPlayerGun(h.team, h.rec, h.isLocal ? PlayerGun.Mode.Local : PlayerGun.Mode.Remote);
+            {
+                body = h.gun = Spawner.SpawnPlayerGun(h.team, h.rec, gunMode);
+                if (at.HasValue) body.transform.SetPositionAndRotation(at.Value, rot.Value);
+            }
             else if (role == PlayerRole.Soldier)
             {
                 var bc = BattleCatalog.I;
                 float side = h.team == Team.Allies ? 1f : -1f, x = Random.Range(-0.6f, 0.6f) * bc.fieldHalfWidth, z = bc.TrenchZ(h.team) + side * 12f;
-                body = h.foot = Spawner.SpawnPlayerSoldier(h.team, h.rec, new Vector3(x, BattleCatalog.TerrainHeight(x, z), z),
-                                                           Quaternion.LookRotation(new Vector3(0f, 0f, side)), h.footClass);
+                body = h.foot = Spawner.SpawnPlayerSoldier(h.team, h.rec, at ?? new Vector3(x, BattleCatalog.TerrainHeight(x, z), z),
+                                                           rot ?? Quaternion.LookRotation(new Vector3(0f, 0f, side)), h.footClass);
                 if (h.isLocal) body.AddComponent<FootSoldier>().BeginOnGround(h);
             }
             else
             {
-                var list = PlaneCatalog.I.ForTeam(h.team);
-                body = h.plane = Plane(h.rec, list[h.planeIdx >= 0 && h.planeIdx < list.Length ? h.planeIdx : Random.Range(0, list.Length)], h, at, rot);
+                body = h.plane = Plane(h.rec, def, h, at, rot);
                 h.guns = body.GetComponent<PlaneGuns>(); h.bay = body.GetComponent<BombBay>();
             }
-            h.lastOnFoot = role == PlayerRole.Soldier;
             h.dmg = body.GetComponent<Damageable>();
-            if (!h.isLocal) NetSession.I.ServerSpawned(h, body);
-            if (first) BotTaunts.OnHumanJoined(h.name, role == PlayerRole.Gunner);
+            return body;
         }
 
         void Despawn(Human h)
@@ -532,30 +543,10 @@ namespace WWFlyers
         {
             var h = Local;
             if (h == null) return null;
-            Despawn(h);
             h.team = (Team)m.team; localRec = m.recId;
             h.rec = Records.Find(r => r.id == m.recId) ?? new PilotRecord { id = m.recId, team = h.team, name = h.name, isHuman = true };
-            h.inBattle = true; h.diedAt = -1f; h.oob = -1f; h.deathCause = h.killerName = "";
             var role = (PlayerRole)m.role;
-            GameObject body;
-            if (role == PlayerRole.Gunner)
-            {
-                body = h.gun = Spawner.SpawnPlayerGun(h.team, h.rec, PlayerGun.Mode.Client);
-                body.transform.SetPositionAndRotation(m.pos, m.rot);
-            }
-            else if (role == PlayerRole.Soldier)
-            {
-                body = h.foot = Spawner.SpawnPlayerSoldier(h.team, h.rec, m.pos, m.rot, h.footClass);
-                body.AddComponent<FootSoldier>().BeginOnGround(h);
-            }
-            else
-            {
-                body = h.plane = Plane(h.rec, PlaneCatalog.I.planes[m.def], h, m.pos, m.rot);
-                h.guns = body.GetComponent<PlaneGuns>(); h.bay = body.GetComponent<BombBay>();
-            }
-            h.lastOnFoot = role == PlayerRole.Soldier;
-            h.dmg = body.GetComponent<Damageable>();
-            return body;
+            return Body(h, role, role == PlayerRole.Pilot ? PlaneCatalog.I.planes[m.def] : null, m.pos, m.rot, PlayerGun.Mode.Client);
         }
 
         /// <summary>Client: the server let us bail out; our soldier leaves our plane here.</summary>
