@@ -1,4 +1,7 @@
 // The start: the player boots the game and the start builds what the main scene held.
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using UnityEngine;
 using WWFlyers.Net;
 using Xunit;
@@ -31,6 +34,27 @@ namespace WWFlyers.Tests
                 int frame = Time.frameCount;
                 Game.Frames(10);
                 Assert.Equal(frame + 10, Time.frameCount);
+            }
+        }
+
+        [Fact]
+        public void LobbyChoiceTravelsAsTheBytesTheLobbyListReads()
+        {
+            using (new Game("-updateurl", "http://127.0.0.1:9/latest.json"))
+            {
+                var l = new TcpListener(IPAddress.Loopback, 0);
+                l.Start();
+                ushort port = (ushort)((IPEndPoint)l.LocalEndpoint).Port;
+                l.Stop();
+                Assert.True(NetSession.I.StartHost("Ace", port));
+                Game.Frames(2);
+                Assert.True(UnityEngine.Headless.Person.Click("CENTRAL POWERS"));   // the lobby's pick page
+                Assert.True(UnityEngine.Headless.Person.Click("INFANTRY"));
+                Game.Frames(2);
+                LobbyPlayer me = NetSession.I.GetLobbyPlayers().Single();
+                Assert.Equal(new byte[] { 2, 2 }, new[] { me.team, me.role });   // Central and infantry on the wire
+                Assert.Contains(Object.FindObjectsOfType<TMPro.TextMeshProUGUI>(), t => t.text.Contains(">Ace<") && t.text.Contains("infantry"));
+                NetSession.I.Stop();
             }
         }
     }
