@@ -104,7 +104,7 @@ namespace UnityEngine.Headless
             foreach (var g in GameObject.all.ToArray()) if (g.transform.parentT == null) Kill(g);
             foreach (var g in GameObject.all.ToArray()) Kill(g);
             GameObject.all.Clear(); updaters.Clear(); pending.Clear(); coroutines.Clear();
-            PlayerPrefs.Unload(); SceneManager.Reset(); Time.Reset(); Screen.Reset();
+            PlayerPrefs.Unload(); SceneManager.Reset(); Time.Reset(); Screen.Reset(); AudioListener.volume = 1f;
             QuitRequested = false; dirty = false; booted = false;
         }
 
