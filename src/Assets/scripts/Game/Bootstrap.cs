@@ -67,13 +67,13 @@ namespace WWFlyers
                 Def("SPAD S.XIII", Team.Allies, fighter, 60f, 1f, 100f, 2, "Fast and sturdy: dive, shoot, climb away."),
                 Def("Fokker Dr.I", Team.Central, fighter, 50f, 1.35f, 75f, 2, "The triplane climbs and turns like nothing else."),
                 Def("Albatros D.V", Team.Central, fighter, 56f, 1f, 95f, 2, "A steady gun platform."),
-                Bomber(Def("Bomber Airship", Team.Allies, Art("Airship", PrimitiveType.Sphere, 8f, 8f, 45f), 18f, 0.5f, 400f, 12, "Guard it to the city."), true) };
+                Bomber(Def("Bomber Airship", Team.Allies, Art("Airship", PrimitiveType.Sphere, 8f, 8f, 45f), 32f, 0.5f, 900f, 12, "Guard it to the city."), true) };
             pc.ww2Planes = new[] {
                 Def("Spitfire Mk V", Team.Allies, fighter, 72f, 1.2f, 100f, 2, "Nimble, quick, a joy in a dogfight."),
                 Def("P-38 Lightning", Team.Allies, fighter, 70f, 0.9f, 130f, 4, "Twin engines, heavy guns, a real bomb load."),
                 Def("Bf 109 G", Team.Central, fighter, 72f, 1.15f, 95f, 2, "Fast climber with a punch."),
                 Def("Fw 190 A", Team.Central, fighter, 70f, 1f, 120f, 4, "Rugged and heavily armed."),
-                Bomber(Def("B-17 Flying Fortress", Team.Allies, Art("Heavy Bomber", PrimitiveType.Cube, 32f, 3f, 23f), 19f, 0.5f, 400f, 12, "Guard it to the city."), false) };
+                Bomber(Def("B-17 Flying Fortress", Team.Allies, Art("Heavy Bomber", PrimitiveType.Cube, 32f, 3f, 23f), 38f, 0.5f, 800f, 12, "Guard it to the city."), false) };
             var fx = cats.AddComponent<FxLibrary>();   // blank effects and silent clips
             fx.explosionBig = Art("Explosion Big"); fx.explosionNapalm = Art("Explosion Napalm"); fx.explosionNuke = Art("Explosion Nuke");
             fx.explosionSmall = Art("Explosion Small"); fx.muzzleFlash = Art("Muzzle Flash"); fx.hitSpark = Art("Hit Spark");
