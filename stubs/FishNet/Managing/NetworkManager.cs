@@ -11,7 +11,6 @@ namespace FishNet.Managing
     {
         public ServerManager ServerManager { get; } = new ServerManager();
         public ClientManager ClientManager { get; } = new ClientManager();
-        public bool IsServerStarted => ServerManager.Started;
         public bool IsClientStarted => ClientManager.Started;
 
         void Update()

@@ -15,7 +15,6 @@ namespace FishNet.Serializing
         int _position;
         public int Remaining => _end - _position;
 
-        public Reader(byte[] bytes) : this(new ArraySegment<byte>(bytes)) { }
         public Reader(ArraySegment<byte> segment)
         {
             _buffer = segment.Array;

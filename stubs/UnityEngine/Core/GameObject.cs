@@ -13,7 +13,6 @@ namespace UnityEngine
         internal bool activeSelfField = true;
         Transform tr;
         public Transform transform => tr;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => activeSelfField;

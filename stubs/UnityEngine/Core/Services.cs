@@ -29,7 +29,6 @@ namespace UnityEngine
         public static int GetInt(string key, int defaultValue = 0) => int.TryParse(Get(key, 'i'), NumberStyles.Integer, Inv, out var v) ? v : defaultValue;
         public static float GetFloat(string key, float defaultValue = 0f) => float.TryParse(Get(key, 'f'), NumberStyles.Float, Inv, out var v) ? v : defaultValue;
         public static string GetString(string key, string defaultValue = "") => Get(key, 's') ?? defaultValue;
-        public static bool HasKey(string key) => D.ContainsKey(key);
         public static void DeleteKey(string key) => D.Remove(key);
         public static void Save() => File.WriteAllText(FilePath, JsonSerializer.Serialize(D));
         internal static void Unload() { if (d != null) Save(); d = null; }
@@ -86,7 +85,7 @@ namespace UnityEngine.SceneManagement
         public bool isLoaded => loaded;
     }
 
-    public enum LoadSceneMode { Single = 0, Additive = 1 }
+    public enum LoadSceneMode { Single = 0 }
 
     public static partial class SceneManager
     {

@@ -21,7 +21,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => lp; set { lp = value; Changed(); } }
         public Quaternion localRotation { get => lr; set { lr = Norm(value); Changed(); } }
         public Vector3 localScale { get => ls; set { ls = value; Changed(); } }
-        public Vector3 localEulerAngles { get => lr.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         // The world pose is cached; a change marks this subtree stale (a stale node's children are stale too).
         internal void Changed() { if (dirty) return; dirty = true; foreach (var c in children) c.Changed(); }
@@ -60,7 +59,6 @@ namespace UnityEngine
         }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) { World(); return Lin(v); }
         static Vector3 Div(Vector3 a, Vector3 b) => new Vector3(b.x == 0 ? 0 : a.x / b.x, b.y == 0 ? 0 : a.y / b.y, b.z == 0 ? 0 : a.z / b.z);
         static Quaternion Norm(Quaternion q)
         {
@@ -78,7 +76,6 @@ namespace UnityEngine
             position = point + q * (position - point);
             rotation = q * rotation;
         }
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
         public void LookAt(Vector3 worldPosition, Vector3 worldUp)
         {
@@ -87,7 +84,6 @@ namespace UnityEngine
         }
 
         public Transform parent { get => parentT; set => SetParent(value, true); }
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (!p) p = null;
@@ -111,7 +107,6 @@ namespace UnityEngine
             return t;
         }
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
-        public int GetSiblingIndex() => parentT == null ? 0 : parentT.children.IndexOf(this);
         public void SetSiblingIndex(int i)
         {
             if (parentT == null) return;

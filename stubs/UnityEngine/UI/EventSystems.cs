@@ -28,8 +28,6 @@ namespace UnityEngine.EventSystems
     {
         readonly EventSystem es;
         public BaseEventData(EventSystem eventSystem) => es = eventSystem;
-        public bool used { get; private set; }
-        public void Use() => used = true;
         public GameObject selectedObject { get => es.currentSelectedGameObject; set => es.SetSelectedGameObject(value, this); }
     }
 
@@ -42,7 +40,7 @@ namespace UnityEngine.EventSystems
 
     public partial class PointerEventData : BaseEventData
     {
-        public enum InputButton { Left, Right, Middle }
+        public enum InputButton { Left }
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public Vector2 position { get; set; }
         public InputButton button { get; set; }

@@ -4,7 +4,7 @@ using UnityEngine.InputSystem;
 
 namespace UnityEngine
 {
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
     public static partial class Cursor
     {
         public static CursorLockMode lockState { get; set; }
@@ -25,11 +25,11 @@ namespace UnityEngine
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect, pivot = pivot };
     }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum TextClipping { Overflow, Clip }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
-    public enum EventType { MouseDown, MouseUp, MouseMove, MouseDrag, KeyDown, KeyUp, ScrollWheel, Repaint, Layout }
+    public enum TextAnchor { UpperLeft, UpperCenter, MiddleLeft, MiddleCenter }
+    public enum TextClipping { Overflow }
+    public enum FontStyle { Normal, Bold }
+    public enum ScaleMode { StretchToFill }
+    public enum EventType { MouseDown, Repaint }
 
     // Text size estimate shared by TMP and IMGUI: half the font size per character, greedy word wrap.
     internal static class TextEstimate

@@ -22,8 +22,8 @@ namespace UnityEngine.InputSystem
         LeftCommand = LeftMeta, RightCommand = RightMeta
     }
 
-    public enum InputDeviceChange { Added, Removed, Disconnected, Reconnected, Enabled, Disabled, UsageChanged, ConfigurationChanged, SoftReset, HardReset }
-    public enum InputActionType { Value, Button, PassThrough }
+    public enum InputDeviceChange { Added, Removed }
+    public enum InputActionType { Value }
 
     public partial class InputControl
     {

@@ -10,10 +10,10 @@ namespace TMPro
 {
     public enum TextAlignmentOptions
     {
-        TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516, BottomLeft = 1025, Bottom = 1026, BottomRight = 1028
+        TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516, BottomLeft = 1025
     }
-    [System.Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
-    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
+    [System.Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
+    public enum TextOverflowModes { Overflow, Truncate }
 
     public partial class TMP_FontAsset : ScriptableObject
     {
@@ -55,7 +55,7 @@ namespace TMPro
 
     public partial class TMP_InputField : Selectable, ISubmitHandler
     {
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
+        public enum LineType { SingleLine, MultiLineNewline }
         public class SubmitEvent : UnityEvent<string> { }
         static TMP_InputField focused;
         readonly Queue<int> pending = new Queue<int>();

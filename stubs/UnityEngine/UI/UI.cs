@@ -5,7 +5,7 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     [RequireComponent(typeof(RectTransform))]
     public partial class Canvas : Behaviour
@@ -41,7 +41,7 @@ namespace UnityEngine.UI
 {
     public partial class CanvasScaler : UIBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new Vector2(800, 600);
         public float matchWidthOrHeight { get; set; }
@@ -94,7 +94,7 @@ namespace UnityEngine.UI
 
     public partial class Selectable : UIBehaviour, IPointerDownHandler, IMoveHandler, ISelectHandler, IDeselectHandler
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        public enum Transition { None, ColorTint }
         internal static readonly List<Selectable> all = new List<Selectable>();
         public Selectable() => all.Add(this);
         public bool interactable { get; set; } = true;
@@ -157,7 +157,7 @@ namespace UnityEngine.UI
 
     public partial class Slider : Selectable, IDragHandler
     {
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
+        public enum Direction { LeftToRight, RightToLeft, TopToBottom }
         public class SliderEvent : UnityEvent<float> { }
         RectTransform fill, handle;
         float min, max = 1f, val;

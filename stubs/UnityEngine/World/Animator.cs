@@ -3,8 +3,8 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
-    public enum HumanBodyBones { Hips, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head }
+    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms }
+    public enum HumanBodyBones { Hips, Spine, Chest }
 
     public partial class RuntimeAnimatorController : Object { }
 
@@ -12,7 +12,6 @@ namespace UnityEngine
     {
         internal string name;
         internal float time;
-        public float normalizedTime => time;
         public bool IsName(string n) => n == name || n != null && name != null && n.EndsWith("." + name);
     }
 
@@ -42,18 +41,13 @@ namespace UnityEngine
         T Get<T>(int id) => P.v.TryGetValue(id, out var o) && o is T t ? t : default;
         public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
         public void SetBool(int id, bool value) => P.v[id] = value;
-        public bool GetBool(string name) => GetBool(StringToHash(name));
         public bool GetBool(int id) => Get<bool>(id);
         public void SetInteger(string name, int value) => SetInteger(StringToHash(name), value);
         public void SetInteger(int id, int value) => P.v[id] = value;
-        public int GetInteger(int id) => Get<int>(id);
-        public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
         public void SetFloat(int id, float value) => P.v[id] = value;
-        public float GetFloat(int id) => Get<float>(id);
         public void SetTrigger(string name) => SetTrigger(StringToHash(name));
         public void SetTrigger(int id) => P.v[id] = true;
         public void SetLayerWeight(int layer, float weight) => P.w[layer] = weight;
-        public float GetLayerWeight(int layer) => P.w.TryGetValue(layer, out var w) ? w : layer == 0 ? 1f : 0f;
         public void Play(string stateName, int layer = -1, float normalizedTime = 0f)
             => P.st[System.Math.Max(layer, 0)] = new AnimatorStateInfo { name = stateName, time = normalizedTime };
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => P.st.TryGetValue(layerIndex, out var s) ? s : default;

@@ -1,30 +1,19 @@
-// Stand-in for Unity's audio: sources keep their settings and play silently for the clip's real length; clips keep samples.
+// Stand-in for Unity's audio: sources keep their settings and play silently for the clip's real length; clips keep their length.
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-    public enum AudioSourceCurveType { CustomRolloff, SpatialBlend, ReverbZoneMix, Spread }
+    public enum AudioRolloffMode { Logarithmic, Custom }
+    public enum AudioSourceCurveType { CustomRolloff }
 
     public partial class AudioClip : Object
     {
-        float[] data = new float[0];
         public int samples { get; private set; }
         public int channels { get; private set; } = 1;
         public int frequency { get; private set; } = 44100;
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-            => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
-        public bool GetData(float[] buffer, int offsetSamples)
-        {
-            for (int i = 0; i < buffer.Length; i++) { int j = offsetSamples * channels + i; buffer[i] = data.Length > 0 ? data[j % data.Length] : 0f; }
-            return true;
-        }
-        public bool SetData(float[] buffer, int offsetSamples)
-        {
-            for (int i = 0; i < buffer.Length && data.Length > 0; i++) data[(offsetSamples * channels + i) % data.Length] = buffer[i];
-            return true;
-        }
+            => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
     }
 
     public partial class AudioSource : Behaviour
@@ -35,7 +24,6 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
         public float minDistance { get; set; } = 1f;
@@ -54,7 +42,6 @@ namespace UnityEngine
             set { startPos = clip != null ? Mathf.Clamp(value, 0f, clip.length) : 0f; startAt = Now; seeked = true; }
         }
         public void Play() { if (!isActiveAndEnabled) return; if (!seeked) startPos = 0f; seeked = false; playing = true; startAt = Now; }
-        public void Stop() { playing = seeked = false; startPos = 0f; oneShotUntil = 0f; }
         public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
         {
             if (clip != null && isActiveAndEnabled) oneShotUntil = Mathf.Max(oneShotUntil, Now + clip.length / Rate);
@@ -72,7 +59,6 @@ namespace UnityEngine
         {
             curves = new Dictionary<AudioSourceCurveType, AnimationCurve>(curves) { [type] = curve };
         }
-        public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => curves.TryGetValue(type, out var c) ? c : null;
         void OnEnable() { if (playOnAwake && clip != null) Play(); }
         void OnDisable() { if (playing) { startPos = 0f; playing = false; } oneShotUntil = 0f; }
     }
@@ -80,13 +66,11 @@ namespace UnityEngine
     public partial class AudioLowPassFilter : Behaviour
     {
         public float cutoffFrequency { get; set; } = 5000f;
-        public float lowpassResonanceQ { get; set; } = 1f;
     }
 
     public partial class AudioListener : Behaviour
     {
         public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
     }
 
     public static partial class AudioSettings

@@ -56,7 +56,6 @@ namespace UnityEngine
 
         static object Blank(Type t) => t == typeof(string) ? "" : t.IsArray ? Array.CreateInstance(t.GetElementType(), 0) : Activator.CreateInstance(t, true);
 
-        public static string ToJson(object obj) => ToJson(obj, false);
         public static string ToJson(object obj, bool prettyPrint)
         {
             if (obj == null) return "";
@@ -73,18 +72,6 @@ namespace UnityEngine
                 using var doc = JsonDocument.Parse(json, new JsonDocumentOptions { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip });
                 if (doc.RootElement.ValueKind != JsonValueKind.Object) throw new ArgumentException("JSON must represent an object type.");
                 return doc.RootElement.Deserialize(type, plain);
-            }
-            catch (JsonException e) { throw new ArgumentException("JSON parse error: " + e.Message, e); }
-        }
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (string.IsNullOrEmpty(json) || objectToOverwrite == null) return;
-            try
-            {
-                using var doc = JsonDocument.Parse(json);
-                if (doc.RootElement.ValueKind != JsonValueKind.Object) throw new ArgumentException("JSON must represent an object type.");
-                foreach (var f in Fields(objectToOverwrite.GetType()))
-                    if (doc.RootElement.TryGetProperty(f.Name, out var v)) f.SetValue(objectToOverwrite, v.Deserialize(f.FieldType, plain));
             }
             catch (JsonException e) { throw new ArgumentException("JSON parse error: " + e.Message, e); }
         }

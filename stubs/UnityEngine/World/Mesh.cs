@@ -1,12 +1,12 @@
-// Stand-in for Unity's Mesh, MeshFilter, Renderer, MeshRenderer, SkinnedMeshRenderer, Material and Shader: data kept, nothing drawn.
+// Stand-in for Unity's Mesh, MeshFilter, Renderer, MeshRenderer, Material and Shader: data kept, nothing drawn.
 using System.Collections.Generic;
 using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum AmbientMode { Skybox, Trilight, Flat = 3, Custom }
+    public enum AmbientMode { Skybox, Trilight }
     public enum IndexFormat { UInt16, UInt32 }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On, ShadowsOnly }
 }
 
 namespace UnityEngine
@@ -32,7 +32,6 @@ namespace UnityEngine
         public void SetColors(List<Color32> c) { cols = new Color[c.Count]; for (int i = 0; i < c.Count; i++) cols[i] = new Color(c[i].r / 255f, c[i].g / 255f, c[i].b / 255f, c[i].a / 255f); }
         public void SetTriangles(List<int> t, int submesh) => tris = t.ToArray();
         public void SetTriangles(int[] t, int submesh) => tris = (int[])t.Clone();
-        public void Clear() { verts = norms = new Vector3[0]; uvs = new Vector2[0]; cols = new Color[0]; tris = new int[0]; bounds = default; }
         public void RecalculateBounds()
         {
             if (verts.Length == 0) { bounds = default; return; }
@@ -58,7 +57,6 @@ namespace UnityEngine
     {
         Mesh m;
         public Mesh sharedMesh { get => m; set => m = value; }
-        public Mesh mesh { get => m; set => m = value; }
     }
 
     public partial class Renderer : Component
@@ -83,12 +81,6 @@ namespace UnityEngine
 
     public partial class MeshRenderer : Renderer { }
 
-    public partial class SkinnedMeshRenderer : Renderer
-    {
-        public Mesh sharedMesh { get; set; }
-        protected override Bounds LocalBounds() => sharedMesh != null ? sharedMesh.bounds : default;
-    }
-
     public partial class Shader : Object
     {
         public bool isSupported => true;
@@ -112,15 +104,6 @@ namespace UnityEngine
         public void SetFloat(string n, float f) => props[n] = f;
         public void SetTexture(string n, Texture t) => props[n] = t;
         public Texture GetTexture(string n) => props.TryGetValue(n, out var v) ? v as Texture : null;
-        public void EnableKeyword(string k) => keywords.Add(k);
         public void DisableKeyword(string k) => keywords.Remove(k);
-    }
-
-    public partial class MaterialPropertyBlock
-    {
-        readonly Dictionary<string, object> props = new Dictionary<string, object>();
-        public void SetColor(string n, Color c) => props[n] = c;
-        public void SetFloat(string n, float f) => props[n] = f;
-        public void Clear() => props.Clear();
     }
 }

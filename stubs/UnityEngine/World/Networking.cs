@@ -61,7 +61,6 @@ namespace UnityEngine.Networking
         public Result result { get; private set; }
         public string error { get; private set; }
         public long responseCode { get; private set; }
-        public bool isDone => done;
         public ulong downloadedBytes => (ulong)Interlocked.Read(ref got);
         public float downloadProgress => done ? 1f : total > 0 ? (float)Interlocked.Read(ref got) / total : 0f;
 

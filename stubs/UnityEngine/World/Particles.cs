@@ -4,11 +4,11 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10, Edge = 12 }
-    public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
-    public enum ParticleSystemGradientMode { Color, Gradient, TwoGradients, TwoColors }
+    public enum ParticleSystemScalingMode { Hierarchy, Local }
+    public enum ParticleSystemSimulationSpace { Local, World }
+    public enum ParticleSystemShapeType { Sphere = 0, Cone = 4 }
+    public enum ParticleSystemCurveMode { Constant, Curve, TwoConstants }
+    public enum ParticleSystemGradientMode { Color, Gradient, TwoColors }
 
     public partial class ParticleSystemRenderer : Renderer { }
 
@@ -21,7 +21,6 @@ namespace UnityEngine
             public MinMaxCurve(float constant) { mode = ParticleSystemCurveMode.Constant; constantMin = constantMax = constant; curveMultiplier = 1; curve = null; }
             public MinMaxCurve(float min, float max) { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; curveMultiplier = 1; curve = null; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) { mode = ParticleSystemCurveMode.Curve; constantMin = constantMax = 0; curveMultiplier = multiplier; this.curve = curve; }
-            public float constant { get => constantMax; set => constantMin = constantMax = value; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
         public struct MinMaxGradient
@@ -30,7 +29,6 @@ namespace UnityEngine
             public MinMaxGradient(Color color) { mode = ParticleSystemGradientMode.Color; colorMin = colorMax = color; gradient = null; }
             public MinMaxGradient(Color min, Color max) { mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; gradient = null; }
             public MinMaxGradient(Gradient gradient) { mode = ParticleSystemGradientMode.Gradient; colorMin = colorMax = Color.white; this.gradient = gradient; }
-            public Color color { get => colorMax; set => colorMin = colorMax = value; }
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
         }
@@ -47,7 +45,7 @@ namespace UnityEngine
             public MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f, startRotation = 0f, rateOverTime = 10f, limit = 1f, size = 1f, rotZ = 0f;
             public MinMaxGradient startColor = Color.white, colorOverLifetime = Color.white;
             public Burst[] bursts = new Burst[0];
-            public bool emission = true, limitOn, sizeOn, colorOn, rotOn; public float dampen;
+            public bool limitOn, sizeOn, colorOn, rotOn; public float dampen;
             public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone; public float radius = 1f;
             public ParticleSystem owner;
             public State Copy() => (State)MemberwiseClone();
@@ -55,7 +53,7 @@ namespace UnityEngine
         State st = new State();
         // Clones made by Instantiate share the template's State until they first touch it.
         internal State s { get { if (st.owner != this) { st = st.Copy(); st.owner = this; } return st; } }
-        bool playing; float startedAt;
+        bool playing;
 
         public struct MainModule
         {
@@ -76,7 +74,6 @@ namespace UnityEngine
         public struct EmissionModule
         {
             internal State s;
-            public bool enabled { get => s.emission; set => s.emission = value; }
             public MinMaxCurve rateOverTime { get => s.rateOverTime; set => s.rateOverTime = value; }
             public void SetBursts(Burst[] bursts) => s.bursts = (Burst[])bursts.Clone();
         }
@@ -122,11 +119,8 @@ namespace UnityEngine
         void Awake() { if (s.playOnAwake) Play(); }
         void OnDisable() => Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
 
-        float MaxLife => s.startLifetime.mode == ParticleSystemCurveMode.Curve ? s.startLifetime.curveMultiplier : s.startLifetime.constantMax;
-        public bool isPlaying => playing && (s.loop || Time.time < startedAt + s.duration + MaxLife);
         public void Play(bool withChildren = true)
         {
-            if (!playing) startedAt = Time.time;
             playing = true;
             if (withChildren) foreach (var c in Kids()) c.Play(false);
         }

@@ -3,11 +3,11 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum RenderTextureFormat { ARGB32, Depth, ARGBHalf }
-    public enum LightType { Spot, Directional, Point, Area }
-    public enum LightShadows { None, Hard, Soft }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum RenderTextureFormat { ARGB32 }
+    public enum LightType { Spot, Directional, Point }
+    public enum LightShadows { None }
 
     public partial class Texture : Object
     {
@@ -29,7 +29,6 @@ namespace UnityEngine
         static Texture2D white;
         public static Texture2D whiteTexture => white ? white : white = new Texture2D(4, 4) { name = "UnityWhite" };
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) px[y * width + x] = c; }
-        public Color GetPixel(int x, int y) => px[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void SetPixels32(Color32[] colors)
         {
             for (int i = 0; i < px.Length && i < colors.Length; i++)
@@ -52,7 +51,6 @@ namespace UnityEngine
         Vector3[] pts = new Vector3[0];
         public int positionCount { get => pts.Length; set => System.Array.Resize(ref pts, value); }
         public void SetPosition(int index, Vector3 position) => pts[index] = position;
-        public Vector3 GetPosition(int index) => pts[index];
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
         public Color startColor { get; set; } = Color.white;

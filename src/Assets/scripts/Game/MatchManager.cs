@@ -344,10 +344,12 @@ namespace WWFlyers
             else if (MatchRules.Mode == GameMode.Escort && r.team == Team.Allies && EscortDirector.I != null)
                 p = EscortDirector.I.AnchorPos + Random.insideUnitSphere * 80f;
             else
-            {
-                float x = Random.Range(-0.5f, 0.5f) * boundsX, z = side * boundsZ * 0.6f;
-                p = new Vector3(x, BattleCatalog.TerrainHeight(x, z) + Random.Range(140f, 220f), z);
-            }
+                for (int tries = 0; ; tries++)   // clear of the planes already up
+                {
+                    float x = Random.Range(-0.5f, 0.5f) * boundsX, z = side * boundsZ * 0.6f;
+                    p = new Vector3(x, BattleCatalog.TerrainHeight(x, z) + Random.Range(140f, 220f), z);
+                    if (tries == 8 || !Damageable.All.Exists(d => d.kind == TargetKind.Plane && (d.transform.position - p).sqrMagnitude < 1600f)) break;
+                }
             var go = PlaneFactory.Build(def, r.team, r.name, h != null, p, rot ?? Quaternion.LookRotation(new Vector3(0f, 0f, -side)));
             go.GetComponent<Owner>().rec = r;
             go.GetComponent<Damageable>().recId = r.id;

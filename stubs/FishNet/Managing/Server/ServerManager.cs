@@ -21,7 +21,6 @@ namespace FishNet.Managing.Server
         int _nextId;
 
         public Dictionary<int, NetworkConnection> Clients { get; } = new Dictionary<int, NetworkConnection>();
-        public bool Started => _listener != null;
         public string LastError { get; private set; }
         public event Action<ServerConnectionStateArgs> OnServerConnectionState;
         public event Action<NetworkConnection, RemoteConnectionStateArgs> OnRemoteConnectionState;
