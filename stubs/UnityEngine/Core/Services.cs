@@ -38,6 +38,7 @@ namespace UnityEngine
     {
         public static T Load<T>(string path) where T : Object
         {
+            if (typeof(T) == typeof(RuntimeAnimatorController)) return (T)(Object)new RuntimeAnimatorController { name = path };   // blank art
             if (!typeof(T).IsAssignableFrom(typeof(TextAsset))) return null;
             foreach (var ext in new[] { ".txt", ".json", ".bytes" })
             {

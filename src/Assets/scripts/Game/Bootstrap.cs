@@ -46,6 +46,7 @@ namespace WWFlyers
             var bc = cats.AddComponent<BattleCatalog>();
             bc.alliesSoldier = Art("Allied Soldier", PrimitiveType.Capsule, 2.5f, 5.4f, 2.5f);
             bc.centralSoldier = Art("Central Soldier", PrimitiveType.Capsule, 2.5f, 5.4f, 2.5f);
+            bc.alliesSoldier.AddComponent<Animator>(); bc.centralSoldier.AddComponent<Animator>();   // the soldiers' rig
             bc.alliesTank = Art("Allied Tank", PrimitiveType.Cube, 27f, 10f, 20f);
             bc.centralTank = Art("Central Tank", PrimitiveType.Cube, 27f, 10f, 20f);
             bc.artillery = Art("Artillery", PrimitiveType.Cube, 14f, 4f, 7f);
