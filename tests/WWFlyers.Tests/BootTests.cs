@@ -1,7 +1,5 @@
 // The start: the player boots the game and the start builds what the main scene held.
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using UnityEngine;
 using WWFlyers.Net;
 using Xunit;
@@ -40,13 +38,9 @@ namespace WWFlyers.Tests
         [Fact]
         public void LobbyChoiceTravelsAsTheBytesTheLobbyListReads()
         {
-            using (new Game("-updateurl", "http://127.0.0.1:9/latest.json"))
+            using (Game.Windowed())
             {
-                var l = new TcpListener(IPAddress.Loopback, 0);
-                l.Start();
-                ushort port = (ushort)((IPEndPoint)l.LocalEndpoint).Port;
-                l.Stop();
-                Assert.True(NetSession.I.StartHost("Ace", port));
+                Assert.True(NetSession.I.StartHost("Ace", Game.FreePort()));
                 Game.Frames(2);
                 Assert.True(UnityEngine.Headless.Person.Click("CENTRAL POWERS"));   // the lobby's pick page
                 Assert.True(UnityEngine.Headless.Person.Click("INFANTRY"));

@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.Headless;
 using Xunit;
+using static WWFlyers.Tests.Game;
 
 namespace WWFlyers.Tests
 {
@@ -19,18 +20,8 @@ namespace WWFlyers.Tests
         // The menu choices are statics: they go back after each test.
         public void Dispose() { MatchRules.Mode = mode; MatchRules.NightRaid = night; MatchRules.EscortSlots = slots; }
 
-        static Game Windowed() => new Game("-updateurl", "http://127.0.0.1:9/latest.json");
-        static MatchManager MM => MatchManager.I;
         static string Plain(string s) => Regex.Replace(s, "<[^>]*>", "");
-        static string Text(string name) => GameObject.Find(name).GetComponentInChildren<TMPro.TMP_Text>().text;
         static BomberFlight[] Bombers() => UnityEngine.Object.FindObjectsOfType<BomberFlight>().OrderBy(b => b.index).ToArray();
-        static List<Owner> Bots(Team t) => UnityEngine.Object.FindObjectsOfType<BotPilot>().Select(b => b.GetComponent<Owner>()).Where(o => o.team == t).ToList();
-
-        static void Click(string label)
-        {
-            Assert.True(Person.Click(label), label);
-            Game.Frames(1);
-        }
 
         /// Title → Single Player → MODE: BOMBER ESCORT (→ NIGHT RAID: ON) → TAKE OFF; two pilots a side keep it quick.
         static void TakeOff(bool night = false)

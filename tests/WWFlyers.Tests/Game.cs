@@ -1,6 +1,12 @@
 // Test helper: boots the game through the player's engine with its own data folder and steps frames with a fixed delta.
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using UnityEngine;
 using UnityEngine.Headless;
 using Xunit;
 
@@ -14,6 +20,10 @@ namespace WWFlyers.Tests
     {
         public readonly string Data = Path.Combine(Path.GetTempPath(), "wwtest-" + Guid.NewGuid().ToString("N"));
 
+        /// Windowed (the menus run), with a launch check no one answers so no update dialog covers them.
+        public static readonly string[] Window = { "-updateurl", "http://127.0.0.1:9/latest.json" };
+        public static Game Windowed() => new Game(Window);
+
         public Game(params string[] args)
         {
             Engine.Boot(typeof(GameUI).Assembly, args, Data);
@@ -25,11 +35,33 @@ namespace WWFlyers.Tests
             for (int i = 0; i < n; i++) Engine.Step(dt);
         }
 
-        /// Steps frames until done() holds, at most max frames; returns done().
-        public static bool Until(Func<bool> done, int max = 3000, float dt = 0.02f)
+        /// Steps frames until done() holds, at most max frames (sleeping sleepMs after each for background work); returns done().
+        public static bool Until(Func<bool> done, int max = 3000, float dt = 0.02f, int sleepMs = 0)
         {
-            for (int i = 0; i < max && !done(); i++) Engine.Step(dt);
+            for (int i = 0; i < max && !done(); i++) { Engine.Step(dt); if (sleepMs > 0) Thread.Sleep(sleepMs); }
             return done();
+        }
+
+        /// Clicks like a person (the click must land), then a frame.
+        public static void Click(string label)
+        {
+            Assert.True(Person.Click(label), label);
+            Frames(1);
+        }
+
+        public static bool Shows(string label) => Person.Find(label) != null;
+        public static string Text(string name) => GameObject.Find(name).GetComponentInChildren<TMPro.TMP_Text>().text;
+        public static MatchManager MM => MatchManager.I;
+        public static List<Owner> Bots(Team t) => UnityEngine.Object.FindObjectsOfType<BotPilot>().Select(b => b.GetComponent<Owner>()).Where(o => o.team == t).ToList();
+
+        /// A loopback port nothing listens on now.
+        public static ushort FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            ushort port = (ushort)((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
         }
 
         public void Dispose()

@@ -2,13 +2,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using UnityEngine;
 using UnityEngine.Headless;
 using UnityEngine.InputSystem;
 using WWFlyers.Net;
 using Xunit;
+using static WWFlyers.Tests.Game;
 
 namespace WWFlyers.Tests
 {
@@ -22,18 +21,6 @@ namespace WWFlyers.Tests
         public MatchTests() { NetSession.TeamSize = 3; }
         public void Dispose() { NetSession.TeamSize = teamSize; NetSession.ScoreLimit = scoreLimit; NetSession.MatchSeconds = matchSeconds; }
 
-        // Windowed (the menus run), with a launch check no one answers so no update dialog covers them.
-        static Game Windowed() => new Game("-updateurl", "http://127.0.0.1:9/latest.json");
-
-        static MatchManager MM => MatchManager.I;
-        static bool Shows(string label) => Person.Find(label) != null;
-
-        static void Click(string label)
-        {
-            Assert.True(Person.Click(label), label);
-            Game.Frames(1);
-        }
-
         /// Title → Single Player → (side, plane or role) → the start button, then a few frames of the round.
         static void TakeOff(string role = null, string start = "TAKE OFF", Team team = Team.Allies, int plane = 0)
         {
@@ -45,8 +32,6 @@ namespace WWFlyers.Tests
             Game.Frames(5, 0.05f);
         }
 
-        static List<Owner> Bots(Team t) => UnityEngine.Object.FindObjectsOfType<BotPilot>().Select(b => b.GetComponent<Owner>()).Where(o => o.team == t).ToList();
-
         static float Agl(GameObject go)
         {
             var p = go.transform.position;
@@ -54,16 +39,6 @@ namespace WWFlyers.Tests
         }
 
         static Damageable Foe(Team t) => Bots(t)[0].GetComponent<Damageable>();
-        static string Text(string name) => GameObject.Find(name).GetComponentInChildren<TMPro.TMP_Text>().text;
-
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
 
         // ---- into the round ----
         [Fact]
@@ -186,7 +161,7 @@ namespace WWFlyers.Tests
             NetSession.ScoreLimit = 1;
             using (Windowed())
             {
-                Assert.True(NetSession.I.StartHost("Host", (ushort)FreePort()));
+                Assert.True(NetSession.I.StartHost("Host", FreePort()));
                 Game.Frames(2);
                 Assert.Equal(MatchState.Lobby, MM.State);
                 Click("START MATCH");   // the lobby's pick page, opened by the game

@@ -2,10 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
-using System.Threading;
 using FishNet.Connection;
 using FishNet.Managing;
 using FishNet.Serializing;
@@ -98,10 +95,7 @@ namespace WWFlyers.Tests
         [Fact]
         public void ServerAndClientExchangeMessagesAndTheClientSeesTheServerGo()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            ushort port = (ushort)((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            ushort port = Game.FreePort();
             NetworkManager server = new GameObject("server").AddComponent<NetworkManager>();
             NetworkManager client = new GameObject("client").AddComponent<NetworkManager>();
             List<string> got = new List<string>();
@@ -137,10 +131,6 @@ namespace WWFlyers.Tests
             foreach (NetworkManager nm in new[] { server, client, second }) UnityEngine.Object.DestroyImmediate(nm.gameObject);
         }
 
-        static void Pump(Func<bool> done)
-        {
-            for (int i = 0; i < 1000 && !done(); i++) { Engine.Step(0.02f); Thread.Sleep(2); }
-            Assert.True(done());
-        }
+        static void Pump(Func<bool> done) => Assert.True(Game.Until(done, 1000, sleepMs: 2));
     }
 }

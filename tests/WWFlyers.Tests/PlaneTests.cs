@@ -4,21 +4,19 @@ using UnityEngine;
 using UnityEngine.Headless;
 using UnityEngine.InputSystem;
 using Xunit;
+using static WWFlyers.Tests.Game;
 
 namespace WWFlyers.Tests
 {
     [Collection("Engine")]
     public class PlaneTests
     {
-        static MatchManager MM => MatchManager.I;
-
         /// Windowed, title → Single Player → TAKE OFF, as a player does.
         static Game Round()
         {
-            var g = new Game("-updateurl", "http://127.0.0.1:9/latest.json");
-            Assert.True(Person.Click("Single Player"));
-            Game.Frames(1);
-            Assert.True(Person.Click("TAKE OFF"));
+            var g = Windowed();
+            Click("Single Player");
+            Click("TAKE OFF");
             Game.Frames(3, 0.05f);
             Assert.NotNull(MM.PlayerPlane);
             return g;

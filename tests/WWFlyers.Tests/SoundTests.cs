@@ -5,21 +5,14 @@ using UnityEngine;
 using UnityEngine.Headless;
 using UnityEngine.InputSystem;
 using Xunit;
+using static WWFlyers.Tests.Game;
 
 namespace WWFlyers.Tests
 {
     [Collection("Engine")]
     public class SoundTests
     {
-        static readonly string[] Window = { "-updateurl", "http://127.0.0.1:9/latest.json" };
-
         static float MusicVolume => UnityEngine.Object.FindFirstObjectByType<MusicManager>().GetComponent<AudioSource>().volume;
-
-        static void Click(string label)
-        {
-            Assert.True(Person.Click(label), label);
-            Game.Frames(1);
-        }
 
         [Fact]
         public void SoundMusicAndMuteSettingsApplyAndSurviveARestart()

@@ -1,12 +1,11 @@
 // The menus driven like a person at the keyboard and mouse, booted with a window (no -batchmode): title page, join form, key rebinding.
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using UnityEngine;
 using UnityEngine.Headless;
 using UnityEngine.InputSystem;
 using WWFlyers.Net;
 using Xunit;
+using static WWFlyers.Tests.Game;
 
 namespace WWFlyers.Tests
 {
@@ -14,9 +13,6 @@ namespace WWFlyers.Tests
     public class UiTests
     {
         // A launch check that no one answers, so no update dialog can cover the menus.
-        static Game Windowed() => new Game("-updateurl", "http://127.0.0.1:9/latest.json");
-
-        static bool Shows(string label) => Person.Find(label) != null;
 
         // ---- title page ----
         [Fact]
@@ -61,10 +57,7 @@ namespace WWFlyers.Tests
         [Fact]
         public void TypedNameAndAddressWithEnterTryTheJoin()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();   // nothing listens there now
+            int port = FreePort();   // nothing listens there now
             using (Windowed())
             {
                 Person.Click("Join Game");

@@ -4,10 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
-using System.Threading;
 using UnityEngine;
 using UnityEngine.Headless;
 using Xunit;
+using static WWFlyers.Tests.Game;
 
 namespace WWFlyers.Tests
 {
@@ -40,42 +40,37 @@ namespace WWFlyers.Tests
         }
 
         // Frames while the HTTP requests run on their background tasks; bounded (about 10 s at most).
-        static bool StepUntil(Func<bool> done)
-        {
-            for (int i = 0; i < 1000 && !done(); i++) { Engine.Step(0.02f); Thread.Sleep(10); }
-            return done();
-        }
+        static bool StepUntil(Func<bool> done) => Game.Until(done, 1000, sleepMs: 10);
 
-        static bool Shown(string text) => Person.Find(text) != null;
         static string DialogText() => string.Join("\n", GameObject.Find("UpdateChecker").GetComponentsInChildren<TMPro.TMP_Text>().Select(t => t.text));
 
         [Fact]
         public void NewerVersionShowsTheDialogAtLaunchAndBeforeAJoin()
         {
             Launch("9.1.0");
-            Assert.True(StepUntil(() => Shown("UPDATE NOW")));
-            Assert.True(Shown("A NEWER VERSION IS OUT") && Shown("latest    v9.1.0") && Shown("MANUAL UPDATE"));
+            Assert.True(StepUntil(() => Shows("UPDATE NOW")));
+            Assert.True(Shows("A NEWER VERSION IS OUT") && Shows("latest    v9.1.0") && Shows("MANUAL UPDATE"));
             Assert.True(Person.Click("LATER"));
             Engine.Step(0.02f);
-            Assert.False(Shown("UPDATE NOW"));
+            Assert.False(Shows("UPDATE NOW"));
 
             Assert.True(Person.Click("Join Game"));
             Engine.Step(0.02f);
             Assert.True(Person.Click("CONNECT"));
             Engine.Step(0.02f);
-            Assert.True(Shown("UPDATE NOW") && Shown("JOIN ANYWAY"));
+            Assert.True(Shows("UPDATE NOW") && Shows("JOIN ANYWAY"));
             Assert.True(Person.Click("JOIN ANYWAY"));
             Engine.Step(0.02f);
-            Assert.False(Shown("UPDATE NOW"));
+            Assert.False(Shows("UPDATE NOW"));
         }
 
         [Fact]
         public void UpdateNowDownloadsTheInstallerAndItsHashChecks()
         {
             Launch("9.2.0");
-            Assert.True(StepUntil(() => Shown("UPDATE NOW")));
+            Assert.True(StepUntil(() => Shows("UPDATE NOW")));
             Person.Click("UPDATE NOW"); // (returns false: the click itself disables the button)
-            Assert.True(Shown("DOWNLOADING") && GameObject.Find("BarBack").activeInHierarchy);
+            Assert.True(Shows("DOWNLOADING") && GameObject.Find("BarBack").activeInHierarchy);
             Assert.True(StepUntil(() => DialogText().Contains("Dry run OK: downloaded and verified")));
             Assert.Equal(File.ReadAllBytes(installer), File.ReadAllBytes(dest));
         }
@@ -85,7 +80,7 @@ namespace WWFlyers.Tests
         {
             Launch("9.3.0");
             File.WriteAllBytes(installer, RandomNumberGenerator.GetBytes(300_000)); // changed after the server hashed it
-            Assert.True(StepUntil(() => Shown("UPDATE NOW")));
+            Assert.True(StepUntil(() => Shows("UPDATE NOW")));
             Person.Click("UPDATE NOW"); // (returns false: the click itself disables the button)
             Assert.True(StepUntil(() => DialogText().Contains("The download was damaged")));
             Assert.False(File.Exists(dest));
@@ -101,7 +96,7 @@ namespace WWFlyers.Tests
             Assert.True(StepUntil(() => latest.GetValue(instance.GetValue(null)) != null)); // the manifest was read
             for (int i = 0; i < 10; i++) Engine.Step(0.02f);
             Assert.False(UpdateChecker.UpdateAvailable);
-            Assert.False(Shown("UPDATE NOW") || Shown("A NEWER VERSION IS OUT"));
+            Assert.False(Shows("UPDATE NOW") || Shows("A NEWER VERSION IS OUT"));
         }
     }
 }

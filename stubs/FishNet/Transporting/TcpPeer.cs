@@ -5,6 +5,7 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Net.Sockets;
 using System.Threading;
+using FishNet.Serializing;
 
 namespace FishNet.Transporting
 {
@@ -18,13 +19,13 @@ namespace FishNet.Transporting
         readonly TcpClient _tcp;
         readonly NetworkStream _stream;
         readonly BlockingCollection<byte[]> _outbox = new BlockingCollection<byte[]>();
-        readonly Action<uint, byte[]> _onFrame;
+        readonly Action<uint, Reader> _onFrame;
         readonly Action<string> _onClosed;
         volatile bool _closedLocally;
         string _why;
 
-        // onFrame gets (id, payload) on the reader thread; onClosed gets a readable reason once the connection is gone.
-        internal TcpPeer(TcpClient tcp, Action<uint, byte[]> onFrame, Action<string> onClosed)
+        // onFrame gets (id, a reader of the body) on the reader thread; onClosed gets a readable reason once the connection is gone.
+        internal TcpPeer(TcpClient tcp, Action<uint, Reader> onFrame, Action<string> onClosed)
         {
             _tcp = tcp;
             _tcp.NoDelay = true;
@@ -90,7 +91,7 @@ namespace FishNet.Transporting
                     byte[] payload = new byte[n];
                     Fill(payload);
                     uint id = BinaryPrimitives.ReadUInt32LittleEndian(payload);
-                    if (id != PingId) _onFrame(id, payload);
+                    if (id != PingId) _onFrame(id, new Reader(new ArraySegment<byte>(payload, 4, n - 4)));
                 }
             }
             catch (Exception e) { _why ??= Describe(e); }

@@ -113,8 +113,7 @@ namespace WWFlyers
         /// A prefab under the inactive library: an empty root holding one primitive of the given size.
         static GameObject Art(string name, PrimitiveType shape, float x, float y, float z)
         {
-            var root = new GameObject(name);
-            root.transform.SetParent(lib, false);
+            var root = Art(name);
             Part(root.transform, shape, new Vector3(x, y, z));
             return root;
         }

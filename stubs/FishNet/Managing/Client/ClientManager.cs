@@ -50,15 +50,14 @@ namespace FishNet.Managing.Client
                 return;
             }
             TcpPeer peer = null;
-            peer = new TcpPeer(tcp, (id, payload) => Inbox.Enqueue(() => Receive(attempt, peer, id, payload)),
+            peer = new TcpPeer(tcp, (id, reader) => Inbox.Enqueue(() => Receive(attempt, peer, id, reader)),
                 why => Inbox.Enqueue(() => Fail(attempt, $"{(Started ? "lost the server at" : "cannot connect to")} {address}:{port}: {why}")));
             peer.Start();
         }
 
-        void Receive(object attempt, TcpPeer peer, uint id, byte[] payload)
+        void Receive(object attempt, TcpPeer peer, uint id, Reader reader)
         {
             if (attempt != _attempt) { peer.Disconnect(true); return; }
-            Reader reader = new Reader(new ArraySegment<byte>(payload, 4, payload.Length - 4));
             if (id == TcpPeer.WelcomeId)
             {
                 _peer = peer;

@@ -86,7 +86,7 @@ namespace FishNet.Managing.Server
                 catch (Exception) { return; }
                 NetworkConnection conn = null;
                 TcpPeer peer = new TcpPeer(tcp,
-                    (id, payload) => Inbox.Enqueue(() => Dispatch(conn, id, payload)),
+                    (id, reader) => Inbox.Enqueue(() => Dispatch(conn, id, reader)),
                     why => Inbox.Enqueue(() => Drop(conn)));
                 conn = new NetworkConnection(_nextId++, peer);
                 Writer welcome = new Writer();
@@ -114,10 +114,9 @@ namespace FishNet.Managing.Server
             OnRemoteConnectionState?.Invoke(conn, new RemoteConnectionStateArgs(RemoteConnectionState.Stopped, conn.ClientId));
         }
 
-        void Dispatch(NetworkConnection conn, uint id, byte[] payload)
+        void Dispatch(NetworkConnection conn, uint id, Reader reader)
         {
-            if (conn.IsActive && _decoders.TryGetValue(id, out var decode))
-                decode(conn, new Reader(new ArraySegment<byte>(payload, 4, payload.Length - 4)));
+            if (conn.IsActive && _decoders.TryGetValue(id, out var decode)) decode(conn, reader);
         }
 
         void Raise(LocalConnectionState state) => OnServerConnectionState?.Invoke(new ServerConnectionStateArgs(state));

@@ -197,7 +197,7 @@ namespace WWFlyers.Net
                 if (!h.haveState) h.plane.transform.SetPositionAndRotation(m.pos, m.rot);
                 h.tgtPos = m.pos; h.tgtRot = m.rot; h.haveState = true;
                 var pc = h.plane.GetComponent<PlaneController>(); if (pc != null) pc.speed = m.speed;
-                var g = h.guns != null ? h.guns : h.plane.GetComponent<PlaneGuns>(); if (g != null) g.firing = m.firing;
+                if (h.guns != null) h.guns.firing = m.firing;
             });
             On<FootStateMsg>((h, m) =>
             {
@@ -212,7 +212,7 @@ namespace WWFlyers.Net
                 var d = h.plane != null ? h.plane.GetComponent<Damageable>() : null;
                 if (d != null) d.Hit(9999f, null, d.LastAttacker != null && d.Health < d.maxHealth * 0.999f ? null : "CRASHED");
             });
-            On<BombMsg>((h, m) => { var b = h.bay != null ? h.bay : h.plane != null ? h.plane.GetComponent<BombBay>() : null; if (b != null) b.Drop(); });
+            On<BombMsg>((h, m) => { if (h.bay != null) h.bay.Drop(); });
             On<GunStateMsg>((h, m) => { var g = Gun(h); if (g != null) g.ApplyRemote(m.yaw, m.pitch); });
             On<GunFireMsg>((h, m) => { var g = Gun(h); if (g != null) g.TryFireRemote(); });
             On<FootShotMsg>((h, m) =>
