@@ -21,6 +21,8 @@ namespace WWFlyers
             guns = GetComponent<PlaneGuns>();
             bay = GetComponent<BombBay>();
             dmg = GetComponent<Damageable>();
+            // the mouse flies, fires and bombs only while locked, as it does for the cannon and on foot
+            if (!FootAuto.On && !GameUI.PauseOpen) { Cursor.lockState = CursorLockMode.Locked; Cursor.visible = false; }
         }
 
         void Update()

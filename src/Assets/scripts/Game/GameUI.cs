@@ -1012,6 +1012,7 @@ namespace WWFlyers
             WWTheme.SetText(enterGameBtn, playing ? "RESUME" : "ENTER GAME");
             WWTheme.SetButtonColor(enterGameBtn, battle ? new Color(0.82f, 0.70f, 0.30f) : new Color(0.42f, 0.38f, 0.30f, 0.9f));
             pauseSpecBtn.gameObject.SetActive(!spectating && battle);
+            pauseLeaveBtn.gameObject.SetActive(true);
             // centre the leave button while it is the only one in its row
             var leaveRow = (RectTransform)pauseLeaveBtn.transform.parent;
             leaveRow.anchoredPosition = new Vector2(spectating || !battle ? 0f : -150f, leaveRow.anchoredPosition.y);

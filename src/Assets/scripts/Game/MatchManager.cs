@@ -259,6 +259,7 @@ namespace WWFlyers
             State = MatchState.Menu; Winner = Team.None; RecordLine = "";
             NextBattleIn = -1f; TimeLeft = PickRemaining = 0f; VoteActive = false;
             Night.Set(false);
+            Cursor.lockState = CursorLockMode.None; Cursor.visible = true;   // the menus' pointer
             RefreshBackdrop();
             foreach (var c in FindObjectsOfType<Canvas>())   // GameUI's pages: the title again, whatever was up
                 if (c.name == "GameUI")
