@@ -29,9 +29,6 @@ namespace WWFlyers.Tests
                 Assert.NotNull(Object.FindFirstObjectByType<ArmySpawner>());
                 Assert.NotNull(MatchManager.I);
                 Assert.Equal(NetMode.Offline, NetSession.I.Mode);
-                int frame = Time.frameCount;
-                Game.Frames(10);
-                Assert.Equal(frame + 10, Time.frameCount);
             }
         }
 

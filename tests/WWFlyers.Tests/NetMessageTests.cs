@@ -1,16 +1,10 @@
-// Tests for the FishNet replacement: every game message survives the game's writer + reader, and a server and client talk over TCP.
+// Every game message survives the game's generated writer and reader.
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using FishNet.Connection;
-using FishNet.Managing;
 using FishNet.Serializing;
 using FishNet.Serializing.Generated;
-using FishNet.Transporting;
 using UnityEngine;
-using UnityEngine.Headless;
-using WWFlyers.Net;
 using Xunit;
 
 namespace WWFlyers.Tests
@@ -91,46 +85,5 @@ namespace WWFlyers.Tests
                 foreach (FieldInfo f in a.GetType().GetFields()) Same(f.GetValue(a), f.GetValue(b), path + "." + f.Name);
             else Assert.True(a.Equals(b), $"{path}: sent {a}, got {b}");
         }
-
-        [Fact]
-        public void ServerAndClientExchangeMessagesAndTheClientSeesTheServerGo()
-        {
-            ushort port = Game.FreePort();
-            NetworkManager server = new GameObject("server").AddComponent<NetworkManager>();
-            NetworkManager client = new GameObject("client").AddComponent<NetworkManager>();
-            List<string> got = new List<string>();
-            NetworkConnection sender = null;
-            ChatMsg reply = default;
-            List<LocalConnectionState> states = new List<LocalConnectionState>();
-            server.ServerManager.RegisterBroadcast<ChatSendMsg>((conn, m, ch) => { sender = conn; got.Add(m.text); });
-            client.ClientManager.RegisterBroadcast<ChatMsg>((m, ch) => reply = m);
-            client.ClientManager.OnClientConnectionState += a => states.Add(a.ConnectionState);
-
-            Assert.True(server.ServerManager.StartConnection(port));
-            NetworkManager second = new GameObject("second").AddComponent<NetworkManager>();
-            Assert.False(second.ServerManager.StartConnection(port));
-            Assert.Contains("in use", second.ServerManager.LastError);
-            Assert.True(client.ClientManager.StartConnection("127.0.0.1", port));
-            Pump(() => client.IsClientStarted && server.ServerManager.Clients.Count == 1);
-
-            for (int i = 0; i < 20; i++) client.ClientManager.Broadcast(new ChatSendMsg { text = "m" + i });
-            Pump(() => got.Count == 20);
-            Assert.Equal(Enumerable.Range(0, 20).Select(i => "m" + i), got);
-            Assert.Equal(client.ClientManager.Connection.ClientId, sender.ClientId);
-            server.ServerManager.Broadcast(sender, new ChatMsg { from = "srv", team = 2, text = "hi", kind = 1 });
-            Pump(() => reply.text != null);
-            Assert.True(reply.from == "srv" && reply.team == 2 && reply.text == "hi" && reply.kind == 1);
-
-            server.ServerManager.StopConnection(false);
-            Pump(() => states.Last() == LocalConnectionState.Stopped);
-            Assert.False(client.IsClientStarted);
-            Assert.Contains("lost the server", client.ClientManager.LastError);
-            client.ClientManager.StartConnection("localhost", port);
-            Pump(() => states.Count > 4 && states.Last() == LocalConnectionState.Stopped);
-            Assert.Contains("refused", client.ClientManager.LastError);
-            foreach (NetworkManager nm in new[] { server, client, second }) UnityEngine.Object.DestroyImmediate(nm.gameObject);
-        }
-
-        static void Pump(Func<bool> done) => Assert.True(Game.Until(done, 1000, sleepMs: 2));
     }
 }

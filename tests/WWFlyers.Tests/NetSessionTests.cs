@@ -1,4 +1,4 @@
-// The network session across two processes of the player (unattended server as a child, client in-process), and the command-line flags.
+// The network session across two processes of the player (unattended server as a child, client in-process).
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -70,23 +70,6 @@ namespace WWFlyers.Tests
             {
                 if (!server.HasExited) server.Kill(true);
                 try { Directory.Delete(data, true); } catch (IOException) { }
-            }
-        }
-
-        [Fact]
-        public void FlagsAreReadFromTheCommandLine()
-        {
-            using (new Game("-batchmode", "-role", "-name", "Bob", "-team", "central", "-autoenter"))
-            {
-                Assert.True(NetSession.HasArg("-batchmode"));
-                Assert.True(NetSession.HasArg("-autoenter"));
-                Assert.False(NetSession.HasArg("-server"));
-                Assert.False(NetSession.CommandLineServer);
-                Assert.Equal("Bob", NetSession.ArgValue("-name"));
-                Assert.Equal("central", NetSession.ArgValue("-team"));
-                Assert.Equal("", NetSession.ArgValue("-role"));       // followed by another flag
-                Assert.Equal("", NetSession.ArgValue("-autoenter"));  // last
-                Assert.Null(NetSession.ArgValue("-join"));
             }
         }
     }

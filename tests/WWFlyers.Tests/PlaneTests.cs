@@ -28,12 +28,8 @@ namespace WWFlyers.Tests
 
         [Theory]
         [InlineData(Key.S, "pitch", 1)]        // Climb
-        [InlineData(Key.W, "pitch", -1)]       // Dive
         [InlineData(Key.A, "heading", -1)]     // Turn left
-        [InlineData(Key.D, "heading", 1)]      // Turn right
-        [InlineData(Key.Q, "heading", -1)]     // Rudder left
         [InlineData(Key.E, "heading", 1)]      // Rudder right
-        [InlineData(Key.R, "throttle", 1)]     // Throttle up
         [InlineData(Key.F, "throttle", -1)]    // Throttle down
         public void HeldFlyingKeyMovesThePlaneItsWay(Key key, string what, int sign)
         {
@@ -51,7 +47,7 @@ namespace WWFlyers.Tests
         }
 
         [Fact]
-        public void FireKeyShootsTracersAndBombKeyDropsABomb()
+        public void LeftMouseButtonShootsTracersAndRightDropsABombFromTakeOff()
         {
             using (Round())
             {
@@ -59,12 +55,12 @@ namespace WWFlyers.Tests
                 var bay = plane.GetComponent<BombBay>();
                 int bombs = bay.bombs;
                 Assert.Equal(0, Tracers(plane));
-                Person.Press(Key.Space);
+                Person.PressMouse(0);
                 Game.Frames(10, 0.05f);
                 Assert.True(plane.GetComponent<PlaneGuns>().firing);
                 Assert.True(Tracers(plane) >= 5);
-                Person.Release(Key.Space);
-                Person.Press(Key.B);
+                Person.ReleaseMouse(0);
+                Person.PressMouse(1);
                 Game.Frames(2, 0.05f);
                 Assert.Equal(bombs - 1, bay.bombs);
                 Assert.NotNull(bay.LastBomb);

@@ -1,4 +1,4 @@
-// The menus driven like a person at the keyboard and mouse, booted with a window (no -batchmode): title page, join form, key rebinding.
+// The menus driven like a person at the keyboard and mouse, booted with a window (no -batchmode): title page, leaving a round and quitting, join form, key rebinding.
 using System.Threading;
 using UnityEngine;
 using UnityEngine.Headless;
@@ -34,11 +34,35 @@ namespace WWFlyers.Tests
             }
         }
 
+        /// Esc pressed and released, a frame each.
+        static void Esc()
+        {
+            Person.Press(Key.Escape);
+            Game.Frames(1);
+            Person.Release(Key.Escape);
+            Game.Frames(1);
+        }
+
         [Fact]
-        public void QuitAsksFirstAndYesQuits()
+        public void LeaveGameReturnsToATitleThatAnswersAndQuitAsksFirstAndYesQuits()
         {
             using (Windowed())
             {
+                Esc();                                   // the title's options, then closed again
+                Assert.True(Shows("BACK"));
+                Assert.False(Shows("LEAVE GAME"));
+                Esc();
+                Click("Single Player");
+                Click("TAKE OFF");
+                Game.Frames(3, 0.05f);
+                Esc();                                   // the pause menu in the round
+                Click("LEAVE GAME");
+                Click("YES, LEAVE");
+                Assert.Equal(MatchState.Menu, MM.State);
+                Assert.Equal(CursorLockMode.None, Cursor.lockState);
+                Click("Single Player");
+                Assert.True(Shows("TAKE OFF"));
+                Click("BACK");
                 Assert.True(Person.Click("Quit"));
                 Game.Frames(1);
                 Assert.True(Shows("QUIT TO DESKTOP?"));
