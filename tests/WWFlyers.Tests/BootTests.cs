@@ -1,6 +1,8 @@
-// The start: the player boots the game and the start builds what the main scene held.
+// The start: the player boots the game and the start builds what the main scene held; -demo records a scene to a WAV, -uipage/-uishot capture a menu page, both then quit.
+using System.IO;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.Headless;
 using WWFlyers.Net;
 using Xunit;
 
@@ -50,6 +52,40 @@ namespace WWFlyers.Tests
                 Assert.Contains(Object.FindObjectsOfType<TMPro.TextMeshProUGUI>(), t => t.text.Contains(">Ace<") && t.text.Contains("infantry"));
                 NetSession.I.Stop();
             }
+        }
+
+        [Fact]
+        public void DemoSceneRecordsItsSoundToAWavAndQuits()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "wwdemo-" + System.Guid.NewGuid().ToString("N"));
+            try
+            {
+                using (new Game(Game.Window.Concat(new[] { "-demo", "infantry", "-demotime", "1", "-demowarm", "0", "-demoout", dir }).ToArray()))
+                {
+                    Assert.True(Game.Until(() => Engine.QuitRequested, 100, 0.1f));   // 3 s wait, then 1 s recorded
+                    byte[] wav = File.ReadAllBytes(Path.Combine(dir, "infantry.wav"));
+                    Assert.Equal("RIFF", System.Text.Encoding.ASCII.GetString(wav, 0, 4));
+                    Assert.True(wav.Length > 44 + 48000, wav.Length.ToString());
+                }
+            }
+            finally { FootAuto.On = false; if (Directory.Exists(dir)) Directory.Delete(dir, true); }   // the demo's virtual input outlives the boot
+        }
+
+        [Fact]
+        public void UiPageOpensAtStartAndItsShotIsWrittenBeforeQuitting()
+        {
+            string png = Path.Combine(Path.GetTempPath(), "wwshot-" + System.Guid.NewGuid().ToString("N") + ".png");
+            try
+            {
+                using (new Game(Game.Window.Concat(new[] { "-uipage", "host", "-uishot", png }).ToArray()))
+                {
+                    Assert.True(Game.Shows("HOST A GAME"));
+                    Assert.False(Game.Shows("Single Player"));
+                    Assert.True(Game.Until(() => Engine.QuitRequested, 100, 0.1f));   // 4 s, shot, 1.5 s
+                    Assert.Equal(new byte[] { 137, 80, 78, 71 }, File.ReadAllBytes(png).Take(4));
+                }
+            }
+            finally { File.Delete(png); }
         }
     }
 }
