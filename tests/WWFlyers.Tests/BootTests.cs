@@ -54,18 +54,17 @@ namespace WWFlyers.Tests
         [Fact]
         public void DemoSceneRecordsItsSoundToAWavAndQuits()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "wwdemo-" + System.Guid.NewGuid().ToString("N"));
+            // the player in a process of its own, as a developer starts it: the game reads -demo once a run
+            string data = Path.Combine(Path.GetTempPath(), "wwdemo-" + System.Guid.NewGuid().ToString("N"));
             try
             {
-                using (new Game(Game.Window.Concat(new[] { "-demo", "infantry", "-demotime", "1", "-demowarm", "0", "-demoout", dir }).ToArray()))
-                {
-                    Assert.True(Game.Until(() => Engine.QuitRequested, 100, 0.1f));   // 3 s wait, then 1 s recorded
-                    byte[] wav = File.ReadAllBytes(Path.Combine(dir, "infantry.wav"));
-                    Assert.Equal("RIFF", System.Text.Encoding.ASCII.GetString(wav, 0, 4));
-                    Assert.True(wav.Length > 44 + 48000, wav.Length.ToString());
-                }
+                using var player = Game.Player(data, _ => { }, Game.Window.Concat(new[] { "-demo", "infantry", "-demotime", "1", "-demowarm", "0" }).ToArray());
+                Assert.True(player.WaitForExit(60000));   // 3 s wait, then 1 s recorded
+                byte[] wav = File.ReadAllBytes(Path.Combine(data, "infantry.wav"));
+                Assert.Equal("RIFF", System.Text.Encoding.ASCII.GetString(wav, 0, 4));
+                Assert.True(wav.Length > 44 + 48000, wav.Length.ToString());
             }
-            finally { FootAuto.On = false; if (Directory.Exists(dir)) Directory.Delete(dir, true); }   // the demo's virtual input outlives the boot
+            finally { try { Directory.Delete(data, true); } catch (IOException) { } }
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 // Test helper: boots the game through the player's engine with its own data folder and steps frames with a fixed delta.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -53,6 +54,19 @@ namespace WWFlyers.Tests
         public static string Text(string name) => GameObject.Find(name).GetComponentInChildren<TMPro.TMP_Text>().text;
         public static MatchManager MM => MatchManager.I;
         public static List<Owner> Bots(Team t) => UnityEngine.Object.FindObjectsOfType<BotPilot>().Select(b => b.GetComponent<Owner>()).Where(o => o.team == t).ToList();
+
+        /// The player program in a process of its own on its own data folder, each line it prints handed to line.
+        public static Process Player(string data, Action<string> line, params string[] args)
+        {
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+            psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "WWFlyers.dll"));
+            foreach (var a in args) psi.ArgumentList.Add(a);
+            psi.Environment["WWFLYERS_DATA"] = data;
+            var p = Process.Start(psi);
+            p.OutputDataReceived += (s, e) => { if (e.Data != null) line(e.Data); };
+            p.BeginOutputReadLine();
+            return p;
+        }
 
         /// A loopback port nothing listens on now.
         public static ushort FreePort()

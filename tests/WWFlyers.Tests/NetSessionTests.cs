@@ -28,12 +28,7 @@ namespace WWFlyers.Tests
             var log = new List<string>();
             bool Logged(string line) { lock (log) return log.Contains(line); }
             string data = Path.Combine(Path.GetTempPath(), "wwserver-" + Guid.NewGuid().ToString("N"));
-            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
-            foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "WWFlyers.dll"), "-batchmode", "-nographics", "-server" }) psi.ArgumentList.Add(a);
-            psi.Environment["WWFLYERS_DATA"] = data;
-            using var server = Process.Start(psi);
-            server.OutputDataReceived += (s, e) => { if (e.Data != null) lock (log) log.Add(e.Data); };
-            server.BeginOutputReadLine();
+            using var server = Game.Player(data, line => { lock (log) log.Add(line); }, "-batchmode", "-nographics", "-server");
             try
             {
                 Assert.True(Wait(() => Logged("[server] listening on port " + NetSession.Port) || server.HasExited), "server did not start");
