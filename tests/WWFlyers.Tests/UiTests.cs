@@ -1,4 +1,4 @@
-// The menus driven like a person at the keyboard and mouse, booted with a window (no -batchmode): title page, join form, key rebinding.
+// The menus driven like a person at the keyboard, mouse and pad, booted with a window (no -batchmode): title page, join form, key rebinding, help card, window and quality, gamepad.
 using System.Threading;
 using UnityEngine;
 using UnityEngine.Headless;
@@ -102,6 +102,77 @@ namespace WWFlyers.Tests
                     Assert.False(Controls.Held(Act.RudderLeft));
                 }
                 finally { Controls.ResetAll(); }
+        }
+
+        // ---- help card ----
+        [Fact]
+        public void HOpensTheHelpCardArrowsTurnItsPagesAndEscClosesItWithoutPausing()
+        {
+            using (Windowed())
+            {
+                Click("Single Player");
+                Click("TAKE OFF");
+                Person.Press(Key.H);
+                Game.Frames(1);
+                Assert.True(HelpCard.IsOpen);
+                Assert.Contains("page 1 of 7", Text("HelpCard"));
+                Person.Release(Key.H);
+                Person.Press(Key.RightArrow);
+                Game.Frames(1);
+                Assert.Contains("page 2 of 7", Text("HelpCard"));
+                Person.Press(Key.Escape);
+                Game.Frames(1);
+                Assert.False(HelpCard.IsOpen);
+                Assert.Equal(Time.frameCount, HelpCard.EscapeConsumedFrame);
+                Assert.False(GameUI.PauseOpen);
+            }
+        }
+
+        // ---- window and display ----
+        [Fact]
+        public void F11GoesWindowedAndTheQualityButtonStepsTheLevelBothRememberedAfterARestart()
+        {
+            using (var g = Windowed())
+            {
+                Assert.Equal(FullScreenMode.FullScreenWindow, Screen.fullScreenMode);
+                Person.Press(Key.F11);
+                Game.Frames(1);
+                Assert.Equal(FullScreenMode.Windowed, Screen.fullScreenMode);
+                Assert.Equal(1, PlayerPrefs.GetInt("ww_windowed"));
+                Click("Settings");
+                Click("QUALITY: ULTRA");
+                Assert.Equal(0, QualitySettings.GetQualityLevel());
+                Assert.Equal(0, PlayerPrefs.GetInt("ww_quality"));
+
+                Engine.Shutdown();                          // the game restarts on the same data folder
+                Engine.Boot(typeof(GameUI).Assembly, Window, g.Data);
+                Game.Frames(2);
+                Assert.Equal(FullScreenMode.Windowed, Screen.fullScreenMode);
+                Click("Settings");
+                Assert.True(Shows("QUALITY: VERY LOW"));
+            }
+        }
+
+        // ---- gamepad ----
+        [Fact]
+        public void APluggedInPadIsNamedOnTheTitleAndItsLeftStickSteersThePlane()
+        {
+            using (Windowed())
+            {
+                Assert.StartsWith("No controller detected", Text("Pad"));
+                var pad = Person.AddGamepad();
+                Game.Frames(30);
+                Assert.StartsWith("Controller: Gamepad", Text("Pad"));
+                Click("Single Player");
+                Click("TAKE OFF");
+                Game.Frames(3, 0.05f);
+                var t = MM.PlayerPlane.transform;
+                float Heading() => Mathf.Atan2(t.forward.x, t.forward.z) * Mathf.Rad2Deg;
+                float before = Heading();
+                Person.Move(pad.leftStick, new Vector2(-1f, 0f));   // hard left
+                Game.Frames(20, 0.05f);
+                Assert.True(Mathf.DeltaAngle(before, Heading()) < -3f, before + " -> " + Heading());
+            }
         }
     }
 }
