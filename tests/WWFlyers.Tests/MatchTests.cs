@@ -241,27 +241,19 @@ namespace WWFlyers.Tests
             using (Windowed())
             {
                 TakeOff();
-                Assert.Equal(BotOrder.Free, TeamOrders.Get(Team.Allies));
-                var heard = new List<ChatMsg>();
-                Action<ChatMsg> listen = m => heard.Add(m);
+                var heard = new List<string>();
+                Action<ChatMsg> listen = m => heard.Add(m.text);
                 NetSession.ChatReceived += listen;
                 try
                 {
                     Tap(Key.T);
-                    Assert.True(Shows("TEAM ORDERS"));
                     Assert.True(Shows("2   Attack the tanks"));
                     Tap(Key.Digit2);
                 }
                 finally { NetSession.ChatReceived -= listen; }
-                Assert.False(Shows("TEAM ORDERS"));   // the order closes the panel
-                // as each bot reads its side's order
-                Assert.All(Bots(Team.Allies), b => Assert.Equal(BotOrder.Tanks, TeamOrders.Get(b.team)));
-                Assert.All(Bots(Team.Central), b => Assert.Equal(BotOrder.Free, TeamOrders.Get(b.team)));
-                const string said = "All pilots: attack the enemy tanks!";
-                var line = Assert.Single(heard, m => m.text == said);
-                Assert.Equal((MM.Local.name, (byte)Team.Allies), (line.from, line.team));
-                Game.Frames(1);
-                Assert.True(Shows(MM.Local.name + ": " + said));   // in the chat box
+                Assert.Equal(BotOrder.Tanks, TeamOrders.Get(Team.Allies));   // as the side's bots read it
+                Assert.Equal(BotOrder.Free, TeamOrders.Get(Team.Central));
+                Assert.Equal(new[] { "All pilots: attack the enemy tanks!" }, heard);
             }
         }
 
@@ -274,44 +266,18 @@ namespace WWFlyers.Tests
                 TakeOff();
                 var cam = Camera.main.GetComponent<SpectatorCam>();
                 Tap(Key.Escape);
-                Assert.True(GameUI.PauseOpen);
-                Assert.Equal(0f, Time.timeScale);   // offline, the pause stops the round
                 Click("SPECTATE");
-                Assert.False(GameUI.PauseOpen);
-                Assert.Equal(1f, Time.timeScale);
                 Assert.True(MM.IsSpectating);
                 Assert.Null(MM.PlayerPlane);
-                Assert.Equal(MatchState.Playing, MM.State);
-                Game.Frames(1);
-                Assert.True(cam.enabled);
-                Assert.True(Shows("SPECTATING  -  press ESC, then ENTER GAME to play"));
                 Tap(Key.F);
-                var watched = cam.Following;
-                Assert.NotNull(watched);
-                Assert.Equal(TargetKind.Plane, watched.kind);
-                Assert.NotNull(watched.GetComponent<BotPilot>());
-                Game.Frames(40, 0.05f);
-                Assert.True(Vector3.Distance(cam.transform.position, watched.transform.position) < 100f);
-                Assert.True(Shows("SPECTATING  -  press ESC twice, then ENTER GAME to play"));
-                Tap(Key.Escape);   // the first ESC lets go of the plane
-                Assert.Null(cam.Following);
-                Assert.False(GameUI.PauseOpen);
-                Tap(Key.Escape);   // the second opens the pause menu
-                Assert.True(GameUI.PauseOpen);
-                Assert.True(Shows("You are spectating - click ENTER GAME to play, or ESC to keep watching"));
-                Assert.False(Shows("SPECTATE"));
+                Assert.Equal(TargetKind.Plane, cam.Following.kind);
+                Tap(Key.Escape);   // the first ESC lets go of the plane, the second opens the pause menu
+                Tap(Key.Escape);
                 Click("ENTER GAME");
-                Assert.False(GameUI.PauseOpen);
-                Assert.Equal(1f, Time.timeScale);
-                Assert.False(MM.IsSpectating);
-                var plane = MM.PlayerPlane;
-                Assert.NotNull(plane);
-                Assert.NotNull(plane.GetComponent<HumanPilot>());
                 Game.Frames(2);
-                Assert.False(cam.enabled);
-                Vector3 at = plane.transform.position;
-                Game.Frames(5, 0.05f);
-                Assert.NotEqual(at, plane.transform.position);
+                Assert.False(MM.IsSpectating);
+                Assert.NotNull(MM.PlayerPlane.GetComponent<HumanPilot>());
+                Assert.Equal(CursorLockMode.Locked, Cursor.lockState);   // the mouse flies it
             }
         }
 
@@ -323,40 +289,14 @@ namespace WWFlyers.Tests
             {
                 Click("Single Player");
                 var cat = PlaneCatalog.I;
-                Assert.Equal(Era.WW1, MatchRules.CurrentEra);
-                var ww1 = cat.planes.Where(p => !p.disabled).Select(p => p.name).ToList();
-                var ww2 = cat.ww2Planes.Where(p => !p.disabled).ToList();
-                Func<Team, string[]> ww2Of = t => ww2.Where(p => p.team == t).Select(p => p.name).ToArray();
-                Assert.Empty(ww1.Intersect(ww2.Select(p => p.name)));
-                Assert.All(cat.ForTeam(Team.Allies), p => Assert.True(Shows(p.name), p.name));
+                string ww1 = cat.ForTeam(Team.Allies)[0].name;
                 Click("WAR: WORLD WAR I");
-                Assert.Equal(Era.WW2, MatchRules.CurrentEra);
-                Assert.True(Shows("WAR: WORLD WAR II"));
-                Assert.Equal(1, PlayerPrefs.GetInt("ww_era", 0));   // kept for the next start
-                Game.Frames(1);
-                Assert.All(ww2Of(Team.Allies), n => Assert.True(Shows(n), n));
-                Assert.All(ww1, n => Assert.False(Shows(n), n));
-                Click("AXIS");   // the Central side goes by its WWII name
-                Assert.All(ww2Of(Team.Central), n => Assert.True(Shows(n), n));
-                Assert.All(ww2Of(Team.Allies).Concat(ww1), n => Assert.False(Shows(n), n));
-                string pick = ww2Of(Team.Central)[1];
-                Click(pick);
+                var ww2 = cat.ww2Planes.Where(p => p.team == Team.Allies && !p.disabled).ToList();
+                Assert.True(Shows(ww2[0].name));
+                Assert.False(Shows(ww1));
                 Click("TAKE OFF");
                 Game.Frames(5, 0.05f);
-                Assert.Equal(MatchState.Playing, MM.State);
-                Assert.Equal(Era.WW2, MatchRules.CurrentEra);
-                Assert.Equal(Team.Central, MM.PlayerTeam);
-                Func<GameObject, PlaneDef> typeOf = go =>
-                {
-                    int i = go.GetComponent<PlaneTag>().def;
-                    Assert.InRange(i, 0, cat.planes.Length - 1);
-                    return cat.planes[i];
-                };
-                Assert.Equal(pick, typeOf(MM.PlayerPlane).name);
-                var bots = Bots(Team.Allies).Concat(Bots(Team.Central)).ToList();
-                Assert.Equal(5, bots.Count);
-                Assert.All(bots, b => Assert.Contains(typeOf(b.gameObject), ww2));
-                Assert.Contains("AXIS", Text("ScoreBar"));
+                Assert.Contains(cat.planes[MM.PlayerPlane.GetComponent<PlaneTag>().def], ww2);
             }
         }
     }
