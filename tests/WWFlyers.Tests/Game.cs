@@ -50,6 +50,15 @@ namespace WWFlyers.Tests
             Frames(1);
         }
 
+        /// A key pressed for one frame and let go, as a person taps it.
+        public static void Tap(UnityEngine.InputSystem.Key key)
+        {
+            Person.Press(key);
+            Frames(1);
+            Person.Release(key);
+            Frames(1);
+        }
+
         public static bool Shows(string label) => Person.Find(label) != null;
         public static string Text(string name) => GameObject.Find(name).GetComponentInChildren<TMPro.TMP_Text>().text;
         public static MatchManager MM => MatchManager.I;

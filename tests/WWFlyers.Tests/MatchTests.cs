@@ -37,15 +37,6 @@ namespace WWFlyers.Tests
             Game.Frames(5, 0.05f);
         }
 
-        /// A key pressed for one frame and let go, as a person taps it.
-        static void Tap(Key key)
-        {
-            Person.Press(key);
-            Game.Frames(1);
-            Person.Release(key);
-            Game.Frames(1);
-        }
-
         static float Agl(GameObject go)
         {
             var p = go.transform.position;

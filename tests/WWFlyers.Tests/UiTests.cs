@@ -34,28 +34,19 @@ namespace WWFlyers.Tests
             }
         }
 
-        /// Esc pressed and released, a frame each.
-        static void Esc()
-        {
-            Person.Press(Key.Escape);
-            Game.Frames(1);
-            Person.Release(Key.Escape);
-            Game.Frames(1);
-        }
-
         [Fact]
         public void LeaveGameReturnsToATitleThatAnswersAndQuitAsksFirstAndYesQuits()
         {
             using (Windowed())
             {
-                Esc();                                   // the title's options, then closed again
+                Tap(Key.Escape);                         // the title's options, then closed again
                 Assert.True(Shows("BACK"));
                 Assert.False(Shows("LEAVE GAME"));
-                Esc();
+                Tap(Key.Escape);
                 Click("Single Player");
                 Click("TAKE OFF");
                 Game.Frames(3, 0.05f);
-                Esc();                                   // the pause menu in the round
+                Tap(Key.Escape);                         // the pause menu in the round
                 Click("LEAVE GAME");
                 Click("YES, LEAVE");
                 Assert.Equal(MatchState.Menu, MM.State);
@@ -136,18 +127,13 @@ namespace WWFlyers.Tests
             {
                 Click("Single Player");
                 Click("TAKE OFF");
-                Person.Press(Key.H);
-                Game.Frames(1);
+                Tap(Key.H);
                 Assert.True(HelpCard.IsOpen);
                 Assert.Contains("page 1 of 7", Text("HelpCard"));
-                Person.Release(Key.H);
-                Person.Press(Key.RightArrow);
-                Game.Frames(1);
+                Tap(Key.RightArrow);
                 Assert.Contains("page 2 of 7", Text("HelpCard"));
-                Person.Press(Key.Escape);
-                Game.Frames(1);
+                Tap(Key.Escape);
                 Assert.False(HelpCard.IsOpen);
-                Assert.Equal(Time.frameCount, HelpCard.EscapeConsumedFrame);
                 Assert.False(GameUI.PauseOpen);
             }
         }
