@@ -59,7 +59,9 @@ namespace WWFlyers.Tests
             try
             {
                 using var player = Game.Player(data, _ => { }, Game.Window.Concat(new[] { "-demo", "infantry", "-demotime", "1", "-demowarm", "0" }).ToArray());
-                Assert.True(player.WaitForExit(60000));   // 3 s wait, then 1 s recorded
+                bool quit = player.WaitForExit(60000);   // 3 s wait, then 1 s recorded
+                if (!quit) player.Kill(true);
+                Assert.True(quit);
                 byte[] wav = File.ReadAllBytes(Path.Combine(data, "infantry.wav"));
                 Assert.Equal("RIFF", System.Text.Encoding.ASCII.GetString(wav, 0, 4));
                 Assert.True(wav.Length > 44 + 48000, wav.Length.ToString());
