@@ -62,6 +62,7 @@ namespace WWFlyers.Tests
         public static bool Shows(string label) => Person.Find(label) != null;
         public static string Text(string name) => GameObject.Find(name).GetComponentInChildren<TMPro.TMP_Text>().text;
         public static MatchManager MM => MatchManager.I;
+        public static float Heading(Transform t) => Mathf.Atan2(t.forward.x, t.forward.z) * Mathf.Rad2Deg;
         public static List<Owner> Bots(Team t) => UnityEngine.Object.FindObjectsOfType<BotPilot>().Select(b => b.GetComponent<Owner>()).Where(o => o.team == t).ToList();
 
         /// The player program in a process of its own on its own data folder, each line it prints handed to line.

@@ -24,8 +24,6 @@ namespace WWFlyers.Tests
 
         static int Tracers(GameObject plane) => Object.FindObjectsOfType<Projectile>().Count(p => p.owner == plane.GetComponent<Owner>());
 
-        static float Heading(Transform t) => Mathf.Atan2(t.forward.x, t.forward.z) * Mathf.Rad2Deg;
-
         [Theory]
         [InlineData(Key.S, "pitch", 1)]        // Climb
         [InlineData(Key.A, "heading", -1)]     // Turn left

@@ -177,11 +177,10 @@ namespace WWFlyers.Tests
                 Click("TAKE OFF");
                 Game.Frames(3, 0.05f);
                 var t = MM.PlayerPlane.transform;
-                float Heading() => Mathf.Atan2(t.forward.x, t.forward.z) * Mathf.Rad2Deg;
-                float before = Heading();
+                float before = Heading(t);
                 Person.Move(pad.leftStick, new Vector2(-1f, 0f));   // hard left
                 Game.Frames(20, 0.05f);
-                Assert.True(Mathf.DeltaAngle(before, Heading()) < -3f, before + " -> " + Heading());
+                Assert.True(Mathf.DeltaAngle(before, Heading(t)) < -3f, before + " -> " + Heading(t));
             }
         }
     }
