@@ -87,6 +87,17 @@ namespace WWFlyers.Tests
             }
         }
 
+        [Fact]
+        public void EachRoundsOuterRoadsRunOnOppositeFlanks()
+        {
+            using (new Game("-batchmode"))
+                for (int seed = 1; seed <= 40; seed++)
+                {
+                    BattleRoad.Generate(seed);
+                    Assert.True(BattleRoad.X(1, 0f) * BattleRoad.X(2, 0f) < 0f, "seed " + seed);
+                }
+        }
+
         // ---- kills ----
         [Fact]
         public void AKillScoresFeedsAndCountsAsALoss()
@@ -288,6 +299,15 @@ namespace WWFlyers.Tests
                 Click("TAKE OFF");
                 Game.Frames(5, 0.05f);
                 Assert.Contains(cat.planes[MM.PlayerPlane.GetComponent<PlaneTag>().def], ww2);
+
+                // a battle catalog's WWI tank pool, set as the scene sets it, outlives its start and the switch back
+                var pool = new[] { new GameObject("Mark IV"), new GameObject("Whippet") };
+                var lib = new GameObject("Catalogs");
+                lib.SetActive(false);
+                lib.AddComponent<BattleCatalog>().alliesTanks = pool;
+                lib.SetActive(true);
+                MatchRules.SetEra(Era.WW1);
+                Assert.Contains(BattleCatalog.I.AlliesTankFor(7), pool);
             }
         }
     }

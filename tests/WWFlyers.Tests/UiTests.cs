@@ -1,4 +1,8 @@
-// The menus driven like a person at the keyboard, mouse and pad, booted with a window (no -batchmode): title page, leaving a round and quitting, join form, key rebinding, help card, window and quality, gamepad.
+// The menus driven like a person at the keyboard, mouse and pad, booted with a window (no -batchmode): title page, leaving a round and quitting, join form, key rebinding, chat, help card, window and quality, gamepad.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Threading;
 using UnityEngine;
 using UnityEngine.Headless;
@@ -100,6 +104,7 @@ namespace WWFlyers.Tests
             using (Windowed())
                 try
                 {
+                    PlayerPrefs.SetString("ww_pad_Binoculars", "buttonSouth");   // a pad binding saved by an older version
                     Person.Click("Settings");
                     Game.Frames(1);
                     Assert.True(Person.Click("Q"));   // "Rudder left" on the FLYING tab
@@ -115,8 +120,44 @@ namespace WWFlyers.Tests
                     Person.Press(Key.Q);
                     Game.Frames(1);
                     Assert.False(Controls.Held(Act.RudderLeft));
+                    Click("RESET ALL CONTROLS");
+                    Assert.Equal("", Controls.SavedKey(Act.RudderLeft));
+                    Assert.Equal("", Controls.SavedPad(Act.Binoculars));
                 }
                 finally { Controls.ResetAll(); }
+        }
+
+        // ---- chat ----
+        [Fact]
+        public void YOpensTheChatTabCompletesTheAtNameBeforeTheCaretAndEnterSendsIt()
+        {
+            var heard = new List<string>();
+            Action<ChatMsg> listen = m => heard.Add(m.text);
+            var err = new StringWriter();
+            var was = Console.Error;
+            Console.SetError(err);
+            try
+            {
+                using (Windowed())
+                {
+                    Click("Single Player");
+                    Click("TAKE OFF");
+                    NetSession.ChatReceived += listen;
+                    string name = MM.Records.First(r => !r.isHuman).name;
+                    string pick = MM.Records.First(r => r.name.StartsWith(name.Substring(0, 3), StringComparison.OrdinalIgnoreCase)).name;
+                    Tap(Key.Y);
+                    Person.Type("@" + name.Substring(0, 3));
+                    Game.Frames(1);
+                    Tap(Key.Home);
+                    Tap(Key.Tab);   // no @name before the caret: nothing to complete
+                    Tap(Key.End);
+                    Tap(Key.Tab);
+                    Tap(Key.Enter);
+                    Assert.Equal("@" + pick, heard[0]);
+                }
+            }
+            finally { NetSession.ChatReceived -= listen; Console.SetError(was); }
+            Assert.DoesNotContain("Exception", err.ToString());
         }
 
         // ---- help card ----

@@ -83,6 +83,8 @@ namespace WWFlyers.Tests
             Assert.True(StepUntil(() => Shows("UPDATE NOW")));
             Person.Click("UPDATE NOW"); // (returns false: the click itself disables the button)
             Assert.True(StepUntil(() => DialogText().Contains("The download was damaged")));
+            Engine.Step(0.02f);
+            Assert.All(GameObject.Find("UpdateChecker").GetComponentsInChildren<UnityEngine.UI.Button>(), b => Assert.True(b.interactable && b.GetComponent<UnityEngine.UI.Image>().color.a > 0.9f, b.name));   // usable, and they look it
             Assert.False(File.Exists(dest));
             Assert.DoesNotContain("Dry run OK", DialogText());
         }

@@ -204,7 +204,7 @@ namespace WWFlyers
         void Update()
         {
             float dt = Time.deltaTime; t += dt;
-            if (flash != null)
+            if (flash != null && !landed)   // once down, the crash flash from Land holds until it goes out
             {
                 flash.intensity = Mathf.Max(0f, 7f - t * 4f) + (landed ? 0f : Random.value * 0.6f);
                 if (t > 2.5f && !landed) flash.intensity = 1.2f + Random.value;
@@ -290,5 +290,7 @@ namespace WWFlyers
             if (flash != null) flash.intensity = 9f;
             Destroy(gameObject, 110f);
         }
+
+        void OnDestroy() { foreach (Material m in mats) Destroy(m); }   // the copies Setup took to cool
     }
 }

@@ -64,10 +64,11 @@ public class BattleCatalog : MonoBehaviour {
     void Awake() { I = this; ww1 = new UnitSet {              // inspector values are the WW1 set
         alliesSoldier = alliesSoldier, centralSoldier = centralSoldier,
         alliesTank = alliesTank, centralTank = centralTank, rifle = rifle,
+        alliesTanks = alliesTanks, centralTanks = centralTanks,
         soldierYaw = soldierYaw, tankYaw = tankYaw,
         unitScale = unitScale, tankHullScale = tankHullScale,
-        artillery = artillery, artilleryYaw = artilleryYaw, artilleryScale = tankScale * 1.4f,
-        alliesLabel = "British", centralLabel = "German"};
+        artillery = artillery, artilleryYaw = artilleryYaw, artilleryScale = artilleryScale > 0f ? artilleryScale : tankScale * 1.4f,
+        alliesLabel = AlliesLabel, centralLabel = CentralLabel};
       Apply(MatchRules.CurrentEra); }
     public static BattleCatalog I { get; private set; }
 

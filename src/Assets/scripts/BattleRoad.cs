@@ -26,8 +26,8 @@ public static class BattleRoad {
         for (int i = 0; i < Count; i++) {
             // The first road runs near the middle; the others start well out to the sides.
             float o = i == 0 ? q(-70f, 70f) : i == 1 ? q(210f, 270f) * -1f : q(210f, 270f);
-            // The outer roads may swap sides at random.
-            if (r.Next(2) == 0 && i > 0) o = -o;
+            // The outer roads may swap sides at random, together, so one runs on each flank.
+            if ((r.Next(2) == 0 && i == 1) || (i == 2 && off[1] > 0f)) o = -o;
             off[i] = o;
             a1[i] = q(30f, 62f);  p1[i] = q(190f, 300f);  f1[i] = q(0f, 6.28f);
             a2[i] = q(10f, 26f);  p2[i] = q(70f, 120f);   f2[i] = q(0f, 6.28f);

@@ -49,9 +49,9 @@ namespace WWFlyers
                 if (n.Contains("roof")) hi = transform.InverseTransformPoint(r.bounds.center);
                 else if (n.Contains("lower")) lo = transform.InverseTransformPoint(r.bounds.center);
             }
-            mounts.Add(new Mount { local = new Vector3(0, b.center.y + b.size.y * 0.2f, b.min.z + 0.4f), dir = Vector3.back });            // tail gun
-            mounts.Add(new Mount { local = hi + Vector3.up * 0.3f, dir = Vector3.up });
-            mounts.Add(new Mount { local = lo + Vector3.down * 0.3f, dir = Vector3.down });
+            mounts.Add(new Mount { local = new Vector3(0, b.center.y + b.size.y * 0.2f, b.min.z + 0.4f), dir = Vector3.back, cone = cone });            // tail gun
+            mounts.Add(new Mount { local = hi + Vector3.up * 0.3f, dir = Vector3.up, cone = cone });
+            mounts.Add(new Mount { local = lo + Vector3.down * 0.3f, dir = Vector3.down, cone = cone });
         }
 
         void Update()
@@ -88,6 +88,6 @@ namespace WWFlyers
     public class BoneSpinner : MonoBehaviour
     {
         public float degreesPerSecond = 1500f;
-        void Update() { transform.Rotate(transform.root.forward, degreesPerSecond * Time.deltaTime); }
+        void Update() { transform.Rotate(transform.root.forward, degreesPerSecond * Time.deltaTime, Space.World); }
     }
 }

@@ -158,6 +158,7 @@ namespace WWFlyers
             {
                 PlayerPrefs.DeleteKey(KeyId(d.id, false));
                 PlayerPrefs.DeleteKey(KeyId(d.id, true));
+                PlayerPrefs.DeleteKey("ww_pad_" + d.id);   // the older pad key SavedPad still honours
             }
             PlayerPrefs.Save();
             cache.Clear();

@@ -652,6 +652,7 @@ namespace WWFlyers {
             Limb(arm, sleeveDark, wrist + limb * 0.015f * k, wrist + limb * 0.06f * k, 0.047f * k);
             Limb(arm, sleeveMat, wrist + limb * 0.055f * k, elbow, 0.043f * k);
             UnitFactory.TintForTeam(arm.gameObject, team);
+            Object.Destroy(sleeveMat); Object.Destroy(sleeveDark); Object.Destroy(handMat);   // the tint gave each part its own copy
         }
 
         /// <summary>One limb's material, cloned from the shared one so a

@@ -394,7 +394,8 @@ namespace WWFlyers
             if (go == null) return false;
             string text = isText || above ? labelOrText : For(labelOrText);
             if (string.IsNullOrEmpty(text)) return false;
-            var tip = go.GetComponent<HoverTip>() ?? go.AddComponent<HoverTip>();
+            var tip = go.GetComponent<HoverTip>();
+            if (tip == null) tip = go.AddComponent<HoverTip>();
             tip.text = text; tip.above = above;
             return true;
         }

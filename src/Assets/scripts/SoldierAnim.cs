@@ -663,7 +663,8 @@ namespace WWFlyers
         /// <summary>Records a soldier's class and team on the unit root.</summary>
         public static void Mark(GameObject go, Team t, int type)
         {
-            SoldierKind k = go.GetComponent<SoldierKind>() ?? go.AddComponent<SoldierKind>();
+            SoldierKind k = go.GetComponent<SoldierKind>();
+            if (k == null) k = go.AddComponent<SoldierKind>();
             k.type = type;
             k.team = t;
         }

@@ -291,14 +291,15 @@ namespace WWFlyers
             GroundUnit.AddBlocker(go.transform, kind == TargetKind.Tank ? 8f : 3.5f, null);
 
             // Blacken: every material becomes a burnt copy of the wreck material, keeping its texture.
+            Burnt burnt = go.AddComponent<Burnt>();
             Material stand = Resources.Load<Material>("FxWreck");
             if (stand == null)
             {
-                stand = new Material(Shader.Find("Legacy Shaders/Diffuse"));
+                burnt.mats.Add(stand = new Material(Shader.Find("Legacy Shaders/Diffuse")));
             }
             foreach (Renderer r in go.GetComponentsInChildren<Renderer>())
             {
-                Material[] mats = r.materials;
+                Material[] mats = r.sharedMaterials;
                 for (int i = 0; i < mats.Length; i++)
                 {
                     Material m = mats[i];
@@ -309,7 +310,7 @@ namespace WWFlyers
                     Material w = new Material(stand);
                     w.mainTexture = m.mainTexture;
                     w.color = new Color(0.36f, 0.32f, 0.29f);
-                    mats[i] = w;
+                    mats[i] = w; burnt.mats.Add(w);
                 }
                 r.materials = mats;
             }
@@ -354,6 +355,13 @@ namespace WWFlyers
                 UnityEngine.Object.Destroy(live);
             }
             return go;
+        }
+
+        /// <summary>Frees the wreck's burnt materials with it.</summary>
+        private class Burnt : MonoBehaviour
+        {
+            public readonly List<Material> mats = new List<Material>();
+            private void OnDestroy() { foreach (Material m in mats) Destroy(m); }
         }
     }
 

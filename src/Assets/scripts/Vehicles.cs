@@ -240,9 +240,9 @@ namespace WWFlyers
                 dirSign = tx;
             }
 
-            Place();
             if (Lag > 5f)
             {
+                Place();
                 return;   // let the body catch up before moving the road spot on
             }
             float step = Mathf.Min(speed * dt, Mathf.Abs(stops[leg] - z));

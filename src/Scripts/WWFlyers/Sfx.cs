@@ -95,6 +95,7 @@ namespace WWFlyers
                     go.transform.SetParent(transform, false);
                     var s = go.AddComponent<AudioSource>();
                     s.playOnAwake = false;
+                    s.spatialBlend = 1f;   // heard from where it happens
                     go.AddComponent<AudioLowPassFilter>();
                     pool[i] = s;
                 }

@@ -17,11 +17,14 @@ namespace WWFlyers
         {
             End();
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
-            rate = AudioSettings.outputSampleRate;
-            t0 = Time.unscaledTime;
-            frames = 0;
-            w = new BinaryWriter(File.Create(path));
-            w.Write(new byte[44]);   // the header goes in at End, when the length is known
+            lock (gate)   // the audio thread writes only after the header's room
+            {
+                rate = AudioSettings.outputSampleRate;
+                t0 = Time.unscaledTime;
+                frames = 0;
+                w = new BinaryWriter(File.Create(path));
+                w.Write(new byte[44]);   // the header goes in at End, when the length is known
+            }
         }
 
         /// The listener's mix, on the audio thread.

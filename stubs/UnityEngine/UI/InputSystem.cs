@@ -323,6 +323,7 @@ namespace UnityEngine.InputSystem
         public void AddBinding(string path) => paths.Add(path);
         public void Enable() => enabled = true;
         public void Disable() => enabled = false;
+        public void Dispose() => enabled = false;
 
         public TValue ReadValue<TValue>() where TValue : struct
         {

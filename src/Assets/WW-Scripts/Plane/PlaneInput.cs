@@ -55,7 +55,7 @@ namespace WWFlyers
 
         void OnDisable()
         {
-            foreach (var action in new[] { pad, throttle, look }) action?.Disable();
+            foreach (var action in new[] { pad, throttle, look }) action?.Dispose();   // OnEnable makes new ones
         }
 
         /// <summary>Applies the pad sensitivity: a response curve and smoothing below 1,

@@ -27,7 +27,7 @@ namespace WWFlyers
 
         void OnEnable()
         {
-            Following = null;
+            Following = null; hadFollow = false; lostAt = -1f;
             focus = new Vector3(0, 60, 0);
             yaw = transform.eulerAngles.y;
             pitch = 28f;
@@ -111,7 +111,7 @@ namespace WWFlyers
             if (planes.Count == 0) return;
             // Step from the WATCHED plane's place, wherever it sits in this frame's
             // order, so repeated presses move through the sorted list.
-            int cur = Following != null ? planes.IndexOf(Following) : cycle;
+            int cur = Following != null && planes.Contains(Following) ? planes.IndexOf(Following) : cycle;
             int i = ((cur + step) % planes.Count + planes.Count) % planes.Count;
             cycle = i;
             Follow(planes[i]);

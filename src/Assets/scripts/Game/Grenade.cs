@@ -104,5 +104,7 @@ namespace WWFlyers
             FxLibrary.BombImpact(p, FxScale);
             Destroy(gameObject);
         }
+
+        void OnDestroy() { var r = GetComponent<Renderer>(); if (r != null) Destroy(r.sharedMaterial); }   // the olive copy made in Launch
     }
 }

@@ -112,7 +112,7 @@ namespace WWFlyers
         }
         void OnDisable()
         {
-            if (Keyboard.current != null) Keyboard.current.onTextInput -= OnText;
+            foreach (var d in InputSystem.devices) if (d is Keyboard k) k.onTextInput -= OnText;   // and any plugged in later
             NetSession.ChatReceived -= OnChatMsg;
             InputSystem.onDeviceChange -= OnDeviceChange;
             IsComposing = false;
@@ -391,7 +391,7 @@ namespace WWFlyers
         void CompleteMention()
         {
             int at = composing.LastIndexOf('@', Mathf.Max(0, caret - 1));
-            if (at < 0 || at > caret) return;
+            if (at < 0 || at >= caret) return;
             string token = composing.Substring(at + 1, caret - at - 1);
             if (completionToken == null) { completionToken = token; completionIndex = 0; }
             else completionIndex++;

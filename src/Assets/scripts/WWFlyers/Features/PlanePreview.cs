@@ -40,7 +40,7 @@ namespace WWFlyers
             fill.transform.rotation = Quaternion.Euler(-20, -30, 0);
         }
 
-        void OnDestroy() { if (Texture != null) { Texture.Release(); Destroy(Texture); } }
+        void OnDestroy() { if (model != null) Destroy(model); if (Texture != null) { Texture.Release(); Destroy(Texture); } }
 
         public void ShowCannon(Team team)
         {
@@ -140,7 +140,7 @@ namespace WWFlyers
         {
             if (model == null) return;
             yaw += 24 * Time.unscaledDeltaTime;
-            model.transform.rotation = Quaternion.Euler(10, yaw, 0);
+            model.transform.rotation = Quaternion.Euler(shownCannon >= 10 ? 0 : 10, yaw, 0);   // a soldier stands upright
         }
 
         private float yaw = 35;

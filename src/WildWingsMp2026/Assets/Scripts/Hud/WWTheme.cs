@@ -273,6 +273,7 @@ namespace WWFlyers
         Vector3 baseScale = Vector3.one;
         Color baseColor, baseOutline; Vector2 baseDist;
         bool lit, hovered, selected;
+        float fadedFrom;        // the resting alpha before a disabled fade, 0 when not faded
 
         void Awake()
         {
@@ -294,14 +295,19 @@ namespace WWFlyers
             if (btn != null && !btn.interactable && !lit)
             {
                 var c = img.color;
-                if (c.a > 0.55f) { baseColor.a = 0.5f; img.color = new Color(c.r, c.g, c.b, 0.5f); }
+                if (c.a > 0.55f) { fadedFrom = baseColor.a; baseColor.a = 0.5f; img.color = new Color(c.r, c.g, c.b, 0.5f); }
+            }
+            else if (btn != null && btn.interactable && fadedFrom > 0f)
+            {   // enabled again: back to the resting alpha
+                baseColor.a = fadedFrom; fadedFrom = 0f;
+                if (!lit) img.color = baseColor;
             }
         }
 
         /// Change the button's resting team colour without losing the selection glow.
         public void SetBase(Color c)
         {
-            baseColor = c;
+            baseColor = c; fadedFrom = 0f;
             if (img == null) img = GetComponent<Image>();
             if (img != null) img.color = lit ? Color.Lerp(baseColor, Gold, 0.8f) : baseColor;
         }

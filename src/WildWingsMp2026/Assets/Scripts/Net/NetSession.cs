@@ -95,7 +95,7 @@ namespace WWFlyers.Net
                 var kv = raw.Split('#')[0].Split('=');
                 if (kv.Length != 2) continue;
                 string k = kv[0].Trim().ToLowerInvariant(), v = kv[1].Trim().ToLowerInvariant();
-                int.TryParse(v, out int n);
+                if (!int.TryParse(v, out int n) && k != "friendly_fire") continue;   // a bad number keeps the default
                 if (k == "team_size") TeamSize = Mathf.Max(1, n);
                 else if (k == "match_minutes") MatchSeconds = n * 60f;
                 else if (k == "score_limit") ScoreLimit = n;
