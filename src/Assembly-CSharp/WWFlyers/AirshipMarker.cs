@@ -206,8 +206,8 @@ namespace WWFlyers
             float dt = Time.deltaTime; t += dt;
             if (flash != null && !landed)   // once down, the crash flash from Land holds until it goes out
             {
-                flash.intensity = Mathf.Max(0f, 7f - t * 4f) + (landed ? 0f : Random.value * 0.6f);
-                if (t > 2.5f && !landed) flash.intensity = 1.2f + Random.value;
+                flash.intensity = Mathf.Max(0f, 7f - t * 4f) + Random.value * 0.6f;
+                if (t > 2.5f) flash.intensity = 1.2f + Random.value;
             }
             float cool = Mathf.Clamp01(t / 5f);
             for (int i = 0; i < mats.Count; i++)
