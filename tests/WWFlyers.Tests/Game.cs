@@ -78,6 +78,17 @@ namespace WWFlyers.Tests
             return p;
         }
 
+        /// What run writes to the error stream (where the engine logs exceptions).
+        public static string Errors(Action run)
+        {
+            var err = new StringWriter();
+            var was = Console.Error;
+            Console.SetError(err);
+            try { run(); }
+            finally { Console.SetError(was); }
+            return err.ToString();
+        }
+
         /// A loopback port nothing listens on now.
         public static ushort FreePort()
         {

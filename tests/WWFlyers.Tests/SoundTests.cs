@@ -1,6 +1,5 @@
 // Sound and effects through the game's own code: the settings page's sound controls and MUTE across a restart, BOSS in a round, a round's effects and a plane's carcass.
 using System;
-using System.IO;
 using UnityEngine;
 using UnityEngine.Headless;
 using UnityEngine.InputSystem;
@@ -88,10 +87,7 @@ namespace WWFlyers.Tests
         [InlineData(true)]
         public void RoundEffectsRunCleanAndAShotDownPlaneFallsAsACarcass(bool window)
         {
-            var err = new StringWriter();
-            var was = Console.Error;
-            Console.SetError(err);
-            try
+            string err = Errors(() =>
             {
                 using (new Game(window ? Window : new[] { "-batchmode" }))
                 {
@@ -114,10 +110,9 @@ namespace WWFlyers.Tests
                         Assert.True(Game.Until(() => { var p = carcass.position; return p.y < BattleCatalog.TerrainHeight(p.x, p.z) + 5f; }, 1000, 0.05f));
                     }
                 }
-            }
-            finally { Console.SetError(was); }
-            Assert.DoesNotContain("Exception", err.ToString());
-            Assert.DoesNotContain("Error:", err.ToString());
+            });
+            Assert.DoesNotContain("Exception", err);
+            Assert.DoesNotContain("Error:", err);
         }
     }
 }

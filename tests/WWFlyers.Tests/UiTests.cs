@@ -1,7 +1,6 @@
 // The menus driven like a person at the keyboard, mouse and pad, booted with a window (no -batchmode): title page, leaving a round and quitting, join form, key rebinding, chat, help card, window and quality, gamepad.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using UnityEngine;
@@ -133,31 +132,31 @@ namespace WWFlyers.Tests
         {
             var heard = new List<string>();
             Action<ChatMsg> listen = m => heard.Add(m.text);
-            var err = new StringWriter();
-            var was = Console.Error;
-            Console.SetError(err);
             try
             {
-                using (Windowed())
+                string err = Errors(() =>
                 {
-                    Click("Single Player");
-                    Click("TAKE OFF");
-                    NetSession.ChatReceived += listen;
-                    string name = MM.Records.First(r => !r.isHuman).name;
-                    string pick = MM.Records.First(r => r.name.StartsWith(name.Substring(0, 3), StringComparison.OrdinalIgnoreCase)).name;
-                    Tap(Key.Y);
-                    Person.Type("@" + name.Substring(0, 3));
-                    Game.Frames(1);
-                    Tap(Key.Home);
-                    Tap(Key.Tab);   // no @name before the caret: nothing to complete
-                    Tap(Key.End);
-                    Tap(Key.Tab);
-                    Tap(Key.Enter);
-                    Assert.Equal("@" + pick, heard[0]);
-                }
+                    using (Windowed())
+                    {
+                        Click("Single Player");
+                        Click("TAKE OFF");
+                        NetSession.ChatReceived += listen;
+                        string name = MM.Records.First(r => !r.isHuman).name;
+                        string pick = MM.Records.First(r => r.name.StartsWith(name.Substring(0, 3), StringComparison.OrdinalIgnoreCase)).name;
+                        Tap(Key.Y);
+                        Person.Type("@" + name.Substring(0, 3));
+                        Game.Frames(1);
+                        Tap(Key.Home);
+                        Tap(Key.Tab);   // no @name before the caret: nothing to complete
+                        Tap(Key.End);
+                        Tap(Key.Tab);
+                        Tap(Key.Enter);
+                        Assert.Equal("@" + pick, heard[0]);
+                    }
+                });
+                Assert.DoesNotContain("Exception", err);
             }
-            finally { NetSession.ChatReceived -= listen; Console.SetError(was); }
-            Assert.DoesNotContain("Exception", err.ToString());
+            finally { NetSession.ChatReceived -= listen; }
         }
 
         // ---- help card ----
