@@ -138,7 +138,10 @@ namespace WWFlyers {
         void OnDestroy() {
             if (Local == this) Local = null;
             if (dmg != null) dmg.Damaged -= OnDamaged;
-            if (viewGun != null) Destroy(viewGun.gameObject);
+            if (viewGun != null) {
+                foreach (var r in viewGun.Find("LeftArm").GetComponentsInChildren<Renderer>()) Destroy(r.sharedMaterial);   // the tint's copies
+                Destroy(viewGun.gameObject);
+            }
             if (cam != null) {
                 cam.nearClipPlane = camNear;
                 cam.fieldOfView = camFov;
