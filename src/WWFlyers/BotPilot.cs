@@ -21,7 +21,7 @@ namespace WWFlyers
         private static readonly int GroundMask = Damageable.Mask(TargetKind.Tank, TargetKind.Gun, TargetKind.Soldier);
         static readonly int AirMask = Damageable.Mask(TargetKind.Plane);
         static readonly bool NoNoseFix = Net.NetSession.HasArg("-nonosefix");
-        bool formating, attacker; float formWant, lastHitAt = -99f, regroupUntil;
+        bool inFormation, attacker; float formWant, lastHitAt = -99f, regroupUntil;
         bool aggressive, bomber;
         float evadeUntil;
         BomberTurrets turrets;
@@ -180,7 +180,7 @@ namespace WWFlyers
                                 && TeamOrders.Get(Team.Allies) == BotOrder.DefendBombers;
             if (gunnerEscort)
             {
-                var haveAnem = target != null && !target.Dead && target.kind == TargetKind.Plane && target.team != owner.team
+                var haveEnemy = target != null && !target.Dead && target.kind == TargetKind.Plane && target.team != owner.team
                                && EscortDirector.I.DistToBomber(target.transform.position) < (engagedSince >= 0f ? 700f : 560f)
                                && Vector3.Distance(target.transform.position, p) < 900f;
                 var beingTaken = Time.time - lastHitAt < 5f && dmg.LastAttacker != null;
@@ -191,7 +191,7 @@ namespace WWFlyers
                     if (la != null && !la.Dead && la.kind == TargetKind.Plane && la.team != owner.team && Vector3.Distance(la.transform.position, p) < 500f) raidShot = la;
                 }
                 if (raidShot != null) { target = raidShot; regroupUntil = 0f; engagedSince = -1f; }
-                else if (!haveAnem)
+                else if (!haveEnemy)
                 {
                     target = null;
                     gunOnly = Damageable.Nearest(owner.team, p, 380f, AirMask);
@@ -206,13 +206,13 @@ namespace WWFlyers
                 } else engagedSince = -1f;
                 if (Time.time < regroupUntil && target != null && Vector3.Distance(p, target.transform.position) > 160f) target = null;
             }
-            bool ChasingPlane = target != null && target.kind == TargetKind.Plane;
+            bool chasingPlane = target != null && target.kind == TargetKind.Plane;
             haveAim = target != null;
 
             if (haveAim)
             {
                 aimPoint = target.transform.position;
-                if (ChasingPlane)
+                if (chasingPlane)
                 {
                     // Lead the target: relative velocity over time-to-go, iterated (projectile speed 420 m/s)
                     var tpc = target.GetComponent<PlaneController>();
@@ -246,10 +246,10 @@ namespace WWFlyers
                     float spd = Mathf.Clamp(slotSpeed + along * 0.35f, slotSpeed * 0.55f, slotSpeed + 38f);
                     Vector3 wish = fwd * spd + Vector3.ClampMagnitude(side * 0.35f, 26f);
                     formWant = wish.magnitude;
-                    formating = true;
+                    inFormation = true;
                     aimPoint = p + wish.normalized * 250f;
                 }
-                else { aimPoint = EscortDirector.I.PatrolPoint(owner.team, p, Mathf.Abs(GetInstanceID())); formating = false; }
+                else { aimPoint = EscortDirector.I.PatrolPoint(owner.team, p, Mathf.Abs(GetInstanceID())); inFormation = false; }
             }
             else
             {
@@ -285,7 +285,7 @@ namespace WWFlyers
                 if (Mathf.Abs(p.x) > bc.fieldHalfWidth + 300f || Mathf.Abs(p.z) > bc.fieldHalfLength + 500f) aimPoint = new Vector3(0f, ground + 100f, 0f);
             }
 
-            if (!ChasingPlane && haveAim && alt < 110f) breakOffUntil = Time.time + 4f;   // too low over a ground target: pull out
+            if (!chasingPlane && haveAim && alt < 110f) breakOffUntil = Time.time + 4f;   // too low over a ground target: pull out
             if (Time.time < breakOffUntil)
             {
                 aimPoint = p + transform.forward * 400f + Vector3.up * 200f;
@@ -301,7 +301,7 @@ namespace WWFlyers
             }
 
             // Don't ram the fence
-            var bounds = MatchManager.I; float bx = bounds ? bounds.boundsX : 800f, bz = bounds ? bounds.boundsZ : 1050f;
+            var mm = MatchManager.I; float bx = mm ? mm.boundsX : 800f, bz = mm ? mm.boundsZ : 1050f;
             Vector3 lookahead = p + transform.forward * pc.speed * 3.5f;
             float wallBack = EscortDirector.Active ? 90f : 350f, wallTight = EscortDirector.Active ? 50f : 200f;
             if (Mathf.Abs(p.x) > bx - 300f || Mathf.Abs(p.z) > bz - (wallBack) || Mathf.Abs(lookahead.x) > bx - 150f || Mathf.Abs(lookahead.z) > bz - wallTight)
@@ -310,15 +310,15 @@ namespace WWFlyers
                 breakOffUntil = 0f; haveAim = false;
             }
 
-            bool releasedBomb = !ChasingPlane && haveAim && target != null && bay != null && bay.bombs > 0 && (aimPoint - (target.transform.position + Vector3.up * 30f)).sqrMagnitude < 1f;
+            bool bombRun = !chasingPlane && haveAim && target != null && bay != null && bay.bombs > 0 && (aimPoint - (target.transform.position + Vector3.up * 30f)).sqrMagnitude < 1f;
             float aimOff = haveAim ? Vector3.Angle(transform.forward, aimPoint - p) : 180f;
             float dist = haveAim ? (aimPoint - p).magnitude : 9999f;
-            trackingAir = ChasingPlane && haveAim && !bomber && aimOff < 22f && dist < 700f && alt > 90f && transform.up.y > 0.6f;   // attitude gate: only track while upright
-            if (ChasingPlane && haveAim && !trackingAir && aimPoint == gunAim) aimPoint = interceptPoint;   // fly an intercept course until the nose is on
-            Steer(aimPoint, ground, alt, releasedBomb, releasedBomb ? target.transform.position : Vector3.zero);
+            trackingAir = chasingPlane && haveAim && !bomber && aimOff < 22f && dist < 700f && alt > 90f && transform.up.y > 0.6f;   // attitude gate: only track while upright
+            if (chasingPlane && haveAim && !trackingAir && aimPoint == gunAim) aimPoint = interceptPoint;   // fly an intercept course until the nose is on
+            Steer(aimPoint, ground, alt, bombRun, bombRun ? target.transform.position : Vector3.zero);
             if (MatchManager.RoundOver) { guns.firing = false; return; }
 
-            Shoot(ChasingPlane, p);
+            Shoot(chasingPlane, p);
             if (gunnerEscort && gunOnly != null) TightGunnery(p);
         }
 
@@ -350,17 +350,17 @@ namespace WWFlyers
             float sy = Mathf.Clamp01(offDeg / 18f) * (Mathf.Abs(rollErr) < 70f || offDeg > 120f ? 1f : 0.15f);  // don't pull into a point that's off to the side — roll first
             if (offDeg < 3f) sy = Mathf.Clamp(local.y * 8f, -1f, 1f);                     // fine pitch trim near the point
             float rudder = 0f;
-            float noseElev = Mathf.Atan2(-transform.right.y, transform.up.y) * Mathf.Rad2Deg;
+            float bank = Mathf.Atan2(-transform.right.y, transform.up.y) * Mathf.Rad2Deg;
 
             if (trackingAir && !bombRun) {
                 float yaw = Mathf.Atan2(local.x, local.z) * Mathf.Rad2Deg, el = Mathf.Atan2(local.y, local.z) * Mathf.Rad2Deg;
                 rudder = Mathf.Clamp(yaw / 4f, -1f, 1f); sy = Mathf.Clamp(el / 5f, -1f, 1f);
-                sx = Mathf.Clamp(-noseElev / 25f, -1f, 1f);
+                sx = Mathf.Clamp(-bank / 25f, -1f, 1f);
             }
             else if (bombRun) BombRunControls(bombTarget, out sx, out sy, out rudder);
-            else if (Mathf.Abs(Mathf.DeltaAngle(0f, noseElev + rollErr)) > 100f) UprightTurn(to, out sx, out sy, out rudder);
+            else if (Mathf.Abs(Mathf.DeltaAngle(0f, bank + rollErr)) > 100f) UprightTurn(to, out sx, out sy, out rudder);
 
-            if (DemoDirector.Active) dbg = (noseDir != 0f ? "NOSE " : "") + (trackingAir && !bombRun ? "track" : bombRun ? "bomb" : Mathf.Abs(Mathf.DeltaAngle(0f, noseElev + rollErr)) > 100f ? "upright" : "plain") + " want " + sx.ToString("F2") + "," + sy.ToString("F2") + " rollErr " + rollErr.ToString("F0") + " off " + offDeg.ToString("F0");
+            if (DemoDirector.Active) dbg = (noseDir != 0f ? "NOSE " : "") + (trackingAir && !bombRun ? "track" : bombRun ? "bomb" : Mathf.Abs(Mathf.DeltaAngle(0f, bank + rollErr)) > 100f ? "upright" : "plain") + " want " + sx.ToString("F2") + "," + sy.ToString("F2") + " rollErr " + rollErr.ToString("F0") + " off " + offDeg.ToString("F0");
             // Nose fix: when the nose is far up, pitch it back down until level again
             if (!NoNoseFix) {
             float fy = transform.forward.y;
@@ -405,9 +405,9 @@ namespace WWFlyers
             }
 
             pc.stick = Vector2.MoveTowards(pc.stick, new Vector2(sx, sy), (trackingAir || noseDir != 0f ? 7f : 2.2f) * Time.deltaTime); pc.yawInput = rudder;
-            if (formating && target == null && EscortDirector.Active) { float wantExp = formWant + transform.forward.y * pc.climbSlowdown; float cmdV = Mathf.Clamp01(Mathf.InverseLerp(pc.minSpeed, pc.maxSpeed, wantExp)); pc.throttleDelta = Mathf.Clamp((cmdV - pc.throttle) * 3f, -0.6f, 0.6f); return; }
+            if (inFormation && target == null && EscortDirector.Active) { float wantExp = formWant + transform.forward.y * pc.climbSlowdown; float cmdV = Mathf.Clamp01(Mathf.InverseLerp(pc.minSpeed, pc.maxSpeed, wantExp)); pc.throttleDelta = Mathf.Clamp((cmdV - pc.throttle) * 3f, -0.6f, 0.6f); return; }
             float td = offDeg > 50f ? 1f : offDeg < 10f ? -0.3f : 0f;
-            if (formating && !haveAim) td = pc.throttle > 0.55f ? -0.4f : 0f;
+            if (inFormation && !haveAim) td = pc.throttle > 0.55f ? -0.4f : 0f;
             if (pc.throttle > (aggressive || attacker ? 1.0f : 0.78f) && td > 0f) td = 0f;
             if (target != null && target.kind == TargetKind.Plane && pc.speed < 36f) td = 1f;
             if (pc.throttle < 0.5f && td < 0f) td = 0f;
