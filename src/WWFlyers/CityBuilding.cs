@@ -104,12 +104,12 @@ namespace WWFlyers
             Camera cam = Camera.main;
             if (cam == null) return;
             float h = cam.transform.position.y - 7f;
-            float dist = Mathf.Lerp(450f, 1700f, Mathf.InverseLerp(30f, 180f, h));
+            float dist = Mathf.Lerp(CityBuilder.NearCullDistance, CityBuilder.CullDistance, Mathf.InverseLerp(30f, 180f, h));
             if (cam == last && Mathf.Abs(dist - applied) < 15f) return;
             float[] d = cam.layerCullDistances;
             d[CityBuilder.CityLayer] = dist;
-            d[CityBuilder.CityGroundLayer] = 1700f;
-            d[CityBuilder.BarrierLayer] = 240f;
+            d[CityBuilder.CityGroundLayer] = CityBuilder.CullDistance;
+            d[CityBuilder.BarrierLayer] = CityBuilder.BarrierCullDistance;
             cam.layerCullDistances = d;
             last = cam;
             applied = dist;
@@ -361,23 +361,23 @@ namespace WWFlyers
             bool industry = (bj == 0 && bi % 4 == 3);
             bool flakBlk = (bj == 0 && bi % 4 == 0);
             bool state = (bi == 9 || bi == 10) && bj == 4;
-            bool godso = (bj == 7 && bi % 5 == 2);
+            bool grove = (bj == 7 && bi % 5 == 2);
             for (int i = 0; i < 3; i++)
                 for (int k = 0; k < 3; k++)
                 {
                     float x = bx + (i - 1) * cell, z = bz + (k - 1) * cell;
                     float gy = Ground(x, z);
                     Vector3 p = new Vector3(x, gy, z);
-                    bool corner = (i == 1 && k == 1);
+                    bool centre = (i == 1 && k == 1);
                     float yaw;
-                    if (corner) yaw = rng.Next(4) * 90f;
+                    if (centre) yaw = rng.Next(4) * 90f;
                     else if (k == 0 && i != 1) yaw = rng.Next(2) == 0 ? 180f : (i == 0 ? -90f : 90f);
                     else if (k == 2 && i != 1) yaw = rng.Next(2) == 0 ? 0f : (i == 0 ? -90f : 90f);
                     else if (k == 0) yaw = 180f;
                     else if (k == 2) yaw = 0f;
                     else yaw = i == 0 ? -90f : 90f;
                     double r = rng.NextDouble();
-                    if (park && corner)
+                    if (park && centre)
                     {
                         GunSites.Add(new GunSite { pos = p, yaw = rng.Next(4) * 90f });
                         for (int s = 0; s < 4; s++)
@@ -385,37 +385,37 @@ namespace WWFlyers
                                 rng.Next(360), 2.2f, props);
                         continue;
                     }
-                    if (godso)
+                    if (grove)
                     {
-                        if (corner || r < 0.5)
+                        if (centre || r < 0.5)
                             Prop(Pick(rng, cat.trees), p + new Vector3((float)rng.NextDouble() * 6f - 3f, 0f, (float)rng.NextDouble() * 6f - 3f),
                                 rng.Next(360), 1.5f + (float)rng.NextDouble() * 0.7f, props);
                         continue;
                     }
-                    if (flakBlk && corner)
+                    if (flakBlk && centre)
                     {
                         for (int s = 0; s < 3; s++)
                             Prop(cat.flak, p + new Vector3((s - 1) * 9f, 0f, 0f), 0f, 2.6f, props);
                         continue;
                     }
-                    if (state && corner)
+                    if (state && centre)
                     {
                         Building(cat.stateBuilding, p, 180f, 2.3f, 280f, buildings, "State Building");
                         continue;
                     }
                     if (industry)
                     {
-                        if (corner) Prop(Pick(rng, cat.clutter), p, rng.Next(360), 2.6f, props);
+                        if (centre) Prop(Pick(rng, cat.clutter), p, rng.Next(360), 2.6f, props);
                         else Building(Pick(rng, cat.industrial), p, yaw, 1.7f, 150f, buildings, "Factory");
                         continue;
                     }
-                    if (corner && r < 0.55)
+                    if (centre && r < 0.55)
                     {
                         Prop(r < 0.25 ? Pick(rng, cat.trees) : Pick(rng, cat.clutter), p, rng.Next(360),
                             r < 0.25 ? 1.7f : 2.4f, props);
                         continue;
                     }
-                    if (r > 0.94 && !corner) continue;
+                    if (r > 0.94 && !centre) continue;
                     if (core && r < 0.55)
                         Building(Pick(rng, cat.towers), p, yaw, 2.5f, 200f, buildings, "Office");
                     else if (d > 0.8 && r < 0.30)
