@@ -145,7 +145,7 @@ namespace WWFlyers
             Damageable best = null; int bestN = 0; float bestD = float.MaxValue;
             foreach (var d in Damageable.All)
             {
-                if (d.Dead || d.Immune || d.kind != TargetKind.Soldier || d.team == team || (int)d.team == 0) continue;
+                if (d.Dead || d.Immune || d.kind != TargetKind.Soldier || d.team == team || d.team == Team.Neutral) continue;
                 float sd = (d.transform.position - transform.position).sqrMagnitude;
                 if (sd > range * range || sd < 40f * 40f) continue;
                 int n = 0; Vector3 p = d.transform.position;
@@ -343,7 +343,7 @@ namespace WWFlyers
 
     public static class Shell
     {
-        public const float ShellRadiusSplit = 25f, SHELLFX = 2.2f;
+        public const float ShellRadiusSplit = 25f, ShellFxScale = 2.2f;
         public static GameObject Launch(GameObject prefab, Vector3 from, Vector3 vel, Owner owner, float radius, float damage, float scale, ushort src = 0)
 {
     var go = new GameObject("Shell");
@@ -368,7 +368,7 @@ namespace WWFlyers
     var bomb = go.AddComponent<Bomb>();
     bomb.owner = owner; bomb.radius = radius; bomb.damage = damage;
     // FX only; damage radius unchanged
-    bomb.fxScale = SHELLFX;
+    bomb.fxScale = ShellFxScale;
     bomb.shellKind = (byte)(radius > ShellRadiusSplit ? 2 : 1);
     bomb.Launch(vel);
     FxLibrary.AttachShellSmoke(go.transform);

@@ -177,16 +177,16 @@ namespace WWFlyers
             if (cam0 != null && !fovInit) { normalFov = cam0.fieldOfView; aimFov = normalFov; fovInit = true; }
 
             // Zooming the aim view while at the gun.
-            bool handing = gun != null && !following;
-            if (handing && !GameUI.UiBlocking)
+            bool atGun = gun != null && !following;
+            if (atGun && !GameUI.UiBlocking)
             {
                 float step = (mouse != null ? mouse.scroll.ReadValue().y * 0.004f : 0f)
                            + Controls.Axis(Act.ZoomOut, Act.ZoomIn) * dt * 1.2f;
                 if (Mathf.Abs(step) > 0.0001f) aimFov = Mathf.Clamp(aimFov * (1f - step), 5f, normalFov);
             }
-            PlayerGun.AimZoom = handing ? aimFov / normalFov : 1f;
+            PlayerGun.AimZoom = atGun ? aimFov / normalFov : 1f;
             if (cam0 != null)
-                cam0.fieldOfView = Mathf.Lerp(cam0.fieldOfView, handing ? aimFov : normalFov,
+                cam0.fieldOfView = Mathf.Lerp(cam0.fieldOfView, atGun ? aimFov : normalFov,
                     1f - Mathf.Exp(-12f * dt));
 
             if (following)
@@ -325,7 +325,7 @@ namespace WWFlyers
                                     PlayerGun gun)
         {
             Damageable mine = gun.GetComponent<Damageable>();
-            Team tm = mine != null ? mine.team : 0;
+            Team tm = mine != null ? mine.team : Team.None;
             float floor = Mathf.Tan(Mathf.Clamp(fov * 0.05f, 0.12f, 1f) * Mathf.Deg2Rad);
             Damageable pick = null;
             float best = 1f;
@@ -333,7 +333,7 @@ namespace WWFlyers
             for (int i = 0; i < list.Count; i++)
             {
                 var d = list[i];
-                if (d == null || d.Dead || d.Immune || d.team == tm || d.team == 0) continue;
+                if (d == null || d.Dead || d.Immune || d.team == tm || d.team == Team.Neutral) continue;
                 if (d.kind != TargetKind.Soldier && d.kind != TargetKind.Tank && d.kind != TargetKind.Gun
                     && d.kind != TargetKind.Plane) continue;
                 Vector3 to = d.transform.position + (d.kind == TargetKind.Plane ? Vector3.zero
