@@ -148,19 +148,19 @@ namespace WWFlyers
                         m.gameObject.AddComponent<PropSpinner>();
                 return;
             }
-            bool solo = false;
+            bool anyPropRenderer = false;
             foreach (var m in art.GetComponentsInChildren<MeshRenderer>())
             {
                 if (m.name.IndexOf("propeller", System.StringComparison.OrdinalIgnoreCase) >= 0)
                 {
-                    solo = true;
+                    anyPropRenderer = true;
                     if (m.GetComponent<PropSpinner>() == null)
                         m.gameObject.AddComponent<PropSpinner>();
                 }
             }
             // no prop renderers: spin the props' bone pivots if there are any,
             // otherwise cut the baked props out of the mesh
-            if (!solo && !SpinBonePropellers(art)) SplitBakedProp(art);
+            if (!anyPropRenderer && !SpinBonePropellers(art)) SplitBakedProp(art);
 
             // the wheel bundle: one mesh, spinning the whole renderer rolls the wheels together
             foreach (var m in art.GetComponentsInChildren<MeshRenderer>())
@@ -213,7 +213,7 @@ namespace WWFlyers
         /// <summary>Per source mesh: the cut of its baked props (null when it can't be cut).
         /// The small connected parts move to their own spinning child renderer, the
         /// rest stays.</summary>
-        static readonly Dictionary<Mesh, (Mesh head, Mesh body, Vector3 spin)?> SplitCache
+        static readonly Dictionary<Mesh, (Mesh rest, Mesh props, Vector3 hub)?> SplitCache
             = new Dictionary<Mesh, (Mesh, Mesh, Vector3)?>();
 
         static void SplitBakedProp(GameObject art)
@@ -222,18 +222,18 @@ namespace WWFlyers
             var mf = r != null ? r.GetComponent<MeshFilter>() : null;
             if (mf == null || mf.sharedMesh == null || !mf.sharedMesh.isReadable) return;
             Mesh src = mf.sharedMesh;
-            if (!SplitCache.TryGetValue(src, out var cut) || cut == null || cut.Value.head == null || cut.Value.body == null)  // destroyed by an earlier build of this model
+            if (!SplitCache.TryGetValue(src, out var cut) || cut == null || cut.Value.rest == null || cut.Value.props == null)  // destroyed by an earlier build of this model
                 SplitCache[src] = cut = Split(src);    // also caches the impossible verdict
             if (cut == null) return;
-            mf.sharedMesh = cut.Value.head;            // what was left
+            mf.sharedMesh = cut.Value.rest;            // what was left
             var props = new GameObject("Propeller");
             props.transform.SetParent(r.transform, false);
-            props.AddComponent<MeshFilter>().sharedMesh = cut.Value.body;
+            props.AddComponent<MeshFilter>().sharedMesh = cut.Value.props;
             props.AddComponent<MeshRenderer>().sharedMaterials = r.sharedMaterials;  // same texture atlas
-            props.AddComponent<PropSpinner>().hub = cut.Value.spin;
+            props.AddComponent<PropSpinner>().hub = cut.Value.hub;
         }
 
-        static (Mesh head, Mesh body, Vector3 spin)? Split(Mesh src)
+        static (Mesh rest, Mesh props, Vector3 hub)? Split(Mesh src)
         {
             var v = src.vertices; var tris = src.triangles; var nrm = src.normals; var uv = src.uv;
             float weld = src.bounds.size.magnitude * 0.0001f;     // vertices this close are welded together
@@ -270,18 +270,18 @@ namespace WWFlyers
                 if (Mathf.Max(kv.Value.size.x, Mathf.Max(kv.Value.size.y, kv.Value.size.z)) < body * 0.25f)
                     spin.Add(kv.Key);
             if (spin.Count == 0 || spin.Count == boxes.Count) return null;
-            var headTris = new List<int>(); var bodyTris = new List<int>();
+            var restTris = new List<int>(); var propTris = new List<int>();
             for (int i = 0; i < tris.Length; i += 3)
             {
-                (spin.Contains(Find(uf[tris[i]])) ? bodyTris : headTris).Add(tris[i]);
-                (spin.Contains(Find(uf[tris[i]])) ? bodyTris : headTris).Add(tris[i + 1]);
-                (spin.Contains(Find(uf[tris[i]])) ? bodyTris : headTris).Add(tris[i + 2]);
+                (spin.Contains(Find(uf[tris[i]])) ? propTris : restTris).Add(tris[i]);
+                (spin.Contains(Find(uf[tris[i]])) ? propTris : restTris).Add(tris[i + 1]);
+                (spin.Contains(Find(uf[tris[i]])) ? propTris : restTris).Add(tris[i + 2]);
             }
             // the spin pivot sits at the average centre of the discs
             Vector3 hub = Vector3.zero;
             foreach (int k in spin) hub += boxes[k].center;
             hub /= spin.Count;
-            return (Subset(src, v, nrm, uv, headTris), Subset(src, v, nrm, uv, bodyTris), hub);
+            return (Subset(src, v, nrm, uv, restTris), Subset(src, v, nrm, uv, propTris), hub);
         }
 
         static Mesh Subset(Mesh src, Vector3[] v, Vector3[] n, Vector2[] uv, List<int> tris)
