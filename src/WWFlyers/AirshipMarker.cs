@@ -51,10 +51,10 @@ namespace WWFlyers
                     if (airshipMarker == null || airshipMarker.art == null) continue;
                     var dm = airshipMarker.GetComponent<Damageable>();
                     if (dm != null && !dm.Dead) continue;
-                    bool al = airshipMarker.def != null && airshipMarker.def.airship;
-                    if ((airshipMarker.transform.position - pos).sqrMagnitude >= (al ? 144f : 25f)) continue;
+                    bool airship = airshipMarker.def != null && airshipMarker.def.airship;
+                    if ((airshipMarker.transform.position - pos).sqrMagnitude >= (airship ? 144f : 25f)) continue;
                     WreckFall.Begin(airshipMarker.transform.position, airshipMarker.velocity,
-                        UnitFactory.LocalBounds(airshipMarker.art.gameObject, airshipMarker.transform), al);
+                        UnitFactory.LocalBounds(airshipMarker.art.gameObject, airshipMarker.transform), airship);
                     break;
                 }
                 return false;

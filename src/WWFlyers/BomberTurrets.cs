@@ -57,8 +57,8 @@ namespace WWFlyers
         void Update()
         {
             if (mounts.Count == 0 || MatchManager.RoundOver || (dmg != null && dmg.Dead)) return;
-            var net = Net.NetSession.IsClientMode;
-            if (!net && Time.time >= nextScan) { nextScan = Time.time + 0.25f; foe = Damageable.Nearest(owner != null ? owner.team : Team.Allies, transform.position, range, Damageable.Mask(TargetKind.Plane)); Attacked = (Time.time - lastHit < 2.5f) || (foe != null && (foe.transform.position - transform.position).sqrMagnitude < 450 * 450 && Vector3.Angle(foe.transform.forward, transform.position - foe.transform.position) < 30); }
+            var client = Net.NetSession.IsClientMode;
+            if (!client && Time.time >= nextScan) { nextScan = Time.time + 0.25f; foe = Damageable.Nearest(owner != null ? owner.team : Team.Allies, transform.position, range, Damageable.Mask(TargetKind.Plane)); Attacked = (Time.time - lastHit < 2.5f) || (foe != null && (foe.transform.position - transform.position).sqrMagnitude < 450 * 450 && Vector3.Angle(foe.transform.forward, transform.position - foe.transform.position) < 30); }
             var fire = guns != null && guns.firing;
             foreach (var m in mounts)
             {
@@ -66,7 +66,7 @@ namespace WWFlyers
                 var origin = transform.TransformPoint(m.local);
                 var fwd = transform.TransformDirection(m.dir);
                 var dir = fwd; bool on = false;
-                if (!net && Attacked && foe != null && !foe.Dead)
+                if (!client && Attacked && foe != null && !foe.Dead)
                 {
                     var p = foe.GetComponent<PlaneController>();
                     var d = foe.transform.position - origin;
@@ -78,7 +78,7 @@ namespace WWFlyers
                     m.next = Time.time + 1f / fireRate;
                     var rot = Quaternion.LookRotation(dir) * Quaternion.Euler(Random.Range(-spreadDeg, spreadDeg), Random.Range(-spreadDeg, spreadDeg), 0);
                     var v = plane != null ? plane.Velocity : Vector3.zero;
-                    if (net) Tracer.FireVisual(origin, rot * Vector3.forward, 420f, .18f, v, 1.4f);
+                    if (client) Tracer.FireVisual(origin, rot * Vector3.forward, 420f, .18f, v, 1.4f);
                     else Tracer.Fire(origin, rot, owner, 420f, damage, v, 1.4f, .18f, true);
                 }
             }

@@ -80,10 +80,10 @@ public class FlakGun : MonoBehaviour {
       // NIGHT: when the nearest plane isn't searchlit, the crew picks the nearest lit plane in range instead.
       if (Night.On && !Searchlights.Lit(target)) {
         float best = range * range;
-        foreach (var dz in Damageable.All) {
-          if (dz == null || dz.Dead || dz.kind != TargetKind.Plane || dz.team != Team.Allies) continue;
-          float d = (dz.transform.position - transform.position).sqrMagnitude;
-          if (d < best && Searchlights.Lit(dz)) { best = d; target = dz; }
+        foreach (var plane in Damageable.All) {
+          if (plane == null || plane.Dead || plane.kind != TargetKind.Plane || plane.team != Team.Allies) continue;
+          float d = (plane.transform.position - transform.position).sqrMagnitude;
+          if (d < best && Searchlights.Lit(plane)) { best = d; target = plane; }
         }
       }
     }
@@ -254,10 +254,10 @@ public class FlakGun : MonoBehaviour {
   // ---------- spawning a gun ----------
   // a gun crew soldier: made at the given spot, then walks to the post on its own
   private static GameObject MakeCrew(Vector3 pos, Quaternion rot) {
-    var beh = BattleCatalog.I;
+    var bc = BattleCatalog.I;
     pos.y = BattleCatalog.TerrainHeight(pos.x, pos.z);
-    var soldier = UnitFactory.Make(beh.centralSoldier, beh.CentralLabel + " Gunner", beh.unitScale, beh.soldierYaw, pos, rot, Team.Central, false);
-    soldier.AddComponent<SoldierAnim>().rifle = beh.rifle;
+    var soldier = UnitFactory.Make(bc.centralSoldier, bc.CentralLabel + " Gunner", bc.unitScale, bc.soldierYaw, pos, rot, Team.Central, false);
+    soldier.AddComponent<SoldierAnim>().rifle = bc.rifle;
     var d = soldier.AddComponent<Damageable>();
     WWFlyers.Net.NetEntities.Assign(d);
     d.team = Team.Central; d.kind = TargetKind.Soldier; d.maxHealth = 14f; d.scoreValue = 10; d.destroyDelay = 0f;
@@ -269,14 +269,14 @@ public class FlakGun : MonoBehaviour {
   // one crew-served gun at its site, damageable, with its crew at a post beside it. A deploying gun is dropped
   // 170 m out and drives to its site with the crew behind it. When the gun is killed its crew dies with it.
   public static GameObject Spawn(CityBuilder.GunSite site, string name, bool deploy) {
-    var beh = BattleCatalog.I;
-    if (beh == null || beh.artillery == null) return null;
+    var bc = BattleCatalog.I;
+    if (bc == null || bc.artillery == null) return null;
     Vector3 pos = site.pos;
     pos.y = BattleCatalog.TerrainHeight(pos.x, pos.z);
     Vector3 at = deploy ? pos + Vector3.forward * 170f : pos;
     at.y = BattleCatalog.TerrainHeight(at.x, at.z);
     Quaternion rot = Quaternion.Euler(0f, deploy ? 180f : site.yaw, 0f);
-    var v = UnitFactory.Make(beh.artillery, name, beh.artilleryScale, beh.artilleryYaw, at, rot, Team.Central, true);
+    var v = UnitFactory.Make(bc.artillery, name, bc.artilleryScale, bc.artilleryYaw, at, rot, Team.Central, true);
     v.AddComponent<BarrelTilt>().smooth = true;
     var d = v.AddComponent<Damageable>();
     WWFlyers.Net.NetEntities.Assign(d);

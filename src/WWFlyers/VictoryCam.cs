@@ -154,11 +154,11 @@ namespace WWFlyers
         void LateUpdate()
         {
             float sdt = Time.unscaledDeltaTime; // the end screen's dt, for damping
-            var mmB = MatchManager.I;
-            int rows = Rows(mmB != null ? mmB.Records.Count : 1);
+            var mm = MatchManager.I;
+            int rows = Rows(mm != null ? mm.Records.Count : 1);
             int row = Mathf.Max(0, Mathf.FloorToInt((Time.time - startAt) / ShotSeconds));
             // While the next battle is counting down, the reel holds on its last row instead of wrapping.
-            row = mmB != null && mmB.NextBattleIn >= 0f ? Mathf.Min(row, rows - 1) : row % rows;
+            row = mm != null && mm.NextBattleIn >= 0f ? Mathf.Min(row, rows - 1) : row % rows;
             if (row != featuredIx || (curD != null && curD.Dead)
                 || (cur == null && Time.time > retryAt))
                 PickShot(row);
