@@ -44,7 +44,7 @@ public class ArmySpawner : MonoBehaviour {
         if (trafficMode) return x;           // no caves in training
         float z = RoadScenery.MouthZ(t, false);
         for (int pass = 0; pass < 2; pass++)           // sweeping may cross a cave
-            for (int i = 0; i < 3; i++) {
+            for (int i = 0; i < BattleRoad.Count; i++) {
                 float road = BattleRoad.X(i, z);
                 float d = x - road;
                 if (Mathf.Abs(d) < CaveClear)

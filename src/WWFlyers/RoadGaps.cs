@@ -96,7 +96,7 @@ namespace WWFlyers
         {
             float z0 = Mathf.Min(zS, zN) - 15f, z1 = Mathf.Max(zS, zN) + 15f;
             if (b.max.z < z0 || b.min.z > z1) return false;
-            for (int road = 0; road < 3; road++)
+            for (int road = 0; road < BattleRoad.Count; road++)
             {
                 for (int i = 0; i <= 2; i++)
                 {

@@ -29,7 +29,7 @@ namespace WWFlyers
         public static float MouthZ(Team t, bool trafficMode)
         {
             float sign = t == Team.Allies ? 1f : -1f;
-            if (trafficMode) return sign > 0f ? -520f : 560f;
+            if (trafficMode) return sign > 0f ? TransportBot.TrafficSouthZ : TransportBot.TrafficNorthZ;
             var cat = BattleCatalog.I;
             float tunZ = cat != null ? cat.TrenchZ(t) : t == Team.Allies ? -320f : 320f;
             return tunZ - sign * 90f;
@@ -83,7 +83,7 @@ namespace WWFlyers
             var rng = new System.Random(BattleRoad.Seed ^ unchecked((int)0x5BD1E995));
             float zA = MouthZ(Team.Allies, traffic), zC = MouthZ(Team.Central, traffic);
             var mat = RoadMaterial();
-            for (int road = 0; road < 3; road++)
+            for (int road = 0; road < BattleRoad.Count; road++)
             {
                 BuildRibbon(road, zA - 12f, zC + 12f, mat);
                 BuildCave(road, Team.Allies, zA, rng);
