@@ -29,7 +29,7 @@ namespace WWFlyers
             if (dmg != null) { dmg.Immune = true; dmg.Chuting = true; }   // untouchable while falling
             if (box != null) box.enabled = false;           // cannot be shot while falling
             vel = initialVelocity;
-            wind = (Vector3)(Random.insideUnitCircle * 2.5f);
+            wind = Random.insideUnitCircle * 2.5f;
             wind = new Vector3(wind.x, 0f, wind.y);
             openAt = Time.time + Random.Range(1.2f, 2.2f);
         }

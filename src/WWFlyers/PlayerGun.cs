@@ -104,7 +104,6 @@ namespace WWFlyers
             if (mode == Mode.Remote) return;
             var mm = MatchManager.I;
             if ((dmg != null && dmg.Dead) || mm == null || mm.State != MatchState.Playing || GameUI.UiBlocking || Scouting) return;
-            var kb = Keyboard.current;
             var mouse = Mouse.current;
             float dt = Time.deltaTime;
             float precision = Controls.Held(Act.FineAim) ? 0.3f : 1f;

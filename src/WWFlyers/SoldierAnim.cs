@@ -265,8 +265,7 @@ namespace WWFlyers
             {
                 return;
             }
-            int count = 5;
-            an.SetInteger(pHitIdx, Random.Range(0, count));
+            an.SetInteger(pHitIdx, Random.Range(0, 5));
             an.SetTrigger(pHit);
         }
 

@@ -303,8 +303,7 @@ namespace WWFlyers
         /// </summary>
         private void Place()
         {
-            float offset = CurveOffset;
-            float curvX = dirSign * -offset;
+            float curvX = dirSign * -CurveOffset;
             float x = BattleRoad.X(road, z) + curvX + lateral;
             Vector3 tgt = new Vector3(BattleRoad.X(road, z + dirSign * 4f) - BattleRoad.X(road,z), 0f, dirSign * 4f).normalized;
             if (engaged && foe != null && !foe.Dead)
