@@ -292,10 +292,10 @@ namespace WWFlyers
 
             // Blacken: every material becomes a burnt copy of the wreck material, keeping its texture.
             Burnt burnt = go.AddComponent<Burnt>();
-            Material stand = Resources.Load<Material>("FxWreck");
-            if (stand == null)
+            Material wreckMat = Resources.Load<Material>("FxWreck");
+            if (wreckMat == null)
             {
-                burnt.mats.Add(stand = new Material(Shader.Find("Legacy Shaders/Diffuse")));
+                burnt.mats.Add(wreckMat = new Material(Shader.Find("Legacy Shaders/Diffuse")));
             }
             foreach (Renderer r in go.GetComponentsInChildren<Renderer>())
             {
@@ -307,7 +307,7 @@ namespace WWFlyers
                     {
                         continue;
                     }
-                    Material w = new Material(stand);
+                    Material w = new Material(wreckMat);
                     w.mainTexture = m.mainTexture;
                     w.color = new Color(0.36f, 0.32f, 0.29f);
                     mats[i] = w; burnt.mats.Add(w);

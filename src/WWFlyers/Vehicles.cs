@@ -43,10 +43,10 @@ namespace WWFlyers
                 return;
             }
             // Four seated men on the open box, in two rows.
-            float halfLen = box.size.z;
-            float halfWid = box.size.x;
-            float halfHt = box.size.y;
-            float floorY = box.center.y - halfHt * 0.5f;
+            float length = box.size.z;
+            float width = box.size.x;
+            float height = box.size.y;
+            float floorY = box.center.y - height * 0.5f;
             for (int i = 0; i < 4; i++)
             {
                 GameObject man = UnitFactory.Make(prefab, "Passenger", bc.unitScale, bc.soldierYaw, Vector3.zero, Quaternion.identity, team, false);
@@ -56,9 +56,9 @@ namespace WWFlyers
                 }
                 man.AddComponent<SoldierAnim>().seated = true;
                 man.transform.SetParent(vehicle.transform, false);
-                float side = (i % 2 == 0 ? -1f : 1f) * halfWid * 0.2f;
-                float rowZ = halfLen * (0.02f + 0.17f * (i / 2));
-                man.transform.localPosition = new Vector3(box.center.x + side, floorY + halfHt * 0.28f, box.center.z - rowZ);
+                float side = (i % 2 == 0 ? -1f : 1f) * width * 0.2f;
+                float rowZ = length * (0.02f + 0.17f * (i / 2));
+                man.transform.localPosition = new Vector3(box.center.x + side, floorY + height * 0.28f, box.center.z - rowZ);
                 man.transform.localRotation = Quaternion.identity;   // suit inherits the wagon's heading
                 mark.passengers.Add(man);
             }
@@ -87,11 +87,11 @@ namespace WWFlyers
                 return;
             }
 
-            float halfLen = box.size.z;
-            float halfWid = box.size.x;
-            float halfHt = box.size.y;
-            float floorY = box.center.y - halfHt * 0.5f;
-            p.transform.localPosition = new Vector3(box.center.x - halfWid * 0.2f, floorY + halfHt * (big ? 0.28f : 0.2f), box.center.z + halfLen * (big ? 0.27f : 0.06f));
+            float length = box.size.z;
+            float width = box.size.x;
+            float height = box.size.y;
+            float floorY = box.center.y - height * 0.5f;
+            p.transform.localPosition = new Vector3(box.center.x - width * 0.2f, floorY + height * (big ? 0.28f : 0.2f), box.center.z + length * (big ? 0.27f : 0.06f));
             p.transform.localRotation = Quaternion.identity;   // rides the wagon's heading
         }
     }
