@@ -88,14 +88,14 @@ namespace WWFlyers
         /// prefab is set, in which case it takes the WW2 materials and hand colour with a fixed sleeve colour.
         public ArmLook ArmFor(Era e, Team t)
         {
-            ArmLook red = t == Team.Central ? ww2Central : ww2Allies;
-            if (e == Era.WW2) return red;
+            ArmLook ww2Look = t == Team.Central ? ww2Central : ww2Allies;
+            if (e == Era.WW2) return ww2Look;
             if (ww2 == null || ww2.prefab == null)
                 return t == Team.Central ? ww1Central : ww1Allies;
             return new ArmLook
             {
-                sleeveMat = red.sleeveMat, handMat = red.handMat,
-                hand = red.hand,
+                sleeveMat = ww2Look.sleeveMat, handMat = ww2Look.handMat,
+                hand = ww2Look.hand,
                 sleeve = t == Team.Central ? new Color(0.42f, 0.43f, 0.45f) : new Color(0.30f, 0.40f, 0.18f)
             };
         }

@@ -619,8 +619,8 @@ namespace WWFlyers {
         /// elbow, tinted for the team.</summary>
         static void BuildLeftArm(Transform holder, float want, FootGear.Gun g,
                                  Era era, Team team, float k) {
-            var rig = FootGear.I;
-            var look = rig != null ? rig.ArmFor(era, team) : null;
+            var gear = FootGear.I;
+            var look = gear != null ? gear.ArmFor(era, team) : null;
             if (look == null) look = new FootGear.ArmLook();   // no material: the primitives
 
             Transform arm = new GameObject("LeftArm").transform;
@@ -632,18 +632,18 @@ namespace WWFlyers {
                 Color.Lerp(look.hand, new Color(0.82f, 0.64f, 0.52f), 0.5f) * HandShade);
             // where the hand closes on the gun
             float drop = (g != null ? g.gripDrop : 0.05f) * k;
-            float slope = (g != null ? g.gripHalf : 0.03f) * k;
+            float gripHalf = (g != null ? g.gripHalf : 0.03f) * k;
             Vector3 grip = new Vector3(0f, -drop, want * (g != null ? g.frontGrip : 0.3f));
-            float reach = Mathf.Max(0.09f * k, slope * 2f + 0.045f * k);
+            float reach = Mathf.Max(0.09f * k, gripHalf * 2f + 0.045f * k);
 
             Part(arm, PrimitiveType.Cube, handMat,                 // back of the hand
                  grip + new Vector3(-0.012f * k, -0.016f * k, 0f), Quaternion.Euler(0f, 0f, -6f),
                  new Vector3(reach, 0.03f * k, 0.095f * k));
             Part(arm, PrimitiveType.Cube, handMat,                 // the thumb, up over the top
-                 grip + new Vector3(slope + 0.013f * k, 0.012f * k, 0f), Quaternion.Euler(0f, 0f, 10f),
+                 grip + new Vector3(gripHalf + 0.013f * k, 0.012f * k, 0f), Quaternion.Euler(0f, 0f, 10f),
                  new Vector3(0.024f, 0.062f, 0.088f) * k);
             Part(arm, PrimitiveType.Cube, handMat,                 // and under the barrel
-                 grip + new Vector3(-slope - 0.013f * k, 0.006f * k, 0.012f * k), Quaternion.Euler(0f, 0f, -8f),
+                 grip + new Vector3(-gripHalf - 0.013f * k, 0.006f * k, 0.012f * k), Quaternion.Euler(0f, 0f, -8f),
                  new Vector3(0.024f, 0.034f, 0.07f) * k);
 
             // Wrist, then forearm to the elbow at the pilot's side.

@@ -63,9 +63,9 @@ namespace WWFlyers
                     if (d == dmg || d.Dead || d.kind != TargetKind.Soldier || d.team != team) continue;
                     Vector3 to = me - d.transform.position;
                     to.y = 0f;
-                    float mag = to.sqrMagnitude;
-                    if (mag >= r * r || mag < 0.0001f) continue;
-                    float m = Mathf.Sqrt(mag);
+                    float sq = to.sqrMagnitude;
+                    if (sq >= r * r || sq < 0.0001f) continue;
+                    float m = Mathf.Sqrt(sq);
                     sepVec += (to / m) * (1f - m / r);
                 }
             }

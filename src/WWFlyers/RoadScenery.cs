@@ -31,8 +31,8 @@ namespace WWFlyers
             float sign = t == Team.Allies ? 1f : -1f;
             if (trafficMode) return sign > 0f ? TransportBot.TrafficSouthZ : TransportBot.TrafficNorthZ;
             var cat = BattleCatalog.I;
-            float tunZ = cat != null ? cat.TrenchZ(t) : t == Team.Allies ? -320f : 320f;
-            return tunZ - sign * 90f;
+            float trenchZ = cat != null ? cat.TrenchZ(t) : t == Team.Allies ? -320f : 320f;
+            return trenchZ - sign * 90f;
         }
 
         /// <summary>Point 11 m derrière la bouche, côté de l'équipe.</summary>

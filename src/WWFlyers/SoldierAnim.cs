@@ -644,14 +644,14 @@ namespace WWFlyers
         public static GameObject MakeBot(Team t, int type, string name, Vector3 pos, Quaternion rot)
         {
             BattleCatalog cat = BattleCatalog.I;
-            GameObject srcM = t == Team.Allies ? cat.alliesSoldier : cat.centralSoldier;
-            GameObject srcF = type >= 0 && FootGear.I != null ? FootGear.I.BodyFor(MatchRules.CurrentEra, t, (SoldierClass)type) : null;
-            GameObject go = UnitFactory.Make(srcF != null ? srcF : srcM, name, cat.unitScale, cat.soldierYaw, pos, rot, t, false);
-            if (type >= 0 && srcF == null && go.transform.childCount > 0)
+            GameObject groupSoldier = t == Team.Allies ? cat.alliesSoldier : cat.centralSoldier;
+            GameObject classBody = type >= 0 && FootGear.I != null ? FootGear.I.BodyFor(MatchRules.CurrentEra, t, (SoldierClass)type) : null;
+            GameObject go = UnitFactory.Make(classBody != null ? classBody : groupSoldier, name, cat.unitScale, cat.soldierYaw, pos, rot, t, false);
+            if (type >= 0 && classBody == null && go.transform.childCount > 0)
             {
                 TintWW1(go.transform.GetChild(0).gameObject, t, (SoldierClass)type);
             }
-            if (type >= 0 && srcF != null && go.transform.childCount > 0)
+            if (type >= 0 && classBody != null && go.transform.childCount > 0)
             {
                 SwapHeld(go.transform.GetChild(0).gameObject, t, (SoldierClass)type);
             }
