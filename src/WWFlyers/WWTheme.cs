@@ -232,7 +232,7 @@ namespace WWFlyers
 
         /// The game has NO default TMP text-field prefab, so the old code's
         /// TMP_InputField.textComponent was null and no typing ever reached the field. This one
-        /// builds a parchment box with an inset viewport that CLIPS the text (E3), and both the
+        /// builds a parchment box with an inset viewport that CLIPS the text, and both the
         /// normal and placeholder labels, which is what TMP input fields require to work at all.
         public static TMP_InputField MakeInput(Transform parent, string placeholder, string initial,
             int maxChars = 40)
@@ -334,7 +334,7 @@ namespace WWFlyers
         public void OnSelect(BaseEventData e)   { selected = true;  Refresh(); }
         public void OnDeselect(BaseEventData e) { selected = false; Refresh(); }
         // Hovering also MOVES the selection, so a gamepad/arrow player's last aim never lingers as a
-        // second highlighted element (PlayTest20 P1-004). Mouse-only users were unaffected.
+        // second highlighted element. Mouse-only users were unaffected.
         public void OnPointerEnter(PointerEventData e)
         {
             hovered = true;

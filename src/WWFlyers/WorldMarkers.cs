@@ -7,7 +7,7 @@ using UnityEngine.InputSystem;
 namespace WWFlyers
 {
     /// Floating markers for planes AND targets, with the same enemy/friendly colours as the hex on
-    /// the plane HUD. Also handles clicking a marker to spectate that player (§7).
+    /// the plane HUD. Also handles clicking a marker to spectate that player.
     public class WorldMarkers : MonoBehaviour
     {
         // Player-name labels on by default.
@@ -101,7 +101,7 @@ namespace WWFlyers
                         continue;
                     }
                     if (d.kind != TargetKind.Plane && d.kind != TargetKind.Tank) continue;
-                    // Crew plane wrecks (§10b) belong to the bomber cinematic, not the map.
+                    // Crew plane wrecks belong to the bomber cinematic, not the map.
                     if (EscortDirector.IsBomberPlane(d)) continue;
                     bool foe = !spect && d.team != me;
                     // Aim point: engine nozzles on a plane, turret height above a tank's hull pivot.
