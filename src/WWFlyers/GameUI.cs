@@ -248,7 +248,7 @@ namespace WWFlyers
         }
         void CycleSlots()
         {
-            MatchRules.EscortSlots = MatchRules.EscortSlots >= 8 ? 2 : MatchRules.EscortSlots + 1;
+            MatchRules.EscortSlots = MatchRules.EscortSlots >= MatchRules.EscortMaxSlots ? 2 : MatchRules.EscortSlots + 1;
             MatchRules.SavePreferences();
             RefreshModeTexts();
         }
@@ -395,7 +395,7 @@ namespace WWFlyers
         void OnHostGo()
         {
             string n = CleanName(hostName.text);
-            if (!NetSession.I.StartHost(n, 7778))
+            if (!NetSession.I.StartHost(n, NetSession.Port))
             {
                 hostRoot.SetActive(false);
                 joinError.text = NetSession.I.LastError;
@@ -418,7 +418,7 @@ namespace WWFlyers
             string addr = joinIp.text.Trim();
             if (addr.Length == 0) addr = "127.0.0.1";
             PlayerPrefs.SetString("ww_ip", addr);
-            ushort port = 7778;
+            ushort port = NetSession.Port;
             int colon;
             if ((colon = addr.LastIndexOf(':')) > 0 && ushort.TryParse(addr.Substring(colon + 1), out var p))
             {

@@ -15,9 +15,8 @@ namespace WWFlyers
             var root = WWTheme.Fill(parent, "Minimap");
             var rt = root.gameObject.AddComponent<MinimapUI>();
 
-            const float size = 340f;
             rt.panel = WWTheme.Box(root.transform, "Panel",
-                new Vector2(1f, 0f), new Vector2(-30f, 56f), new Vector2(size, size));
+                new Vector2(1f, 0f), new Vector2(-30f, 56f), new Vector2(Size, Size));
             WWTheme.Backing(rt.panel, new Color(0.07f, 0.10f, 0.13f, 0.86f));
 
             // Brass rule around the map.
@@ -46,7 +45,7 @@ namespace WWFlyers
             nose.anchoredPosition = new Vector2(0, 5);
 
             var legend = WWTheme.Box(root.transform, "Legend",
-                new Vector2(1f, 0f), new Vector2(-30f, 28f), new Vector2(size, 26f));
+                new Vector2(1f, 0f), new Vector2(-30f, 28f), new Vector2(Size, 26f));
             rt.legend = WWTheme.Label(legend,
                 "<color=#FFF266>▲</color> you  <color=#FFB826>■</color> bombers  <color=#5CA8FF>■</color> friends  " +
                 "<color=#FF4D42>■</color> enemies  <color=#E6D07A>♦</color> vehicles", 15f,
@@ -91,7 +90,7 @@ namespace WWFlyers
             float nx = Mathf.Clamp(w.x / extX, -1f, 1f) * 0.5f;
             float nz = Mathf.Clamp(w.z / extZ, -1f, 1f) * 0.5f;
             if (flip) { nx = -nx; nz = -nz; }
-            return new Vector2(nx * 340f, nz * 340f);
+            return new Vector2(nx * Size, nz * Size);
         }
 
         int used;
@@ -108,7 +107,7 @@ namespace WWFlyers
                 return;   // escort maps show no roads
             }
             float maxZ = BattleCatalog.I.fieldHalfLength - 55f;
-            for (int road = 0; road < 3; road++)
+            for (int road = 0; road < BattleRoad.Count; road++)
             {
                 Vector2 prev = Vector2.zero; bool have = false;
                 for (float z = -maxZ; z <= maxZ + 0.1f; z += 28f)
@@ -191,8 +190,8 @@ namespace WWFlyers
             if (esc)
             {
                 cityRect.anchoredPosition = ToMap(new Vector3(0, 0, 1065f), false);
-                cityRect.sizeDelta = new Vector2(1184f * 2f / (2f * extX) * 340f,
-                                                 456f * 2f / (2f * extZ) * 340f);
+                cityRect.sizeDelta = new Vector2(1184f * 2f / (2f * extX) * Size,
+                                                 456f * 2f / (2f * extZ) * Size);
             }
 
             var mine = view == Team.None ? Team.Allies : view;

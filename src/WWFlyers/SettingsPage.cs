@@ -89,7 +89,7 @@ namespace WWFlyers
             // pad sensitivity slider, with its percentage label beside it
             padSensText = WWTheme.Label(WWTheme.Box(w, "PadSensL", up, new Vector2(88, -170), new Vector2(250, 40)), "", 21);
             padSlider = WWTheme.MakeSlider(w, "PadSens", up, new Vector2(355, -170), new Vector2(230, 40),
-                Mathf.InverseLerp(0.2f, 1.5f, PadInput.Sensitivity), v => { PadInput.Sensitivity = Mathf.Lerp(0.2f, 1.5f, v); RefreshSound(); });
+                Mathf.InverseLerp(PadInput.SensMin, PadInput.SensMax, PadInput.Sensitivity), v => { PadInput.Sensitivity = Mathf.Lerp(PadInput.SensMin, PadInput.SensMax, v); RefreshSound(); });
 
             // graphics quality + resolution + display: three cycle buttons on one row
             qualBtn = WWTheme.MakeButton(WWTheme.Box(w, "Quality", up, new Vector2(-340, -212), new Vector2(270, 40)), "", 18, () => { DisplayMode.CycleQuality(); RefreshSound(); });
@@ -277,7 +277,7 @@ namespace WWFlyers
             if (padSensText != null)
             {
                 padSensText.text = "CONTROLLER  " + Mathf.RoundToInt(PadInput.Sensitivity * 100) + "%";
-                padSlider.SetValueWithoutNotify(Mathf.InverseLerp(0.2f, 1.5f, PadInput.Sensitivity));
+                padSlider.SetValueWithoutNotify(Mathf.InverseLerp(PadInput.SensMin, PadInput.SensMax, PadInput.Sensitivity));
             }
         }
         TMPro.TMP_InputField nameField;
