@@ -56,8 +56,7 @@ namespace WWFlyers
         public static ChatBox Create()
         {
             var go = new GameObject("ChatBox");
-            var box = go.AddComponent<ChatBox>();
-            return box;
+            return go.AddComponent<ChatBox>();
         }
 
         // ---------------- UI ----------------

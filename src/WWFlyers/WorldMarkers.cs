@@ -20,8 +20,7 @@ namespace WWFlyers
         public static WorldMarkers Build(Transform parent)
         {
             var rt = WWTheme.Fill(parent, "WorldMarkers");
-            var m = rt.gameObject.AddComponent<WorldMarkers>();
-            return m;
+            return rt.gameObject.AddComponent<WorldMarkers>();
         }
 
         class Tag
