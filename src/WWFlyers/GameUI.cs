@@ -1653,9 +1653,9 @@ namespace WWFlyers
                 sb.AppendLine("<color=#" + ColorUtility.ToHtmlStringRGB(WWTheme.Rel(f.team, view)) + ">" + f.text + "</color>");
             feedText.text = sb.ToString();
 
-            float durY = Time.time - popAt;
-            popupText.text = durY < 2.2f ? "+" + popPts + " " + popLabel + (popCount > 1 ? "  x" + popCount : "") : "";
-            if (durY < 2.2f) popupText.color = new Color(1f, 0.86f, 0.35f, Mathf.Clamp01(2.2f - durY));
+            float popAge = Time.time - popAt;
+            popupText.text = popAge < 2.2f ? "+" + popPts + " " + popLabel + (popCount > 1 ? "  x" + popCount : "") : "";
+            if (popAge < 2.2f) popupText.color = new Color(1f, 0.86f, 0.35f, Mathf.Clamp01(2.2f - popAge));
 
             if (mm.State == MatchState.Ended) DrawEnd(mm);
         }
@@ -1745,11 +1745,11 @@ namespace WWFlyers
             int secs = Mathf.Max(0, Mathf.CeilToInt(mm.TimeLeft));
             // in bomber escort only the Allies fly, and the round has no clock:
             // it ends when the bombers are gone or the raid is done
-            bool escrt = MatchRules.Mode == GameMode.Escort && EscortDirector.Info.active;
-            sbTitle.text = escrt ? "SCOREBOARD" : "SCOREBOARD     <size=34><color=#C8A04A>" + (secs / 60).ToString("0") + ":" + (secs % 60).ToString("00") + " left</color></size>";
+            bool escort = MatchRules.Mode == GameMode.Escort && EscortDirector.Info.active;
+            sbTitle.text = escort ? "SCOREBOARD" : "SCOREBOARD     <size=34><color=#C8A04A>" + (secs / 60).ToString("0") + ":" + (secs % 60).ToString("00") + " left</color></size>";
             for (int col = 0; col < 2; col++)
             {
-                if (escrt && col == 1)
+                if (escort && col == 1)
                 {
                     sbHead[1].text = ""; sbName[1].text = sbKills[1].text = sbGround[1].text = sbDeaths[1].text = sbScore[1].text = "";
                     continue;
@@ -1780,7 +1780,7 @@ namespace WWFlyers
                 sbScore[col].text = sc.ToString();
             }
 
-            sbFoot.text = escrt
+            sbFoot.text = escort
                 ? "Bombers still flying  " + EscortDirector.Info.bombersAlive + " / " + EscortDirector.Info.bombersTotal
                   + "      Buildings destroyed  " + EscortDirector.Info.buildingsDown + " / " + EscortDirector.Info.buildingsTotal
                   + "\nMission bonus  =  buildings destroyed  x  bombers surviving  =  "

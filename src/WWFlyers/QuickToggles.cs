@@ -88,7 +88,7 @@ namespace WWFlyers
             boss = on;
             bossPanel.SetActive(on);
             // Offline is a free pause. Online won't stop — a host can't pause a room.
-            if (on) { savedScale = Time.timeScale; Time.timeScale = NetSession_Offline() ? 0f : savedScale; }
+            if (on) { savedScale = Time.timeScale; Time.timeScale = IsOffline() ? 0f : savedScale; }
             else Time.timeScale = savedScale;
             GameAudio.BossQuiet = on;
             Refresh();
@@ -104,7 +104,7 @@ namespace WWFlyers
 
         private static void MinimizeWindow() => ShowWindow(GetActiveWindow(), 6);
 
-        private static bool NetSession_Offline()
+        private static bool IsOffline()
         {
             var s = Net.NetSession.I;
             return s == null || s.Mode == Net.NetMode.Offline;

@@ -88,13 +88,13 @@ namespace WWFlyers
                         var sp0 = cam.WorldToScreenPoint(d.transform.position
                             + Vector3.up * (d.kind == TargetKind.Soldier ? 5.6f : 7f));
                         if (sp0.z <= 0 || sp0.z > 420f) continue;
-                        var s0f = Take();
-                        s0f.target = d;
+                        var mark = Take();
+                        mark.target = d;
                         var rc = WWTheme.Rel(d.team, me);
-                        s0f.dot.color = rc; s0f.label.color = rc;
-                        s0f.rt.position = new Vector3(sp0.x, sp0.y + 4, 0);
-                        s0f.label.text = d.kind == TargetKind.Gun && sp0.z < 250f ? "GUN" : "";
-                        s0f.dot.rectTransform.sizeDelta =
+                        mark.dot.color = rc; mark.label.color = rc;
+                        mark.rt.position = new Vector3(sp0.x, sp0.y + 4, 0);
+                        mark.label.text = d.kind == TargetKind.Gun && sp0.z < 250f ? "GUN" : "";
+                        mark.dot.rectTransform.sizeDelta =
                             new Vector2(10f, 10f)
                             * (sp0.z < 120f ? 1.2f : 1f);
                         continue;
