@@ -121,8 +121,8 @@ namespace WWFlyers {
             // TWO tables, and they are not comparable with each other, so a round is
             // submitted once for each.
             string r = SubmitStyle(m, e, recList, Style.Air);
-            bool set = recList.Exists(delegate (PilotRecord x) { return x.isHuman && (x.groundScore != 0 || x.groundKills > 0); });
-            if (!set) return r;
+            bool scoredOnFoot = recList.Exists(delegate (PilotRecord x) { return x.isHuman && (x.groundScore != 0 || x.groundKills > 0); });
+            if (!scoredOnFoot) return r;
             return r + "\n\n" + SubmitStyle(m, e, recList, Style.Foot);
         }
 

@@ -13,44 +13,44 @@ namespace WWFlyers
         public static MinimapUI Build(Transform parent)
         {
             var root = WWTheme.Fill(parent, "Minimap");
-            var rt = root.gameObject.AddComponent<MinimapUI>();
+            var map = root.gameObject.AddComponent<MinimapUI>();
 
-            rt.panel = WWTheme.Box(root.transform, "Panel",
+            map.panel = WWTheme.Box(root.transform, "Panel",
                 new Vector2(1f, 0f), new Vector2(-30f, 56f), new Vector2(Size, Size));
-            WWTheme.Backing(rt.panel, new Color(0.07f, 0.10f, 0.13f, 0.86f));
+            WWTheme.Backing(map.panel, new Color(0.07f, 0.10f, 0.13f, 0.86f));
 
             // Brass rule around the map.
-            var pframe = rt.panel.gameObject.AddComponent<Outline>();
+            var pframe = map.panel.gameObject.AddComponent<Outline>();
             pframe.effectColor = WWTheme.Brass;
             pframe.effectDistance = new Vector2(3f, -3f);
-            rt.panel.gameObject.AddComponent<RectMask2D>();
+            map.panel.gameObject.AddComponent<RectMask2D>();
 
             var bc = BattleCatalog.I;
             // Slightly beyond the playable field so the trench lines sit inside the map.
-            rt.extX = bc.fieldHalfWidth + 110f;
-            rt.extZ = bc.fieldHalfLength + 150f;
+            map.extX = bc.fieldHalfWidth + 110f;
+            map.extZ = bc.fieldHalfLength + 150f;
 
-            rt.lineSouth = TrenchLine(rt.panel, "TrenchS");
-            rt.lineNorth = TrenchLine(rt.panel, "TrenchN");
+            map.lineSouth = TrenchLine(map.panel, "TrenchS");
+            map.lineNorth = TrenchLine(map.panel, "TrenchN");
 
-            rt.lblSouth = Tag(rt.panel, "YOUR LINES", WWTheme.Friend);
-            rt.lblNorth = Tag(rt.panel, "ENEMY LINES", WWTheme.Foe);
+            map.lblSouth = Tag(map.panel, "YOUR LINES", WWTheme.Friend);
+            map.lblNorth = Tag(map.panel, "ENEMY LINES", WWTheme.Foe);
 
-            rt.playerDot = rt.MakeDot("You", new Color(1f, 0.95f, 0.4f), 13f, pooled: false)
+            map.playerDot = map.MakeDot("You", new Color(1f, 0.95f, 0.4f), 13f, pooled: false)
                               .rectTransform;
             // A forward nose on the player dot tells which way we are facing.
-            var nose = WWTheme.Img(rt.playerDot, "Nose", Color.white).rectTransform;
+            var nose = WWTheme.Img(map.playerDot, "Nose", Color.white).rectTransform;
             nose.anchorMin = nose.anchorMax = new Vector2(0.5f, 1f);
             nose.sizeDelta = new Vector2(5, 11);
             nose.anchoredPosition = new Vector2(0, 5);
 
             var legend = WWTheme.Box(root.transform, "Legend",
                 new Vector2(1f, 0f), new Vector2(-30f, 28f), new Vector2(Size, 26f));
-            rt.legend = WWTheme.Label(legend,
+            map.legend = WWTheme.Label(legend,
                 "<color=#FFF266>▲</color> you  <color=#FFB826>■</color> bombers  <color=#5CA8FF>■</color> friends  " +
                 "<color=#FF4D42>■</color> enemies  <color=#E6D07A>♦</color> vehicles", 15f,
                 WWTheme.ParchmentDark, TextAlignmentOptions.Center);
-            return rt;
+            return map;
         }
 
         static RectTransform TrenchLine(RectTransform panel, string name)

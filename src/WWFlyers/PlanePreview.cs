@@ -44,8 +44,8 @@ namespace WWFlyers
 
         public void ShowCannon(Team team)
         {
-            if (shownCannon == (int)team && model != null) return;
-            shownCannon = (int)team;
+            if (shownKey == (int)team && model != null) return;
+            shownKey = (int)team;
             shown = null;
             shownSkin = -1;
             if (model != null) Destroy(model);
@@ -70,8 +70,8 @@ namespace WWFlyers
         public void ShowSoldier(Team team, SoldierClass cls = SoldierClass.Support)
         {
             int key = 10 + (int)team * 3 + (int)cls + (int)MatchRules.CurrentEra * 100;
-            if (shownCannon == key && model != null) return;
-            shownCannon = key;
+            if (shownKey == key && model != null) return;
+            shownKey = key;
             shown = null;
             shownSkin = -1;
             if (model != null) Destroy(model);
@@ -120,7 +120,7 @@ namespace WWFlyers
         public void Show(PlaneDef def, int skin)
         {
             if (def == shown && skin == shownSkin && model != null) return;
-            shown = def; shownSkin = skin; shownCannon = -1;
+            shown = def; shownSkin = skin; shownKey = -1;
             if (model != null) Destroy(model);
             model = PlaneFactory.BuildArt(def, skin);
             model.name = "PreviewPlane";
@@ -140,11 +140,11 @@ namespace WWFlyers
         {
             if (model == null) return;
             yaw += 24 * Time.unscaledDeltaTime;
-            model.transform.rotation = Quaternion.Euler(shownCannon >= 10 ? 0 : 10, yaw, 0);   // a soldier stands upright
+            model.transform.rotation = Quaternion.Euler(shownKey >= 10 ? 0 : 10, yaw, 0);   // a soldier stands upright
         }
 
         private float yaw = 35;
-        private int shownSkin = -1, shownCannon = -1;
+        private int shownSkin = -1, shownKey = -1;
         private static readonly Vector3 Origin = new Vector3(0, 9000, 0);   // far away from the fight
     }
 }
