@@ -547,7 +547,7 @@ namespace WWFlyers
             Tips.Attach(spSlotsBtn.gameObject, "Bomber Escort: how many escort pilots in all, people plus bots.", above: true);
             RefreshModeTexts();
 
-            RefreshAudioTexts();
+            RefreshChecks();
         }
 
         static void FitPlate(RectTransform plate, TextMeshProUGUI t)
@@ -954,7 +954,7 @@ namespace WWFlyers
             else pickOpen = true;   // open plane selection again
         }
 
-        void RefreshAudioTexts()
+        void RefreshChecks()
         {
             foreach (var act in pauseChecks) act();
         }
@@ -979,7 +979,7 @@ namespace WWFlyers
 
         void OpenMenuOptions(MatchManager mm)
         {
-            menuPause = true; PauseOpen = true; pauseRoot.SetActive(true); RefreshAudioTexts();
+            menuPause = true; PauseOpen = true; pauseRoot.SetActive(true); RefreshChecks();
             NetMode nm = NetSession.I != null ? NetSession.I.Mode : NetMode.Offline;
             bool inBattle = nm != NetMode.Offline || selectRoot.activeSelf;
             // same options as pause, but this choice does NOT pause and the leave button only returns to the menu
@@ -1001,7 +1001,7 @@ namespace WWFlyers
             if (mm == null || (mm.State != MatchState.Playing && mm.State != MatchState.Ended)) return;
             menuPause = false; PauseOpen = true;
             pauseRoot.SetActive(true);
-            RefreshAudioTexts();
+            RefreshChecks();
             enterGameBtn.gameObject.SetActive(true);
 
             bool spectating = mm.IsSpectating;

@@ -52,9 +52,9 @@ namespace WWFlyers
         {
             var w = WWTheme.Box(parent, "Window", new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(1000, 1030));
             WWTheme.Backing(w, new Color(0.10f, 0.08f, 0.05f, 0.98f));
-            var worn = w.gameObject.AddComponent<Outline>();
-            worn.effectColor = WWTheme.Brass;
-            worn.effectDistance = new Vector2(4, -4);
+            var rim = w.gameObject.AddComponent<Outline>();
+            rim.effectColor = WWTheme.Brass;
+            rim.effectDistance = new Vector2(4, -4);
             var up = new Vector2(0.5f, 1f);
             WWTheme.Label(WWTheme.Box(w, "Title", up, new Vector2(-250, -10), new Vector2(420, 70)), "SETTINGS", 56, WWTheme.Parchment);
 
@@ -84,8 +84,8 @@ namespace WWFlyers
             musicSlider = WWTheme.MakeSlider(w, "Music", up, new Vector2(230, -120), new Vector2(400, 44), GameAudio.Music,
                 v => { GameAudio.Music = v; RefreshSound(); });
             // tick-boxes under them
-            MakeMuteCheck(w, new Vector2(-355, -170), 200, "MUTE MUSIC", () => { GameAudio.MusicMuted = !GameAudio.MusicMuted; RefreshSound(); }, out muteTick);
-            MakeMuteCheck(w, new Vector2(-140, -170), 215, "HIT NUMBERS", () => { DamageNumbers.Show = !DamageNumbers.Show; RefreshSound(); }, out hitTick);
+            MakeCheck(w, new Vector2(-355, -170), 200, "MUTE MUSIC", () => { GameAudio.MusicMuted = !GameAudio.MusicMuted; RefreshSound(); }, out muteTick);
+            MakeCheck(w, new Vector2(-140, -170), 215, "HIT NUMBERS", () => { DamageNumbers.Show = !DamageNumbers.Show; RefreshSound(); }, out hitTick);
             // pad sensitivity slider, with its percentage label beside it
             padSensText = WWTheme.Label(WWTheme.Box(w, "PadSensL", up, new Vector2(88, -170), new Vector2(250, 40)), "", 21);
             padSlider = WWTheme.MakeSlider(w, "PadSens", up, new Vector2(355, -170), new Vector2(230, 40),
@@ -154,7 +154,7 @@ namespace WWFlyers
 
         // Custom tick-box: an orange square inside a dark box, with a label beside it.
         // Clicking anywhere on the row runs `toggle`; `tickObj` is the square to show or hide.
-        void MakeMuteCheck(RectTransform parent, Vector2 pos, float width, string label, UnityAction toggle, out GameObject tickObj)
+        void MakeCheck(RectTransform parent, Vector2 pos, float width, string label, UnityAction toggle, out GameObject tickObj)
         {
             var row = WWTheme.Box(parent, "Check", new Vector2(0.5f, 1f), pos, new Vector2(width, 40));
             var hit = WWTheme.Backing(row, new Color(0, 0, 0, 0.01f));
