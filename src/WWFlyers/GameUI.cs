@@ -248,7 +248,7 @@ namespace WWFlyers
         }
         void CycleSlots()
         {
-            MatchRules.EscortSlots = MatchRules.EscortSlots >= 8 ? 2 : MatchRules.EscortSlots + 1;
+            MatchRules.EscortSlots = MatchRules.EscortSlots >= MatchRules.EscortMaxSlots ? 2 : MatchRules.EscortSlots + 1;
             MatchRules.SavePreferences();
             RefreshModeTexts();
         }
@@ -395,7 +395,7 @@ namespace WWFlyers
         void OnHostGo()
         {
             string n = CleanName(hostName.text);
-            if (!NetSession.I.StartHost(n, 7778))
+            if (!NetSession.I.StartHost(n, NetSession.Port))
             {
                 hostRoot.SetActive(false);
                 joinError.text = NetSession.I.LastError;
@@ -418,7 +418,7 @@ namespace WWFlyers
             string addr = joinIp.text.Trim();
             if (addr.Length == 0) addr = "127.0.0.1";
             PlayerPrefs.SetString("ww_ip", addr);
-            ushort port = 7778;
+            ushort port = NetSession.Port;
             int colon;
             if ((colon = addr.LastIndexOf(':')) > 0 && ushort.TryParse(addr.Substring(colon + 1), out var p))
             {
@@ -547,7 +547,7 @@ namespace WWFlyers
             Tips.Attach(spSlotsBtn.gameObject, "Bomber Escort: how many escort pilots in all, people plus bots.", above: true);
             RefreshModeTexts();
 
-            RefreshAudioTexts();
+            RefreshChecks();
         }
 
         static void FitPlate(RectTransform plate, TextMeshProUGUI t)
@@ -954,7 +954,7 @@ namespace WWFlyers
             else pickOpen = true;   // open plane selection again
         }
 
-        void RefreshAudioTexts()
+        void RefreshChecks()
         {
             foreach (var act in pauseChecks) act();
         }
@@ -979,7 +979,7 @@ namespace WWFlyers
 
         void OpenMenuOptions(MatchManager mm)
         {
-            menuPause = true; PauseOpen = true; pauseRoot.SetActive(true); RefreshAudioTexts();
+            menuPause = true; PauseOpen = true; pauseRoot.SetActive(true); RefreshChecks();
             NetMode nm = NetSession.I != null ? NetSession.I.Mode : NetMode.Offline;
             bool inBattle = nm != NetMode.Offline || selectRoot.activeSelf;
             // same options as pause, but this choice does NOT pause and the leave button only returns to the menu
@@ -1001,7 +1001,7 @@ namespace WWFlyers
             if (mm == null || (mm.State != MatchState.Playing && mm.State != MatchState.Ended)) return;
             menuPause = false; PauseOpen = true;
             pauseRoot.SetActive(true);
-            RefreshAudioTexts();
+            RefreshChecks();
             enterGameBtn.gameObject.SetActive(true);
 
             bool spectating = mm.IsSpectating;
@@ -1653,9 +1653,9 @@ namespace WWFlyers
                 sb.AppendLine("<color=#" + ColorUtility.ToHtmlStringRGB(WWTheme.Rel(f.team, view)) + ">" + f.text + "</color>");
             feedText.text = sb.ToString();
 
-            float durY = Time.time - popAt;
-            popupText.text = durY < 2.2f ? "+" + popPts + " " + popLabel + (popCount > 1 ? "  x" + popCount : "") : "";
-            if (durY < 2.2f) popupText.color = new Color(1f, 0.86f, 0.35f, Mathf.Clamp01(2.2f - durY));
+            float popAge = Time.time - popAt;
+            popupText.text = popAge < 2.2f ? "+" + popPts + " " + popLabel + (popCount > 1 ? "  x" + popCount : "") : "";
+            if (popAge < 2.2f) popupText.color = new Color(1f, 0.86f, 0.35f, Mathf.Clamp01(2.2f - popAge));
 
             if (mm.State == MatchState.Ended) DrawEnd(mm);
         }
@@ -1745,11 +1745,11 @@ namespace WWFlyers
             int secs = Mathf.Max(0, Mathf.CeilToInt(mm.TimeLeft));
             // in bomber escort only the Allies fly, and the round has no clock:
             // it ends when the bombers are gone or the raid is done
-            bool escrt = MatchRules.Mode == GameMode.Escort && EscortDirector.Info.active;
-            sbTitle.text = escrt ? "SCOREBOARD" : "SCOREBOARD     <size=34><color=#C8A04A>" + (secs / 60).ToString("0") + ":" + (secs % 60).ToString("00") + " left</color></size>";
+            bool escort = MatchRules.Mode == GameMode.Escort && EscortDirector.Info.active;
+            sbTitle.text = escort ? "SCOREBOARD" : "SCOREBOARD     <size=34><color=#C8A04A>" + (secs / 60).ToString("0") + ":" + (secs % 60).ToString("00") + " left</color></size>";
             for (int col = 0; col < 2; col++)
             {
-                if (escrt && col == 1)
+                if (escort && col == 1)
                 {
                     sbHead[1].text = ""; sbName[1].text = sbKills[1].text = sbGround[1].text = sbDeaths[1].text = sbScore[1].text = "";
                     continue;
@@ -1780,7 +1780,7 @@ namespace WWFlyers
                 sbScore[col].text = sc.ToString();
             }
 
-            sbFoot.text = escrt
+            sbFoot.text = escort
                 ? "Bombers still flying  " + EscortDirector.Info.bombersAlive + " / " + EscortDirector.Info.bombersTotal
                   + "      Buildings destroyed  " + EscortDirector.Info.buildingsDown + " / " + EscortDirector.Info.buildingsTotal
                   + "\nMission bonus  =  buildings destroyed  x  bombers surviving  =  "

@@ -7,7 +7,7 @@ using UnityEngine.InputSystem;
 namespace WWFlyers
 {
     /// Floating markers for planes AND targets, with the same enemy/friendly colours as the hex on
-    /// the plane HUD. Also handles clicking a marker to spectate that player (§7).
+    /// the plane HUD. Also handles clicking a marker to spectate that player.
     public class WorldMarkers : MonoBehaviour
     {
         // Player-name labels on by default.
@@ -20,8 +20,7 @@ namespace WWFlyers
         public static WorldMarkers Build(Transform parent)
         {
             var rt = WWTheme.Fill(parent, "WorldMarkers");
-            var m = rt.gameObject.AddComponent<WorldMarkers>();
-            return m;
+            return rt.gameObject.AddComponent<WorldMarkers>();
         }
 
         class Tag
@@ -89,19 +88,19 @@ namespace WWFlyers
                         var sp0 = cam.WorldToScreenPoint(d.transform.position
                             + Vector3.up * (d.kind == TargetKind.Soldier ? 5.6f : 7f));
                         if (sp0.z <= 0 || sp0.z > 420f) continue;
-                        var s0f = Take();
-                        s0f.target = d;
+                        var mark = Take();
+                        mark.target = d;
                         var rc = WWTheme.Rel(d.team, me);
-                        s0f.dot.color = rc; s0f.label.color = rc;
-                        s0f.rt.position = new Vector3(sp0.x, sp0.y + 4, 0);
-                        s0f.label.text = d.kind == TargetKind.Gun && sp0.z < 250f ? "GUN" : "";
-                        s0f.dot.rectTransform.sizeDelta =
+                        mark.dot.color = rc; mark.label.color = rc;
+                        mark.rt.position = new Vector3(sp0.x, sp0.y + 4, 0);
+                        mark.label.text = d.kind == TargetKind.Gun && sp0.z < 250f ? "GUN" : "";
+                        mark.dot.rectTransform.sizeDelta =
                             new Vector2(10f, 10f)
                             * (sp0.z < 120f ? 1.2f : 1f);
                         continue;
                     }
                     if (d.kind != TargetKind.Plane && d.kind != TargetKind.Tank) continue;
-                    // Crew plane wrecks (§10b) belong to the bomber cinematic, not the map.
+                    // Crew plane wrecks belong to the bomber cinematic, not the map.
                     if (EscortDirector.IsBomberPlane(d)) continue;
                     bool foe = !spect && d.team != me;
                     // Aim point: engine nozzles on a plane, turret height above a tank's hull pivot.
