@@ -128,9 +128,9 @@ namespace WWFlyers
                     s.minDistance = min; s.maxDistance = max;
                     s.pitch = Random.Range(pitchLo, pitchHi);
                     var lp = s.GetComponent<AudioLowPassFilter>();
-                    if (lp != null && Sfx.Listener(out var lp_pos))
+                    if (lp != null && Sfx.Listener(out var lpos))
                         lp.cutoffFrequency = Mathf.Lerp(20000f, 1800f,
-                            Mathf.Clamp01(Vector3.Distance(lp_pos, pos) / (max * 0.85f)));
+                            Mathf.Clamp01(Vector3.Distance(lpos, pos) / (max * 0.85f)));
                     s.Play(); return;
                 }
             }
