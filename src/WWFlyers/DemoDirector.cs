@@ -532,8 +532,8 @@ namespace WWFlyers
                 retargetAt = Time.time + (scoped ? 6f : heavy ? 4f : 1.5f);
             }
             // With no target, face the enemy line.
-            float learned = me.team == Team.Allies ? 0f : 180f;
-            float aimYaw = learned, aimPitch = 0;
+            float enemyLineYaw = me.team == Team.Allies ? 0f : 180f;
+            float aimYaw = enemyLineYaw, aimPitch = 0;
             float range = 9999f;
             bool armour = false, los = false;
             if (tgt != null)
@@ -566,7 +566,7 @@ namespace WWFlyers
             float dyaw = Mathf.DeltaAngle(fs.Yaw, aimYaw), dpi = aimPitch - fs.Pitch;
             float err = Mathf.Sqrt(dyaw * dyaw + dpi * dpi);
             float spread = range * Mathf.Sin(Mathf.Min(err, 80) * Mathf.Deg2Rad);
-            float range_m = range / u;
+            float rangeMetres = range / u;
             if (!fs.OnGround)
             {
                 FootAuto.look = new Vector2(Mathf.Clamp(dyaw * 3.2f, -150, 150), -Mathf.Clamp(dpi * 3.2f, -80, 80));
@@ -597,10 +597,10 @@ namespace WWFlyers
             }
             float wob = Mathf.Sin(Time.time * 2.3f) * 2;
             FootAuto.look = new Vector2(Mathf.Clamp(dyaw * 4, -170, 170) + wob, -Mathf.Clamp(dpi * 4, -80, 80));
-            float keep_w = heavy ? 75f : 45f, close_w = heavy ? (armour ? 26 : 30) : 13;
+            float fireRange = heavy ? 75f : 45f, closeRange = heavy ? (armour ? 26 : 30) : 13;
             // Fire when the miss at the target is small and it is in range; Support on armour
             // fires without bursts.
-            bool onTarget = tgt != null && los && spread < (armour ? 3.5f : 1.6f) && range_m < keep_w;
+            bool onTarget = tgt != null && los && spread < (armour ? 3.5f : 1.6f) && rangeMetres < fireRange;
             FootAuto.fire = onTarget && (heavy && armour || Burst());
             // Change the sideways step every one to two seconds.
             if (Time.time > strafeUntil)
@@ -613,17 +613,17 @@ namespace WWFlyers
                 FootAuto.move = new Vector2(0, 1);
                 FootAuto.sprint = true;
             }
-            else if (range_m > close_w)
+            else if (rangeMetres > closeRange)
             {
                 FootAuto.move = new Vector2(strafe * .35f, 1);
-                FootAuto.sprint = !heavy || range_m > keep_w;
+                FootAuto.sprint = !heavy || rangeMetres > fireRange;
             }
             else
             {
-                FootAuto.move = new Vector2(strafe, range_m < close_w * .6f ? -.4f : 0);
+                FootAuto.move = new Vector2(strafe, rangeMetres < closeRange * .6f ? -.4f : 0);
             }
             // When within a few degrees of the target and close, lob one.
-            if (tgt != null && los && err < 4 && range_m < 38 && range_m > 9 && Time.time > grenadeAt)
+            if (tgt != null && los && err < 4 && rangeMetres < 38 && rangeMetres > 9 && Time.time > grenadeAt)
             {
                 FootAuto.grenade = true;
                 grenadeAt = Time.time + (armour ? .5f : Random.Range(4f, 7f));
