@@ -553,7 +553,7 @@ namespace WWFlyers
                 aimPitch = -Mathf.Asin(Mathf.Clamp(lead.y / Mathf.Max(.01f, range), -1f, 1f)) * Mathf.Rad2Deg;
                 // Line of sight: nothing but the target itself in the way.
                 los = !Physics.Raycast(eye, (tp - eye) / Mathf.Max(.01f, d), out var hit, d - 1f,
-                                       ~4, QueryTriggerInteraction.Ignore) ||
+                                       Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore) ||
                       hit.collider.transform.IsChildOf(tgt.transform);
             }
             else
@@ -678,7 +678,7 @@ namespace WWFlyers
                     s -= 500;
                 // A target behind something other than itself costs more.
                 if (Physics.Raycast(eye, toD / dist, out var hit, dist - 1f,
-                                    ~4, QueryTriggerInteraction.Ignore) &&
+                                    Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore) &&
                     !hit.collider.transform.IsChildOf(d.transform))
                     s += 400;
                 if (s < bs)
