@@ -15,8 +15,6 @@ namespace WWFlyers.Tests
     [Collection("Engine")]
     public class UiTests
     {
-        // A launch check that no one answers, so no update dialog can cover the menus.
-
         // ---- title page ----
         [Fact]
         public void TitleButtonsOpenTheirPagesAndBackReturns()
