@@ -315,7 +315,7 @@ namespace WWFlyers {
             transform.position = at;
             vel = Vector3.zero; vy = 0f; grounded = true;
             dmg.Chuting = false;
-            var can = transform.Find("Canopy");
+            var can = transform.Find(Chute.CanopyName);
             if (can != null) Destroy(can.gameObject);
             if (chute) Chute.SpawnGround(at - transform.forward * 2.2f * k);
             if (anim != null) anim.seated = false;
@@ -764,7 +764,7 @@ namespace WWFlyers {
         /// translucent so it does not hide what we aim at. A projected bounds test,
         /// no physics.</summary>
         void CanopyFade(float dt) {
-            var can = transform.Find("Canopy");
+            var can = transform.Find(Chute.CanopyName);
             if (can == null || cam == null) return;
 
             if (canopyR == null || canopyR.Length == 0 || canopyR[0] == null) {

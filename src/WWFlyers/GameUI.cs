@@ -934,7 +934,6 @@ namespace WWFlyers
             WWTheme.Backing(tick, new Color(0.85f, 0.42f, 0.12f)).raycastTarget = false;
             var lbl = WWTheme.Label(WWTheme.Rect(row, "Lbl", Vector2.zero, Vector2.one,
                                                  new Vector2(42, 0), Vector2.zero), label, 24, new Color(0.85f, 0.88f, 0.94f), TextAlignmentOptions.Left);
-            lbl.transform.parent.GetComponent<RectTransform>();
             Tips.Attach(row.gameObject, label);
 
             refresh = () => tick.gameObject.SetActive(get());
@@ -1567,7 +1566,7 @@ namespace WWFlyers
             if (mm.State == MatchState.Ended && Cursor.lockState != CursorLockMode.None)
             { Cursor.lockState = CursorLockMode.None; Cursor.visible = true; }
 
-            var mine2 = mm.PlayerPlane;
+            var myPlane = mm.PlayerPlane;
             if (ScreenFx.Showing && (spectating || mm.State != MatchState.Playing || (mm.Local != null && mm.Local.diedAt < 0f)))
                 ScreenFx.Hide();
             // Health arrives in steps, so hold the healing overlay a moment after each rise instead of
@@ -1581,18 +1580,18 @@ namespace WWFlyers
                 healSeen = fdmg.Health;
             }
             ScreenFx.SetHealing(fdmg != null && !fdmg.Dead && Time.time < healUntil && !ScreenFx.Showing);
-            if (!spectating && mine2 != null && !mine2.GetComponent<Damageable>().Dead)
+            if (!spectating && myPlane != null && !myPlane.GetComponent<Damageable>().Dead)
             {
-                var pc = mine2.GetComponent<PlaneController>();
-                var bay = mine2.GetComponent<BombBay>();
-                var dmg = mine2.GetComponent<Damageable>();
-                float agl = mine2.transform.position.y - BattleCatalog.TerrainHeight(mine2.transform.position.x, mine2.transform.position.z);
+                var pc = myPlane.GetComponent<PlaneController>();
+                var bay = myPlane.GetComponent<BombBay>();
+                var dmg = myPlane.GetComponent<Damageable>();
+                float agl = myPlane.transform.position.y - BattleCatalog.TerrainHeight(myPlane.transform.position.x, myPlane.transform.position.z);
                 flightText.text = "SPEED  " + (pc.speed * 3.6f).ToString("0") + " km/h\nALT    " + agl.ToString("0") + " m\nPOWER  "
                                   + (pc.throttle * 100f).ToString("0") + "%\n" + (Keyboard.current != null && Keyboard.current.f3Key.isPressed ? "<size=55%>" + PlaneInput.ThrottleDebug + "</size>\n" : "") + "BOMBS  " + bay.bombs
                                   + "     HULL  " + Mathf.CeilToInt(dmg.Health / dmg.maxHealth * 100f) + "%\nKILLS  " + mm.PlayerRec.kills
                                   + "   SCORE  " + mm.PlayerRec.score;
 
-                Vector3 aimPoint = mine2.transform.position + mine2.transform.forward * 350f;
+                Vector3 aimPoint = myPlane.transform.position + myPlane.transform.forward * 350f;
                 Vector3 sp = Camera.main.WorldToScreenPoint(aimPoint);
                 crosshair.gameObject.SetActive(sp.z > 0);
                 crosshair.position = new Vector3(sp.x, sp.y, 0);
@@ -1601,7 +1600,7 @@ namespace WWFlyers
                 // of about one wingspan, at least 2 deg wide
                 const float LockRange = 450f;
                 bool locked = false;
-                Transform airframe = mine2.transform;
+                Transform airframe = myPlane.transform;
                 foreach (var d in Damageable.All)
                 {
                     if (d == null || d.Dead || d.team == Team.Neutral || d.team == mm.PlayerTeam) continue;
@@ -1643,7 +1642,7 @@ namespace WWFlyers
                 else centreText.text = "";
                 // blood or fire overlay, once per recorded death
                 if ((onResumeFoot || waiting) && you != null && you.diedAt >= 0f && you.diedAt != fxDeath)
-                { fxDeath = you.diedAt; ScreenFx.Show(onResumeFoot ? "ScreenBlood" : "ScreenFire", Mathf.Max(2f, mm.RespawnIn + 0.3f)); }
+                { fxDeath = you.diedAt; ScreenFx.Show(onResumeFoot ? ScreenFx.Blood : ScreenFx.Fire, Mathf.Max(2f, mm.RespawnIn + 0.3f)); }
             }
 
             // feed

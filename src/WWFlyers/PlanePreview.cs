@@ -104,9 +104,9 @@ namespace WWFlyers
             SoldierClasses.Mark(model, team, (int)cls);
             if (cat.rifle != null)   // the rifle, raised, like in the field
             {
-                var anim2 = model.AddComponent<SoldierAnim>();
-                anim2.rifle = cat.rifle;
-                anim2.SetEngaged(true);
+                var soldierAnim = model.AddComponent<SoldierAnim>();
+                soldierAnim.rifle = cat.rifle;
+                soldierAnim.SetEngaged(true);
             }
             var b = new Bounds(Origin, Vector3.zero);
             bool first = true;

@@ -143,8 +143,8 @@ namespace WWFlyers
         {
             var mouse = Mouse.current;
             if (mouse == null) return;
-            var cam2 = cam.GetComponent<SpectatorCam>();
-            if (cam2 == null || !cam2.enabled) return;        // only meaningful while spectating
+            var spectator = cam.GetComponent<SpectatorCam>();
+            if (spectator == null || !spectator.enabled) return;        // only meaningful while spectating
             // Modal screens (crew menu etc.) own the mouse: the marker layer is a full-screen Overlay
             // raycaster that ignores child blockers, so an open menu used to let a world click slip
             // through and switch the player's view out from under them.
@@ -162,7 +162,7 @@ namespace WWFlyers
                 if (d < bestD) { bestD = d; best = t; }
             }
 
-            if (best != null) cam2.Follow(best.target);
+            if (best != null) spectator.Follow(best.target);
         }
     }
 }
