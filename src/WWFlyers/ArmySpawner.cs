@@ -184,13 +184,13 @@ public class ArmySpawner : MonoBehaviour {
     void SpawnTank(Team t, bool fromBack = false) {
         BattleCatalog bc = BattleCatalog.I;
         float x = Random.Range(-bc.fieldHalfWidth * 0.7f, bc.fieldHalfWidth * 0.7f);
-        float z = bc.TrenchZ(t) + (t == Team.Allies ? -1 : 1) * (fromBack ? BackOfField : GunRespawnDelay);
+        float z = bc.TrenchZ(t) + (t == Team.Allies ? -1 : 1) * (fromBack ? BackOfField : 25f);
         Vector3 at = new Vector3(x, BattleCatalog.TerrainHeight(x, z), z);
         GameObject tank = UnitFactory.Make(t == Team.Allies ? bc.AlliesTankFor(WWFlyers.Net.NetEntities.NextId) : bc.CentralTankFor(WWFlyers.Net.NetEntities.NextId),
                 (t == Team.Allies ? bc.AlliesLabel : bc.CentralLabel) + " Tank",
                 bc.tankHullScale, bc.tankYaw, at, Facing(t), t,
                 wreckable: true);
-        Setup(tank, t, TargetKind.Tank, 320, 150, GunRespawnDelay).AddComponent<TankBot>().team = t;
+        Setup(tank, t, TargetKind.Tank, 320, 150, 25f).AddComponent<TankBot>().team = t;
     }
 
     // Each gun is dug in behind the line with a gunner beside it.
@@ -244,7 +244,7 @@ public class ArmySpawner : MonoBehaviour {
         float z = bc.TrenchZ(t) + (t == Team.Allies ? -1 : 1) * 90f;    // behind the line
         float x = 0f, best = -1f;
         for (int i = 0; i < 12; i++) {
-            float c = ClearOfCaves(t, Random.Range(-BackOfField, BackOfField));
+            float c = ClearOfCaves(t, Random.Range(-260f, 260f));
             float nearest = float.MaxValue;
             foreach (Damageable d in Damageable.All)
                 if (d != null && !d.Dead && d.kind == TargetKind.Gun)

@@ -275,7 +275,7 @@ namespace WWFlyers
                     engaged = true;
                     waiting = false;
                     turning = 0f;
-                    lateralGoal = (Random.value < 0.5f ? -1f : 1f) * Random.Range(22f, TurnRate);
+                    lateralGoal = (Random.value < 0.5f ? -1f : 1f) * Random.Range(22f, 55f);
                     if (troops && !unloaded)
                     {
                         unloaded = true;
