@@ -239,10 +239,10 @@ namespace WWFlyers
                 // escorts keep their formation slot around the bomber
                 if (owner.team == Team.Allies && EscortDirector.I.PatrolSlot(p, EscortDirector.I.EscortRank(GetInstanceID()), out var slotPos, out var slotVel))
                 {
-                    Vector3 disc = slotPos - p;
+                    Vector3 toSlot = slotPos - p;
                     Vector3 fwd = slotVel.sqrMagnitude > 0.01f ? slotVel.normalized : transform.forward;
-                    float along = Vector3.Dot(disc, fwd), slotSpeed = slotVel.magnitude;
-                    Vector3 side = disc - fwd * along;
+                    float along = Vector3.Dot(toSlot, fwd), slotSpeed = slotVel.magnitude;
+                    Vector3 side = toSlot - fwd * along;
                     float spd = Mathf.Clamp(slotSpeed + along * 0.35f, slotSpeed * 0.55f, slotSpeed + 38f);
                     Vector3 wish = fwd * spd + Vector3.ClampMagnitude(side * 0.35f, 26f);
                     formWant = wish.magnitude;
@@ -327,14 +327,14 @@ namespace WWFlyers
         void TightGunnery(Vector3 p)
         {
             var gv = gunOnly.GetComponent<PlaneController>();
-            Vector3 tp = gunOnly.transform.position, qp = gv ? gv.Velocity - pc.Velocity : Vector3.zero;
-            float dq = Vector3.Distance(p, tp), tq = dq / 420f;
-            Vector3 iq = tp;
-            for (int i = 0; i < 3; i++) { iq = tp + qp * tq; tq = Vector3.Distance(p, iq) / 420f; }
+            Vector3 tp = gunOnly.transform.position, relV = gv ? gv.Velocity - pc.Velocity : Vector3.zero;
+            float dist = Vector3.Distance(p, tp), tg = dist / 420f;
+            Vector3 aim = tp;
+            for (int i = 0; i < 3; i++) { aim = tp + relV * tg; tg = Vector3.Distance(p, aim) / 420f; }
             guns.assistTarget = gunOnly; guns.assist = 0.9f;
-            float offDeg = Vector3.Angle(transform.forward, iq - p);
-            float limit = Mathf.Clamp(Mathf.Atan2(10f, Mathf.Max(dq, 40f)) * Mathf.Rad2Deg, 1.5f, 6.5f);
-            if (dq < 450f && offDeg < limit) guns.firing = true;
+            float offDeg = Vector3.Angle(transform.forward, aim - p);
+            float limit = Mathf.Clamp(Mathf.Atan2(10f, Mathf.Max(dist, 40f)) * Mathf.Rad2Deg, 1.5f, 6.5f);
+            if (dist < 450f && offDeg < limit) guns.firing = true;
         }
 
         private bool trackingAir;
@@ -423,11 +423,11 @@ namespace WWFlyers
             float rollNow = Mathf.Atan2(-transform.right.y, transform.up.y) * Mathf.Rad2Deg;
             float elevNow = Mathf.Asin(Mathf.Clamp(transform.forward.y, -1f, 1f)) * Mathf.Rad2Deg;
             if (transform.up.y < 0.3f || uprightFwd.sqrMagnitude < 0.01f || fwH.sqrMagnitude < 1f) { sx = Mathf.Clamp(-rollNow / 25f, -1f, 1f); sy = 0f; rudder = 0f; return; }   // keep wings level first
-            float squareHeading = Vector3.SignedAngle(uprightFwd, fwH, Vector3.up);
-            float squareHeadingCap = Mathf.Abs(squareHeading) > 90f ? 60f : 45f;
-            float targetRoll = Mathf.Clamp(squareHeading * 0.9f, -squareHeadingCap, squareHeadingCap);
+            float headingErr = Vector3.SignedAngle(uprightFwd, fwH, Vector3.up);
+            float bankCap = Mathf.Abs(headingErr) > 90f ? 60f : 45f;
+            float targetRoll = Mathf.Clamp(headingErr * 0.9f, -bankCap, bankCap);
             sx = Mathf.Clamp((targetRoll - rollNow) / 25f, -1f, 1f);
-            rudder = Mathf.Clamp(squareHeading / 15f, -1f, 1f);
+            rudder = Mathf.Clamp(headingErr / 15f, -1f, 1f);
             float targetElev = Mathf.Clamp(Mathf.Asin(Mathf.Clamp(to.normalized.y, -1f, 1f)) * Mathf.Rad2Deg, -30f, 25f);
             sy = Mathf.Clamp((targetElev - elevNow) / 12f + Mathf.Abs(Mathf.Sin(rollNow * Mathf.Deg2Rad)) * 0.25f, -1f, 1f);   // extra pull to hold altitude in the bank
         }
@@ -439,11 +439,11 @@ namespace WWFlyers
             float rollNow = Mathf.Atan2(-transform.right.y, transform.up.y) * Mathf.Rad2Deg;
             float elevNow = Mathf.Asin(Mathf.Clamp(transform.forward.y, -1f, 1f)) * Mathf.Rad2Deg;
             if (transform.up.y < 0.3f || fwd.sqrMagnitude < 0.01f) { sx = Mathf.Clamp(-rollNow / 25f, -1f, 1f); sy = 0f; rudder = 0f; return; }
-            Vector3 sqNow = targetPos - p; sqNow.y = 0;
-            float sqDelta = sqNow.sqrMagnitude < 1f ? 0f : Vector3.SignedAngle(fwd, sqNow, Vector3.up);   // positive = target is to the right
-            float sqDeltaCap = Mathf.Clamp(sqDelta * 0.8f, -35f, 35f);
-            sx = Mathf.Clamp((sqDeltaCap - rollNow) / 25f, -1f, 1f);
-            rudder = Mathf.Clamp(sqDelta / 15f, -1f, 1f);
+            Vector3 toTarget = targetPos - p; toTarget.y = 0;
+            float headingErr = toTarget.sqrMagnitude < 1f ? 0f : Vector3.SignedAngle(fwd, toTarget, Vector3.up);   // positive = target is to the right
+            float targetRoll = Mathf.Clamp(headingErr * 0.8f, -35f, 35f);
+            sx = Mathf.Clamp((targetRoll - rollNow) / 25f, -1f, 1f);
+            rudder = Mathf.Clamp(headingErr / 15f, -1f, 1f);
             float wantAlt = 140f, altErr = p.y - targetPos.y, wantElev = Mathf.Clamp((wantAlt - altErr) * 0.12f, -18f, 12f);   // hold about 140 m above the target
             sy = Mathf.Clamp((wantElev - elevNow) / 12f, -1f, 1f) + Mathf.Abs(Mathf.Sin(rollNow * Mathf.Deg2Rad)) * 0.25f;
             sy = Mathf.Clamp(sy, -1f, 1f);
@@ -455,10 +455,10 @@ namespace WWFlyers
             bool chasingPlane = target != null && target.kind == TargetKind.Plane;
             if (bay != null && bay.bombs > 0 && Time.time - lastBomb > 1f)
             {
-                float climb = p.y - BattleCatalog.TerrainHeight(p.x, p.z);
-                if (climb > 25f && climb < 320f)
+                float alt = p.y - BattleCatalog.TerrainHeight(p.x, p.z);
+                if (alt > 25f && alt < 320f)
                 {
-                    float fall = Mathf.Sqrt(2f * climb / -Physics.gravity.y);
+                    float fall = Mathf.Sqrt(2f * alt / -Physics.gravity.y);
                     Vector3 fwd = transform.forward; fwd.y = 0; fwd.Normalize();
                     Vector3 lead = p + fwd * (pc.speed * fall);
                     if (Damageable.Nearest(owner.team, lead, 50f, Damageable.Mask(TargetKind.Tank, TargetKind.Gun)) != null)
@@ -491,10 +491,10 @@ namespace WWFlyers
             // Level bombing: release when a ground unit is under the predicted impact point
             if (bay != null && bay.bombs > 0 && Time.time - lastBomb > 1f)
             {
-                float climb = p.y - BattleCatalog.TerrainHeight(p.x, p.z);
-                if (climb > 25f && climb < 320f)
+                float alt = p.y - BattleCatalog.TerrainHeight(p.x, p.z);
+                if (alt > 25f && alt < 320f)
                 {
-                    float fall = Mathf.Sqrt(2f * climb / -Physics.gravity.y);
+                    float fall = Mathf.Sqrt(2f * alt / -Physics.gravity.y);
                     Vector3 fwd = transform.forward; fwd.y = 0; fwd.Normalize();
                     Vector3 lead = p + fwd * (pc.speed * fall);
                     if (Damageable.Nearest(owner.team, lead, 50f, Damageable.Mask(TargetKind.Tank, TargetKind.Gun)) != null)
