@@ -35,11 +35,11 @@ namespace WWFlyers
         }
         void Update()
         {
-            var dir = EscortDirector.I;
-            if (dmg == null || dmg.Dead || dir == null || !dir.Running || MatchManager.RoundOver) return;
+            var director = EscortDirector.I;
+            if (dmg == null || dmg.Dead || director == null || !director.Running || MatchManager.RoundOver) return;
             Vector3 p = transform.position;
-            Vector3 slot = dir.SlotWorld(this);
-            Vector3 fwd = dir.AnchorForward;
+            Vector3 slot = director.SlotWorld(this);
+            Vector3 fwd = director.AnchorForward;
             Vector3 goal = slot + fwd * Mathf.Max(40f, pc.speed * 2.5f);
             Vector3 h = transform.forward;
             h.y = 0f;

@@ -306,8 +306,8 @@ namespace WWFlyers
                 speed = Mathf.Sqrt(g * dx * dx / denom);
                 time = dx / (speed * ct);
             }
-            Vector3 dir2 = targetH - from; dir2.y = 0f;
-            Vector3 launch = dir2.normalized * speed * Mathf.Cos(pitch * Mathf.Deg2Rad)
+            Vector3 dir = targetH - from; dir.y = 0f;
+            Vector3 launch = dir.normalized * speed * Mathf.Cos(pitch * Mathf.Deg2Rad)
                              + Vector3.up * speed * Mathf.Sin(pitch * Mathf.Deg2Rad);
             AimPitch = pitch;
             if (tilt == null) tilt = GetComponent<BarrelTilt>();

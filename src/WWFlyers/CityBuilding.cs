@@ -281,13 +281,13 @@ namespace WWFlyers
                             foreach (float sz in new[] { -1f, 1f })
                                 Prop(cat.lightPost, new Vector3(bxc + sx * 49.5f, gy, bzc + sz * 49.5f), 0f, 1.4f, props);
                 }
-            Vector3 sq = new Vector3(0f, gy, 1065f);
-            Prop(cat.statue, sq, 0f, 3.2f, props);
+            Vector3 square = new Vector3(0f, gy, 1065f);
+            Prop(cat.statue, square, 0f, 3.2f, props);
             for (int s = 0; s < 4; s++)
             {
                 float a = s * 90f + 45f;
                 Vector3 o = Quaternion.Euler(0f, a, 0f) * Vector3.forward * 9f;
-                Prop(cat.flagPole, sq + o, a, 3.4f, props);
+                Prop(cat.flagPole, square + o, a, 3.4f, props);
             }
             for (int i = 0; i < 70; i++)
             {

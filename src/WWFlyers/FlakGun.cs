@@ -182,9 +182,9 @@ public class FlakGun : MonoBehaviour {
     for (int k = 0; k < 4; k++) {
       yield return new WaitForSeconds(0.14f);
       if (MatchManager.RoundOver || dmg == null || dmg.Dead) yield break;
-      Vector3 ed = (dir + Random.insideUnitSphere * 0.05f).normalized;   // barely spread
-      Tracer.FireVisual(from, ed, 380f, 0.3f, default, 2.4f);
-      WWFlyers.Net.NetEvents.Shot(from, ed * 380f, 0.3f, 0);
+      Vector3 shotDir = (dir + Random.insideUnitSphere * 0.05f).normalized;   // barely spread
+      Tracer.FireVisual(from, shotDir, 380f, 0.3f, default, 2.4f);
+      WWFlyers.Net.NetEvents.Shot(from, shotDir * 380f, 0.3f, 0);
     }
   }
 
@@ -217,9 +217,9 @@ public class FlakGun : MonoBehaviour {
   private static Material popMat;
   private static void SmokeBall(Vector3 at, FxLibrary f) {
     if (popMat == null) {
-      var tr0 = f.smokeTrail != null ? f.smokeTrail.GetComponentInChildren<ParticleSystemRenderer>(true) : null;
-      if (tr0 == null || tr0.sharedMaterial == null) return;
-      popMat = tr0.sharedMaterial;   // reuse the smoke trail's material
+      var trail = f.smokeTrail != null ? f.smokeTrail.GetComponentInChildren<ParticleSystemRenderer>(true) : null;
+      if (trail == null || trail.sharedMaterial == null) return;
+      popMat = trail.sharedMaterial;   // reuse the smoke trail's material
     }
     var go = new GameObject("FlakPop"); go.transform.position = at;
     var ps = go.AddComponent<ParticleSystem>();

@@ -505,14 +505,14 @@ namespace WWFlyers
                         "[ + ]  " + Mathf.RoundToInt(Vector3.Distance(g.transform.position, landing)) + " m", small);
             }
 
-            string order = g.Loaded ? "LOADED" : "RELOADING " + Mathf.CeilToInt((1f - g.ReloadFraction) * g.reloadTime) + "s";
+            string loadState = g.Loaded ? "LOADED" : "RELOADING " + Mathf.CeilToInt((1f - g.ReloadFraction) * g.reloadTime) + "s";
             Rect panel = new Rect(30, h - 200, 520, 170);
             GUI.Box(panel, GUIContent.none);
 
             GUI.Label(new Rect(panel.x + 14, panel.y + 8, 420, 28),
                 "TRAVERSE  " + g.Traverse.ToString("+0.0;-0.0;0.0") + "°     ELEVATION  " + g.Pitch.ToString("0.0") + "°", small);
             string range = haveLanding ? Mathf.RoundToInt(Vector3.Distance(g.transform.position, landing)) + " m" : "-";
-            GUI.Label(new Rect(panel.x + 14, panel.y + 36, 420, 28), "RANGE  " + range + "     " + order, small);
+            GUI.Label(new Rect(panel.x + 14, panel.y + 36, 420, 28), "RANGE  " + range + "     " + loadState, small);
             GUI.Label(new Rect(panel.x + 14, panel.y + 64, 420, 74),
                 "Aim: mouse / WASD / arrows / stick (Shift = fine)\nFire: click / Space / RT\n"
                 + "Zoom: scroll / Z X     Binoculars: V / Y / L-stick click"

@@ -142,7 +142,7 @@ namespace WWFlyers
         /// light falling ON the city.</summary>
         Transform MakeLamp(Vector3 ground, Vector3 eye)
         {
-            var armor = Resources.Load<Material>("FxWreck");
+            var wreckMat = Resources.Load<Material>("FxWreck");
             // Mast: a column under the dish.
             var mast = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
             Destroy(mast.GetComponent<Collider>());
@@ -150,7 +150,7 @@ namespace WWFlyers
             mast.transform.SetParent(holder.transform, false);
             mast.transform.position = ground + Vector3.up * 1.6f;
             mast.transform.localScale = new Vector3(4.2f, 1.6f, 4.2f);
-            if (armor != null) mast.GetComponent<Renderer>().sharedMaterial = armor;
+            if (wreckMat != null) mast.GetComponent<Renderer>().sharedMaterial = wreckMat;
 
             // Dish: a cylinder on the head, facing along the beam, with the lens in front.
             var head = new GameObject("Head").transform;
@@ -161,7 +161,7 @@ namespace WWFlyers
             dish.transform.SetParent(head, false);
             dish.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
             dish.transform.localScale = new Vector3(3.6f, 1.2f, 3.6f);
-            if (armor != null) dish.GetComponent<Renderer>().sharedMaterial = armor;
+            if (wreckMat != null) dish.GetComponent<Renderer>().sharedMaterial = wreckMat;
             if (glowMat == null)
                 glowMat = new Material(Shader.Find("Sprites/Default")) { color = new Color(0.92f, 0.96f, 1f, 1f) };
             var lens = GameObject.CreatePrimitive(PrimitiveType.Cylinder);     // the glowing front face
