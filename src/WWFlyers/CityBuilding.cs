@@ -348,7 +348,7 @@ namespace WWFlyers
         {
             if (prefab == null) return;
             GameObject go = PlaceModel(prefab, pos, yaw, new Vector3(sx, 1f, sz), parent);
-            go.transform.position = new Vector3(pos.x, pos.y, pos.z);
+            go.transform.position = pos;
             foreach (var t in go.GetComponentsInChildren<Transform>()) t.gameObject.layer = CityGroundLayer;
         }
         static void FillBlock(EscortCatalog cat, System.Random rng, int bi, int bj, float bx, float bz, float cell, Transform buildings, Transform props)

@@ -44,14 +44,12 @@ namespace WWFlyers
 
         Damageable dmg;
         Owner owner;
-        BomberFlight bomber;
         readonly RaycastHit[] hits = new RaycastHit[8];
 
         void Awake()
         {
             dmg = GetComponent<Damageable>();
             owner = GetComponent<Owner>();
-            bomber = GetComponent<BomberFlight>();
             if (MatchRules.Mode == GameMode.Escort)
             {
                 // escort planes escort - sluggish bombers stay formed up on them

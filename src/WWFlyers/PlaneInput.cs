@@ -65,7 +65,7 @@ namespace WWFlyers
             float sens = PadInput.Sensitivity;
             if (Mathf.Abs(sens - 1f) < 0.001f) { padSmooth = raw; return raw; }
             float mag = raw.magnitude;
-            float k = Mathf.InverseLerp(0.2f, 1f, Mathf.Min(sens, 1f));
+            float k = Mathf.InverseLerp(PadInput.SensMin, 1f, Mathf.Min(sens, 1f));
             Vector2 shaped = mag > 0.0001f
                 ? raw / mag * Mathf.Pow(Mathf.Min(mag, 1f), sens < 1f ? Mathf.Lerp(1.9f, 1f, k) : 1f) * sens
                 : Vector2.zero;
