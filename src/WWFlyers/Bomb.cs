@@ -55,26 +55,26 @@ namespace WWFlyers
                 body.GetComponent<Renderer>().material.color = new Color(0.12f, 0.12f, 0.12f);
                 return go;
             }
-            var mesh = Object.Instantiate(prefab, go.transform);
-            foreach (var c in mesh.GetComponentsInChildren<Collider>()) Destroy(c);
-            foreach (var rb in mesh.GetComponentsInChildren<Rigidbody>()) Destroy(rb);
+            var model = Object.Instantiate(prefab, go.transform);
+            foreach (var c in model.GetComponentsInChildren<Collider>()) Destroy(c);
+            foreach (var rb in model.GetComponentsInChildren<Rigidbody>()) Destroy(rb);
             // Author axis turned so the model points nose down.
-            mesh.transform.localPosition = Vector3.zero;
-            mesh.transform.localRotation = Quaternion.Euler(90, 0, 0);
+            model.transform.localPosition = Vector3.zero;
+            model.transform.localRotation = Quaternion.Euler(90, 0, 0);
             // A physical length by era, not the prefab's own size.
             const float WwiiBomb = 3.2f;
             float size = MatchRules.CurrentEra == Era.WW2 ? WwiiBomb : 2.4f;
-            var rends = mesh.GetComponentsInChildren<Renderer>();
+            var rends = model.GetComponentsInChildren<Renderer>();
             if (rends.Length > 0)
             {
                 var b = rends[0].bounds;
                 foreach (var r in rends) b.Encapsulate(r.bounds);
                 float longest = Mathf.Max(b.size.x, Mathf.Max(b.size.y, b.size.z));
-                if (longest > 0.001f) mesh.transform.localScale *= size / longest;
+                if (longest > 0.001f) model.transform.localScale *= size / longest;
                 // Centre on the round's own position so its point decides where it bursts.
                 b = rends[0].bounds;
                 foreach (var r in rends) b.Encapsulate(r.bounds);
-                mesh.transform.localPosition = go.transform.InverseTransformPoint(
+                model.transform.localPosition = go.transform.InverseTransformPoint(
                     go.transform.position * 2f - b.center);
             }
             return go;

@@ -28,10 +28,10 @@ namespace WWFlyers
                     step.magnitude, ~0, QueryTriggerInteraction.Ignore))
             {
                 var d = hit.collider.GetComponentInParent<Damageable>();
-                bool friendlyBuilding = d != null && owner != null && d.gameObject == owner.gameObject;
+                bool isOwn = d != null && owner != null && d.gameObject == owner.gameObject;
                 if (visualOnly && d == null) { Destroy(gameObject); return; }
                 if (visualOnly) { transform.position += step; return; }         // visuals pass through targets
-                if (!friendlyBuilding)
+                if (!isOwn)
                 {
                     if (d != null && d.kind != TargetKind.Structure && !MatchManager.RoundOver)
                     {
