@@ -123,7 +123,7 @@ namespace WWFlyers
                 if (d == null || d.Dead || d.kind != TargetKind.Soldier || d.team != my) continue;
                 if (d.gameObject == me.gameObject) continue; // not yourself
                 Vector3 p = d.transform.position;
-                if ((p - here).sqrMagnitude > 320f * 320f) continue;
+                if ((p - here).sqrMagnitude > Hear * Hear) continue;
                 now.Add(d);
                 bool got = lastPos.TryGetValue(d, out Vector3 prev);
                 lastPos[d] = p;

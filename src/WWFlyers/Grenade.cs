@@ -55,7 +55,7 @@ namespace WWFlyers
             // airborne only — the throw point can be inside a collider, and a sweep that
             // can't start outside isn't a hit
             if (t > 0.12f && mag > 0.0001f &&
-                Physics.SphereCast(prev, 0.25f, step / mag, out var hit, mag, ~(1 << 2), QueryTriggerInteraction.Ignore))
+                Physics.SphereCast(prev, 0.25f, step / mag, out var hit, mag, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
             {
                 var d = hit.collider.GetComponentInParent<Damageable>();
                 if (d != null && !d.Dead && d.kind != TargetKind.Soldier && d.kind != TargetKind.VirtualSoldier)
@@ -99,7 +99,7 @@ namespace WWFlyers
                         else d.Hit(BlastArmour * (1f - dist / Radius * 0.7f), owner, "GRENADE");
                     }
                 }
-                NetEvents.Boom(p, BoomKind, false, owner != null ? (byte)owner.team : (byte)0);
+                NetEvents.Boom(p, BoomKind, false, owner != null ? (byte)owner.team : (byte)Team.None);
             }
             FxLibrary.BombImpact(p, FxScale);
             Destroy(gameObject);

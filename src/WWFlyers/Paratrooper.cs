@@ -84,7 +84,7 @@ namespace WWFlyers
         static bool GroundBelow(Vector3 p, out float y)
         {
             y = 0f;
-            RaycastHit[] hits = Physics.RaycastAll(p + Vector3.up * 3f, Vector3.down, 3000f, -1, QueryTriggerInteraction.Ignore);
+            RaycastHit[] hits = Physics.RaycastAll(p + Vector3.up * 3f, Vector3.down, 3000f, Physics.AllLayers, QueryTriggerInteraction.Ignore);
             float best = float.MaxValue; bool found = false;
             foreach (var h in hits)
             {
