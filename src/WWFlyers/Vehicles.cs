@@ -143,16 +143,14 @@ namespace WWFlyers
             team = t;
             army = a;
             dmg = GetComponent<Damageable>();
-            TransportMark mark0 = GetComponent<TransportMark>();
-            troops = mark0 != null && mark0.troops;
+            TransportMark mark = GetComponent<TransportMark>();
+            troops = mark != null && mark.troops;
             nextBurst = Time.time + Random.Range(2f, 5f);
             nextPistol = Time.time + Random.Range(3f, 6f);
             driver = transform.Find("Driver");
             GroundUnit.AddBlocker(transform, 6f, dmg);
 
-            BattleCatalog bc = BattleCatalog.I;
             float s = t == Team.Allies ? 1f : -1f;
-            bc.TrenchZ(t);
             float home = RoadScenery.InsideZ(t, false);
             float theirMouth = RoadScenery.MouthZ(TeamInfo.Opposite(t), false);
             // Overshoots a little into their trench.
@@ -234,10 +232,10 @@ namespace WWFlyers
             }
 
             // Head toward the current stop.
-            float tx = Mathf.Sign(stops[leg] - z);
-            if (tx != dirSign)
+            float sign = Mathf.Sign(stops[leg] - z);
+            if (sign != dirSign)
             {
-                dirSign = tx;
+                dirSign = sign;
             }
 
             if (Lag > 5f)
@@ -331,9 +329,9 @@ namespace WWFlyers
             {
                 drive = GroundUnit.AvoidAll(cur, drive, 28f, 4f, transform);
             }
-            float want2 = Mathf.Atan2(drive.x, drive.z) * Mathf.Rad2Deg;
-            heading = Mathf.MoveTowardsAngle(heading, want2, TurnRate * dt);
-            float lean = Mathf.Abs(Mathf.DeltaAngle(heading, want2));
+            float wantHeading = Mathf.Atan2(drive.x, drive.z) * Mathf.Rad2Deg;
+            heading = Mathf.MoveTowardsAngle(heading, wantHeading, TurnRate * dt);
+            float lean = Mathf.Abs(Mathf.DeltaAngle(heading, wantHeading));
             if (dist > 0.01f)
             {
                 cur += toGo / dist * Mathf.Min(dist, speed * dt * Mathf.Clamp01(1f - lean / 25f));
