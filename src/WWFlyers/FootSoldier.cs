@@ -301,8 +301,8 @@ namespace WWFlyers {
             var p = pos + vel * dt;
             ClampToField(ref p);
             transform.rotation = Quaternion.Euler(0, yaw, 0);
-            float ground2 = BattleCatalog.TerrainHeight(p.x, p.z);
-            if (p.y <= ground2 + 0.05f) Land(new Vector3(p.x, ground2, p.z), true);
+            float nextGround = BattleCatalog.TerrainHeight(p.x, p.z);
+            if (p.y <= nextGround + 0.05f) Land(new Vector3(p.x, nextGround, p.z), true);
             else transform.position = p;
         }
 
@@ -903,14 +903,14 @@ namespace WWFlyers {
                 Shadowed(new Rect(0, h * 0.14f, w, bigLine), atLine ? "AT THE LINE  -  advance on the enemy trench!" : "ON THE GROUND  -  find the enemy!",
                          big, new Color(1f, 0.85f, 0.4f));
 
-            string keys2 = PadInput.Present && Gamepad.current != null
+            string footKeys = PadInput.Present && Gamepad.current != null
                 ? "Left stick move  -  right stick look  -  R trigger fire  -  L trigger grenade  -  A jump  -  L stick sprint"
                 : Controls.JoystickOnly
                     ? "Left stick move  -  right stick look  -  fire button fire  -  bomb button grenade  -  change them in Settings > ON FOOT"
                     : "WASD move  -  mouse look  -  LMB fire  -  RMB / G grenade  -  Space jump  -  Shift sprint  -  Tab scores  -  Esc menu";
             var hint = new GUIStyle(small) { alignment = TextAnchor.MiddleCenter, fontSize = Mathf.RoundToInt(h * 0.018f) };
             Shadowed(new Rect(0, h - hint.fontSize * 2.2f, w * 0.78f, hint.fontSize * 1.8f),
-                     Controls.KeyNames(keys2), hint, new Color(0.85f, 0.85f, 0.8f));
+                     Controls.KeyNames(footKeys), hint, new Color(0.85f, 0.85f, 0.8f));
             GUI.color = keep;
         }
 

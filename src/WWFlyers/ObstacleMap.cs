@@ -137,9 +137,9 @@ namespace WWFlyers
                 push += away * (keep - d) / keep * (1f + 0.5f * Mathf.Clamp01(1f - ahead / lookAhead));
             }
             if (push == Vector3.zero) return dir;
-            Vector3 d2 = dir + push * 1.6f;
-            d2.y = 0f;
-            return d2.sqrMagnitude > 0.0001f ? d2.normalized : dir;
+            Vector3 steer = dir + push * 1.6f;
+            steer.y = 0f;
+            return steer.sqrMagnitude > 0.0001f ? steer.normalized : dir;
         }
 
         /// <summary>Nearest cover spot: a point on the threat's far side of an obstacle, within

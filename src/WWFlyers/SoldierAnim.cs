@@ -444,8 +444,8 @@ namespace WWFlyers
             }
             pitch -= LevelAt;
             pitch = Mathf.Clamp(pitch, -40f, 40f);
-            Vector3 axis2 = Vector3.Cross(Vector3.up, flat.normalized);
-            chest.rotation = Quaternion.AngleAxis(pitch * w, axis2) * chest.rotation;
+            Vector3 tiltAxis = Vector3.Cross(Vector3.up, flat.normalized);
+            chest.rotation = Quaternion.AngleAxis(pitch * w, tiltAxis) * chest.rotation;
         }
     }
 
@@ -487,9 +487,9 @@ namespace WWFlyers
             an.SetLayerWeight(2, 0f);
             an.SetInteger("DeathIdx", Random.Range(0, 5));
             an.SetTrigger("Die");
-            Corpse c2 = clone.AddComponent<Corpse>();
-            c2.born = Time.time;
-            alive.Add(c2);
+            Corpse corpse = clone.AddComponent<Corpse>();
+            corpse.born = Time.time;
+            alive.Add(corpse);
             // Prune the oldest ones above the cap.
             const int corpsePruneAbove = 40;
             while (alive.Count > corpsePruneAbove)
