@@ -392,8 +392,8 @@ namespace WWFlyers {
             if (probe != null) {
                 float r = probe.radius;
                 Vector3 a = p + Vector3.up * (r + 0.4f * k), b = p + Vector3.up * (H - r);
-                for (int i = Physics.OverlapCapsuleNonAlloc(a, b, r, overlap, (1 << 29) | (1 << CityBuilder.CityLayer), QueryTriggerInteraction.Ignore), n = 0; n < i; n++) {
-                    var c = overlap[n];
+                for (int n = Physics.OverlapCapsuleNonAlloc(a, b, r, overlap, (1 << 29) | (1 << CityBuilder.CityLayer), QueryTriggerInteraction.Ignore), i = 0; i < n; i++) {
+                    var c = overlap[i];
                     if (Physics.ComputePenetration(probe, p, Quaternion.identity,
                                                    c, c.transform.position, c.transform.rotation,
                                                    out var dir, out var dist)) {

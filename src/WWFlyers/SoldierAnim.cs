@@ -147,7 +147,7 @@ namespace WWFlyers
             }
 
             // Soldier height in world units: head top to toe, 4.3 if the bones are missing.
-            float world = 4.3f;
+            float height = 4.3f;
             Transform head = null;
             Transform toe = null;
             foreach (Transform t in GetComponentsInChildren<Transform>())
@@ -163,14 +163,14 @@ namespace WWFlyers
             }
             if (head != null && toe != null)
             {
-                world = Mathf.Max(1f, Mathf.Abs(head.position.y - toe.position.y));
+                height = Mathf.Max(1f, Mathf.Abs(head.position.y - toe.position.y));
             }
 
             if (size > 1e-3f)
             {
-                rifleT.localScale = Vector3.one * (world * RifleFraction / size);
+                rifleT.localScale = Vector3.one * (height * RifleFraction / size);
             }
-            rifleT.localPosition = RiflePos * world / Mathf.Max(1e-4f, handR.lossyScale.x);
+            rifleT.localPosition = RiflePos * height / Mathf.Max(1e-4f, handR.lossyScale.x);
             rifleT.localRotation = Quaternion.Euler(HoldEuler);
         }
 
@@ -691,17 +691,17 @@ namespace WWFlyers
             {
                 return;
             }
-            Color olive = team == Team.Allies ? new Color(0.30f, 0.40f, 0.18f) : new Color(0.42f, 0.43f, 0.45f);
+            Color uniform = team == Team.Allies ? new Color(0.30f, 0.40f, 0.18f) : new Color(0.42f, 0.43f, 0.45f);
             if (c == SoldierClass.Assault)
             {
-                olive = Color.Lerp(olive, new Color(0.72f, 0.66f, 0.46f), 0.45f);
+                uniform = Color.Lerp(uniform, new Color(0.72f, 0.66f, 0.46f), 0.45f);
             }
             else
             {
-                olive = team == Team.Allies ? new Color(0.36f, 0.29f, 0.16f) : new Color(0.30f, 0.28f, 0.20f);
+                uniform = team == Team.Allies ? new Color(0.36f, 0.29f, 0.16f) : new Color(0.30f, 0.28f, 0.20f);
             }
-            Color webBuff = olive * 0.68f;
-            Color ghillie = c == SoldierClass.Sniper ? new Color(0.22f, 0.24f, 0.13f) : olive * 0.8f;
+            Color webBuff = uniform * 0.68f;
+            Color ghillie = c == SoldierClass.Sniper ? new Color(0.22f, 0.24f, 0.13f) : uniform * 0.8f;
             webBuff.a = ghillie.a = 1f;
             foreach (Renderer r in art.GetComponentsInChildren<Renderer>())
             {
@@ -717,7 +717,7 @@ namespace WWFlyers
                     string matName = m.name.Replace(" (Instance)", "");
                     if (matName.EndsWith("Outfit 1"))
                     {
-                        m.SetColor("_Color", olive);
+                        m.SetColor("_Color", uniform);
                     }
                     else if (matName.EndsWith("Outfit 2"))
                     {

@@ -78,7 +78,7 @@ namespace WWFlyers
             Color main = team == Team.Allies ? new Color(0.3f, 0.4f, 0.18f) : new Color(0.42f, 0.43f, 0.45f);
             Color dark = new Color(main.r * 0.68f, main.g * 0.68f, main.b * 0.68f);   // trim / second shirt
             Color hat = new Color(main.r * 0.8f, main.g * 0.8f, main.b * 0.8f);   // helmet: never near-black
-            Color rubber = new Color(0.30f, 0.20f, 0.10f);
+            Color wood = new Color(0.30f, 0.20f, 0.10f);
 
             foreach (Renderer r in art.GetComponentsInChildren<Renderer>())
             {
@@ -91,7 +91,7 @@ namespace WWFlyers
                     {
                         if (wheel && n == "Artillery 1")
                         {   // gun wheels: dark wood
-                            m.SetColor("_Color", rubber);
+                            m.SetColor("_Color", wood);
                         }
                         else if (Array.IndexOf(MainMats, n) >= 0)
                         {
