@@ -231,8 +231,8 @@ namespace WWFlyers
                 chatScaler.matchWidthOrHeight = (Screen.width / (float)Mathf.Max(1, Screen.height)) < 1.7778f ? 0f : 1f;
 
             // Raised during a battle so it clears the ground-range alert.
-            var mmB = MatchManager.I;
-            bool chatInBattle = mmB != null && mmB.Local != null && mmB.Local.inBattle && mmB.State == MatchState.Playing && !mmB.IsSpectating;
+            var mm = MatchManager.I;
+            bool chatInBattle = mm != null && mm.Local != null && mm.Local.inBattle && mm.State == MatchState.Playing && !mm.IsSpectating;
             panelRect.anchoredPosition = new Vector2(30f, chatInBattle ? 234f : 30f);
             // New phase: any open compose line is stale. State alone copes
             // with host-driven phase changes, not just local script steps.
@@ -252,7 +252,6 @@ namespace WWFlyers
             if (lines.Count == 0 && !IsComposing) target = 0f;
             // Hidden while you're off in the main menu — the server's chat
             // still lands in your history, it's just not drawn.
-            var mm = MatchManager.I;
             if (mm != null && (mm.State == default(MatchState)
                                || GameUI.MenuUp && mm.State != MatchState.Lobby   // the lobby hangar keeps chat with a menu up
                                || GameUI.PauseOpen)) target = 0f;

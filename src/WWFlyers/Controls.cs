@@ -112,8 +112,8 @@ namespace WWFlyers
             if (v >= 6) return;
             if (v < 2)
             {
-                Act[] stale2 = { Act.ThrottleUp, Act.ThrottleDown, Act.PlaneFire, Act.Bomb };
-                foreach (var a in stale2) PlayerPrefs.DeleteKey(KeyId(a, true));
+                Act[] stale = { Act.ThrottleUp, Act.ThrottleDown, Act.PlaneFire, Act.Bomb };
+                foreach (var a in stale) PlayerPrefs.DeleteKey(KeyId(a, true));
             }
             if (v < 4)
             {

@@ -1091,11 +1091,11 @@ namespace WWFlyers
                 {
                     WWTheme.Label(WWTheme.Box(panel, "CH" + i, new Vector2(0, 1), new Vector2(cx[i], -66), new Vector2(cw[i], 30)),
                                   cols[i], 20, WWTheme.Brass, i == 0 ? TextAlignmentOptions.Left : TextAlignmentOptions.Right, FontStyles.Bold);
-                    var t2 = WWTheme.Label(WWTheme.Box(panel, "C" + i, new Vector2(0, 1), new Vector2(cx[i], -100), new Vector2(cw[i], 520)),
+                    var column = WWTheme.Label(WWTheme.Box(panel, "C" + i, new Vector2(0, 1), new Vector2(cx[i], -100), new Vector2(cw[i], 520)),
                                            "", 30, WWTheme.Parchment, i == 0 ? TextAlignmentOptions.TopLeft : TextAlignmentOptions.TopRight);
-                    t2.richText = true; t2.enableWordWrapping = false; t2.overflowMode = TextOverflowModes.Truncate; t2.lineSpacing = 8f;
-                    if (i == 0) sbName[t] = t2; else if (i == 1) sbKills[t] = t2; else if (i == 2) sbGround[t] = t2;
-                    else if (i == 3) sbDeaths[t] = t2; else sbScore[t] = t2;
+                    column.richText = true; column.enableWordWrapping = false; column.overflowMode = TextOverflowModes.Truncate; column.lineSpacing = 8f;
+                    if (i == 0) sbName[t] = column; else if (i == 1) sbKills[t] = column; else if (i == 2) sbGround[t] = column;
+                    else if (i == 3) sbDeaths[t] = column; else sbScore[t] = column;
                 }
             }
 
@@ -1408,8 +1408,8 @@ namespace WWFlyers
             HandleVote(mm);
             HandleMenuEscape(mm);
 
-            var kbCam = Keyboard.current;
-            if (kbCam != null && (kbCam.f11Key.wasPressedThisFrame || (kbCam.enterKey.wasPressedThisFrame && (kbCam.leftAltKey.isPressed || kbCam.rightAltKey.isPressed))))
+            var kb = Keyboard.current;
+            if (kb != null && (kb.f11Key.wasPressedThisFrame || (kb.enterKey.wasPressedThisFrame && (kb.leftAltKey.isPressed || kb.rightAltKey.isPressed))))
             {
                 DisplayMode.Toggle();
                 if (dispPauseBtn != null) WWTheme.SetText(dispPauseBtn, DisplayMode.Label());
@@ -1487,7 +1487,6 @@ namespace WWFlyers
             }
 
             // scoreboard panel (held)
-            var kb = Keyboard.current;
             // a key typed into chat must not open the panel
             bool boardHeld = Controls.Held(Act.Scoreboard) && !ChatOpen;
             scoreRoot.SetActive(boardHeld && mm.State == MatchState.Playing);
