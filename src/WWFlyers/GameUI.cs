@@ -85,7 +85,7 @@ namespace WWFlyers
             }
             if ((kb != null && kb.escapeKey.wasPressedThisFrame) || Controls.Pressed(Act.Back) || Controls.Pressed(Act.TeamOrder))
             {
-                settingsEscFrame = Time.frameCount; CloseOrders(); return;
+                escapeConsumedFrame = Time.frameCount; CloseOrders(); return;
             }
             var dpadUp = PadInput.Ctl("dpad/up");
             if (kb != null)
@@ -958,13 +958,13 @@ namespace WWFlyers
             foreach (var act in pauseChecks) act();
         }
 
-        int settingsEscFrame = -1;
+        int escapeConsumedFrame = -1;
 
         void HandleMenuEscape(MatchManager mm)
         {
             var kb = Keyboard.current;
             if (!((kb != null && kb.escapeKey.wasPressedThisFrame) || Controls.Pressed(Act.Menu))
-                || settingsEscFrame == Time.frameCount) return;
+                || escapeConsumedFrame == Time.frameCount) return;
             if ((mm.State == MatchState.Playing || mm.State == MatchState.Ended) && !selectRoot.activeSelf) return;
             if (ChatBox.IsComposing || ChatBox.EscapeConsumedFrame == Time.frameCount
                 || HelpCard.IsOpen || HelpCard.EscapeConsumedFrame == Time.frameCount) return;
@@ -1245,7 +1245,7 @@ namespace WWFlyers
                 CloseQuit();
                 // ESC belongs to this panel, not to the pause menu behind it: close only this and
                 // do not let the same press close the pause as well
-                settingsEscFrame = Time.frameCount;
+                escapeConsumedFrame = Time.frameCount;
                 return;
             }
             // stick or d-pad across to move between the two buttons
@@ -1393,7 +1393,7 @@ namespace WWFlyers
             UpdateControllerText();
             UpdateLinkWarning();
             if (settings.IsOpen && ((Keyboard.current != null && Keyboard.current.escapeKey.wasPressedThisFrame) || Controls.Pressed(Act.Menu)))
-                if (!PadInput.Listening) { settingsEscFrame = Time.frameCount; settings.Close(); }
+                if (!PadInput.Listening) { escapeConsumedFrame = Time.frameCount; settings.Close(); }
 
             if (Controls.Pressed(Act.Confirm))
             {
@@ -1496,7 +1496,7 @@ namespace WWFlyers
             {
                 // ESC here opens the pause menu, unless this same frame already closed chat,
                 // the key sheet or the settings page
-                if (settingsEscFrame != Time.frameCount)
+                if (escapeConsumedFrame != Time.frameCount)
                 {
                 var escCam = Camera.main != null ? Camera.main.GetComponent<SpectatorCam>() : null;
                 if (!ChatBox.IsComposing && ChatBox.EscapeConsumedFrame != Time.frameCount
@@ -1522,8 +1522,8 @@ namespace WWFlyers
             DrawEscortHud(mm, sec);
 
             bool spectating = mm.IsSpectating;
-            bool foot = mm.IsGunner || mm.OnFoot || mm.IsInfantry;
-            flightPanel.gameObject.SetActive(!spectating && !foot);
+            bool grounded = mm.IsGunner || mm.OnFoot || mm.IsInfantry;
+            flightPanel.gameObject.SetActive(!spectating && !grounded);
             var cam = Camera.main != null ? Camera.main.GetComponent<SpectatorCam>() : null;
             var followed = spectating && cam != null ? cam.Following : null;
             if (!spectating)
@@ -1559,7 +1559,7 @@ namespace WWFlyers
             FitPlate(specBack, specText);
             FitPlate(followBack, followText);
 
-            hintText.text = spectating || foot ? "" : FlyHint;
+            hintText.text = spectating || grounded ? "" : FlyHint;
 
             // cursor back for the scoreboard
             if (mm.State == MatchState.Ended && Cursor.lockState != CursorLockMode.None)
@@ -1629,7 +1629,7 @@ namespace WWFlyers
                 // killed on foot after leaving a plane: the respawn text differs from a plane loss
                 bool onResumeFoot = mm.State == MatchState.Playing && !spectating && you != null
                                     && you.lastOnFoot && !mm.OnFoot && you.diedAt >= 0f;
-                bool waiting = mm.State == MatchState.Playing && !spectating && !foot && !onResumeFoot;
+                bool waiting = mm.State == MatchState.Playing && !spectating && !grounded && !onResumeFoot;
                 string why = you != null && !string.IsNullOrEmpty(you.deathCause)
                     ? "\n<size=34><color=#E8B54A>" + you.deathCause +
                       (you.killerName.Length > 0 ? "</color>  <color=#FFFFFF>by <b>" + you.killerName + "</b></color>" : "</color>") + "</size>"

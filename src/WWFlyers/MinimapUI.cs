@@ -222,8 +222,8 @@ namespace WWFlyers
                 if (d.kind == TargetKind.Plane)
                 {
                     float pr = d.transform.eulerAngles.y + (flip ? 180f : 0f);
-                    bool ahead = view != Team.None && d.team != view;
-                    bool close = ahead && me != null && (d.transform.position - mp).sqrMagnitude < 160f * 1000f;
+                    bool foe = view != Team.None && d.team != view;
+                    bool close = foe && me != null && (d.transform.position - mp).sqrMagnitude < 160f * 1000f;
                     float blink = Mathf.Abs(Mathf.Sin(Time.time * 7f));
                     if (EscortDirector.IsBomberPlane(d))
                     {
@@ -232,7 +232,7 @@ namespace WWFlyers
                         continue;
                     }
                     Take(close ? Color.Lerp(c, Color.white, 0.55f * blink) : c,
-                         (ahead ? 12f : 10f) * (close ? 1f + 0.4f * blink : 1f), -pr + 45f, p);
+                         (foe ? 12f : 10f) * (close ? 1f + 0.4f * blink : 1f), -pr + 45f, p);
                 }
                 else if (d.kind == TargetKind.Soldier)
                 {

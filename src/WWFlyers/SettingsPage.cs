@@ -79,22 +79,22 @@ namespace WWFlyers
             // sound + music sliders, side by side at the top
             sfxText = WWTheme.Label(WWTheme.Box(w, "SndL", up, new Vector2(-230, -84), new Vector2(400, 34)), "SOUND", 26);
             sfxSlider = WWTheme.MakeSlider(w, "Sfx", up, new Vector2(-230, -120), new Vector2(400, 44), GameAudio.Sfx,
-                v => { GameAudio.Sfx = v; RefreshSound(); });
+                v => { GameAudio.Sfx = v; RefreshOptions(); });
             musicText = WWTheme.Label(WWTheme.Box(w, "MusL", up, new Vector2(230, -84), new Vector2(400, 34)), "MUSIC", 26);
             musicSlider = WWTheme.MakeSlider(w, "Music", up, new Vector2(230, -120), new Vector2(400, 44), GameAudio.Music,
-                v => { GameAudio.Music = v; RefreshSound(); });
+                v => { GameAudio.Music = v; RefreshOptions(); });
             // tick-boxes under them
-            MakeCheck(w, new Vector2(-355, -170), 200, "MUTE MUSIC", () => { GameAudio.MusicMuted = !GameAudio.MusicMuted; RefreshSound(); }, out muteTick);
-            MakeCheck(w, new Vector2(-140, -170), 215, "HIT NUMBERS", () => { DamageNumbers.Show = !DamageNumbers.Show; RefreshSound(); }, out hitTick);
+            MakeCheck(w, new Vector2(-355, -170), 200, "MUTE MUSIC", () => { GameAudio.MusicMuted = !GameAudio.MusicMuted; RefreshOptions(); }, out muteTick);
+            MakeCheck(w, new Vector2(-140, -170), 215, "HIT NUMBERS", () => { DamageNumbers.Show = !DamageNumbers.Show; RefreshOptions(); }, out hitTick);
             // pad sensitivity slider, with its percentage label beside it
             padSensText = WWTheme.Label(WWTheme.Box(w, "PadSensL", up, new Vector2(88, -170), new Vector2(250, 40)), "", 21);
             padSlider = WWTheme.MakeSlider(w, "PadSens", up, new Vector2(355, -170), new Vector2(230, 40),
-                Mathf.InverseLerp(PadInput.SensMin, PadInput.SensMax, PadInput.Sensitivity), v => { PadInput.Sensitivity = Mathf.Lerp(PadInput.SensMin, PadInput.SensMax, v); RefreshSound(); });
+                Mathf.InverseLerp(PadInput.SensMin, PadInput.SensMax, PadInput.Sensitivity), v => { PadInput.Sensitivity = Mathf.Lerp(PadInput.SensMin, PadInput.SensMax, v); RefreshOptions(); });
 
             // graphics quality + resolution + display: three cycle buttons on one row
-            qualBtn = WWTheme.MakeButton(WWTheme.Box(w, "Quality", up, new Vector2(-340, -212), new Vector2(270, 40)), "", 18, () => { DisplayMode.CycleQuality(); RefreshSound(); });
-            resBtn = WWTheme.MakeButton(WWTheme.Box(w, "Resolution", up, new Vector2(-10, -212), new Vector2(370, 40)), "", 18, () => { DisplayMode.CycleResolution(); RefreshSound(); });
-            dispBtn = WWTheme.MakeButton(WWTheme.Box(w, "Display", up, new Vector2(330, -212), new Vector2(290, 40)), "", 18, () => { DisplayMode.Toggle(); RefreshSound(); });
+            qualBtn = WWTheme.MakeButton(WWTheme.Box(w, "Quality", up, new Vector2(-340, -212), new Vector2(270, 40)), "", 18, () => { DisplayMode.CycleQuality(); RefreshOptions(); });
+            resBtn = WWTheme.MakeButton(WWTheme.Box(w, "Resolution", up, new Vector2(-10, -212), new Vector2(370, 40)), "", 18, () => { DisplayMode.CycleResolution(); RefreshOptions(); });
+            dispBtn = WWTheme.MakeButton(WWTheme.Box(w, "Display", up, new Vector2(330, -212), new Vector2(290, 40)), "", 18, () => { DisplayMode.Toggle(); RefreshOptions(); });
             Tips.Attach(qualBtn.gameObject, "QUALITY");
             Tips.Attach(resBtn.gameObject, "RESOLUTION");
             Tips.Attach(dispBtn.gameObject, "DISPLAY");
@@ -260,7 +260,7 @@ namespace WWFlyers
             Refresh();
         }
 
-        void RefreshSound()
+        void RefreshOptions()
         {
             sfxText.text = "SOUND  " + Mathf.RoundToInt(GameAudio.Sfx * 100) + "%";
             musicText.text = "MUSIC  " + Mathf.RoundToInt(GameAudio.Music * 100) + "%";
@@ -284,7 +284,7 @@ namespace WWFlyers
 
         void Refresh()
         {
-            RefreshSound();
+            RefreshOptions();
             for (int t = 0; t < tabBtn.Length; t++)
                 WWTheme.SetButtonColor(tabBtn[t], t == tab ? new Color(0.96f, 0.80f, 0.28f) : WWTheme.ParchmentDark);
             for (int i = 0; i < rows.Count; i++)

@@ -71,14 +71,14 @@ namespace WWFlyers
             {
                 var me     = mm.ViewTeam;
                 bool spect = me == Team.None;
-                var mine   = mm.PlayerPlane;
+                var myPlane = mm.PlayerPlane;
                 var foot   = mm.OnFoot ? mm.Local.foot : null;
                 // Spectator: EVERY plane is a marker, coloured by side, so the whole picture reads at
                 // a glance. A named player keeps their label when close to hand.
                 foreach (var d in Damageable.All)
                 {
                     if (d == null || d.Dead) continue;
-                    if (mine != null && d.gameObject == mine) continue;   // never on your own plane
+                    if (myPlane != null && d.gameObject == myPlane) continue;   // never on your own plane
                     if (foot != null && d.gameObject == foot) continue;
                     if (foot != null && (d.kind == TargetKind.Soldier || d.kind == TargetKind.Gun))
                     {
