@@ -114,7 +114,6 @@ namespace WWFlyers
                 if (!p.live) continue;
                 float age = Time.unscaledTime - p.born;
                 if (age > 1.1f || cam == null) { p.live = false; p.label.gameObject.SetActive(false); continue; }
-                if (p.target != null) p.anchor += (p.target.transform.position - p.anchor) * 0f; // anchor fixed: follows no one
                 Vector3 sp = cam.WorldToScreenPoint(p.anchor);
                 if (sp.z <= 0f) { p.label.gameObject.SetActive(false); continue; }
                 p.label.gameObject.SetActive(true);

@@ -509,8 +509,7 @@ namespace WWFlyers
             lobbyExtras = WWTheme.Rect(selectRoot.transform, "Lobby", Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
             var playersRow = WWTheme.Box(lobbyExtras, "Players", new Vector2(1, 1), new Vector2(-54, -170), new Vector2(360, 300));
             WWTheme.Backing(playersRow, WWTheme.Panel);
-            var pr = new Vector2(-18, -12);
-            var textRow = WWTheme.Rect(playersRow, "Pad", Vector2.zero, Vector2.one, new Vector2(18, 12), pr);
+            var textRow = WWTheme.Rect(playersRow, "Pad", Vector2.zero, Vector2.one, new Vector2(18, 12), new Vector2(-18, -12));
             playersText = WWTheme.Label(textRow, "", 26, WWTheme.Parchment, TextAlignmentOptions.TopLeft);
             modeBtn[2] = WWTheme.MakeButton(WWTheme.Box(lobbyExtras, "ModeSpec", top, new Vector2(40, -596), new Vector2(380, 130)),
                                             "", 34, () => { selSpectate = true; waitingIn = false; PushChoice(); RefreshRole(); if (MatchManager.I.State == MatchState.Playing) pickOpen = false; });
@@ -932,8 +931,8 @@ namespace WWFlyers
             boxOutline.effectDistance = new Vector2(1.5f, -1.5f);
             var tick = WWTheme.Box(box, "Tick", new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(16, 16));
             WWTheme.Backing(tick, new Color(0.85f, 0.42f, 0.12f)).raycastTarget = false;
-            var lbl = WWTheme.Label(WWTheme.Rect(row, "Lbl", Vector2.zero, Vector2.one,
-                                                 new Vector2(42, 0), Vector2.zero), label, 24, new Color(0.85f, 0.88f, 0.94f), TextAlignmentOptions.Left);
+            WWTheme.Label(WWTheme.Rect(row, "Lbl", Vector2.zero, Vector2.one,
+                                       new Vector2(42, 0), Vector2.zero), label, 24, new Color(0.85f, 0.88f, 0.94f), TextAlignmentOptions.Left);
             Tips.Attach(row.gameObject, label);
 
             refresh = () => tick.gameObject.SetActive(get());
@@ -1092,7 +1091,7 @@ namespace WWFlyers
                     WWTheme.Label(WWTheme.Box(panel, "CH" + i, new Vector2(0, 1), new Vector2(cx[i], -66), new Vector2(cw[i], 30)),
                                   cols[i], 20, WWTheme.Brass, i == 0 ? TextAlignmentOptions.Left : TextAlignmentOptions.Right, FontStyles.Bold);
                     var column = WWTheme.Label(WWTheme.Box(panel, "C" + i, new Vector2(0, 1), new Vector2(cx[i], -100), new Vector2(cw[i], 520)),
-                                           "", 30, WWTheme.Parchment, i == 0 ? TextAlignmentOptions.TopLeft : TextAlignmentOptions.TopRight);
+                                               "", 30, WWTheme.Parchment, i == 0 ? TextAlignmentOptions.TopLeft : TextAlignmentOptions.TopRight);
                     column.richText = true; column.enableWordWrapping = false; column.overflowMode = TextOverflowModes.Truncate; column.lineSpacing = 8f;
                     if (i == 0) sbName[t] = column; else if (i == 1) sbKills[t] = column; else if (i == 2) sbGround[t] = column;
                     else if (i == 3) sbDeaths[t] = column; else sbScore[t] = column;

@@ -48,7 +48,6 @@ namespace WWFlyers
             var c = WWTheme.MakeCanvas("QuickToggles", 200);
             c.transform.SetParent(transform, false);
             var box = WWTheme.Box(c.transform, "Box", new Vector2(1, 1), new Vector2(-12, -10), new Vector2(272, 40));
-            box.pivot = new Vector2(1, 1); box.anchoredPosition = new Vector2(-12, -10);
             widget = box.gameObject.AddComponent<CanvasGroup>();
             WWTheme.Backing(box, new Color(0.05f, 0.04f, 0.03f, 0.55f));
 
