@@ -107,7 +107,7 @@ namespace WWFlyers
             // Kept well inside the card: two title lines, a centred tab strip in one or two
             // lines for both aspects, then a rule, the page and the footer.
             var sb = new StringBuilder();
-            sb.Append("<size=130%><b><color=#FFB84A>HELP</color></b></size>   <color=#9FB0C0>WW Flyers</color>\n");
+            sb.Append("<size=130%><b><color=" + Head + ">HELP</color></b></size>   <color=" + Dim + ">WW Flyers</color>\n");
             var tabs = new StringBuilder("<size=76%>");
             for (int i = 0; i < Tabs.Length; i++)
             {
@@ -117,7 +117,7 @@ namespace WWFlyers
             }
             sb.Append(tabs).Append("</size>\n\n");
             sb.Append(Controls.KeyNames(Page(page)));
-            sb.Append("\n\n<size=85%><color=#9FB0C0>← → (or " + (Controls.Mac ? "" : "PageUp / PageDown, or ") +
+            sb.Append("\n\n<size=85%><color=" + Dim + ">← → (or " + (Controls.Mac ? "" : "PageUp / PageDown, or ") +
                       "a page's number) turn the page   ·   page " + (page + 1) + " of " + Tabs.Length + "   ·   H or Esc closes</color></size>");
             body.text = sb.ToString();
         }

@@ -211,7 +211,7 @@ namespace WWFlyers
             else Spawner.Begin();
 
             Records.Clear(); ballots.Clear();
-            score[1] = score[2] = 0;
+            score[(int)Team.Allies] = score[(int)Team.Central] = 0;
             TimeLeft = NetSession.MatchSeconds; Winner = Team.None; RecordLine = "";
             NextBattleIn = -1f; PickRemaining = 0f; VoteActive = false;
             State = MatchState.Playing;
@@ -255,7 +255,7 @@ namespace WWFlyers
             EscortDirector.Stop();
             others.Clear(); Records.Clear(); ballots.Clear();
             if (Local != null) { Local.inBattle = Local.spectate = Local.wantsIn = false; Local.rec = null; Local.diedAt = Local.oob = -1f; }
-            score[1] = score[2] = 0;
+            score[(int)Team.Allies] = score[(int)Team.Central] = 0;
             State = MatchState.Menu; Winner = Team.None; RecordLine = "";
             NextBattleIn = -1f; TimeLeft = PickRemaining = 0f; VoteActive = false;
             Night.Set(false);
@@ -524,7 +524,7 @@ namespace WWFlyers
             if ((Era)m.era != MatchRules.CurrentEra) MatchRules.SetEra((Era)m.era);
             MatchRules.Mode = (GameMode)m.mode; MatchRules.NextEra = (Era)m.nextEra; MatchRules.NextMode = (GameMode)m.nextMode;
             if (State == MatchState.Ended) NextBattleIn = m.timeLeft; else { TimeLeft = m.timeLeft; NextBattleIn = -1f; }
-            Winner = (Team)m.winner; score[1] = m.scoreAllies; score[2] = m.scoreCentral;
+            Winner = (Team)m.winner; score[(int)Team.Allies] = m.scoreAllies; score[(int)Team.Central] = m.scoreCentral;
             BattleStats.Losses = m.lost;
             var pilots = m.pilots ?? new PilotInfo[0];
             Records.RemoveAll(r => !pilots.Any(p => p.id == r.id));
