@@ -85,7 +85,7 @@ namespace WWFlyers
             }
             if ((kb != null && kb.escapeKey.wasPressedThisFrame) || Controls.Pressed(Act.Back) || Controls.Pressed(Act.TeamOrder))
             {
-                settingsEscFrame = Time.frameCount; CloseOrders(); return;
+                escapeConsumedFrame = Time.frameCount; CloseOrders(); return;
             }
             var dpadUp = PadInput.Ctl("dpad/up");
             if (kb != null)
@@ -509,8 +509,7 @@ namespace WWFlyers
             lobbyExtras = WWTheme.Rect(selectRoot.transform, "Lobby", Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
             var playersRow = WWTheme.Box(lobbyExtras, "Players", new Vector2(1, 1), new Vector2(-54, -170), new Vector2(360, 300));
             WWTheme.Backing(playersRow, WWTheme.Panel);
-            var pr = new Vector2(-18, -12);
-            var textRow = WWTheme.Rect(playersRow, "Pad", Vector2.zero, Vector2.one, new Vector2(18, 12), pr);
+            var textRow = WWTheme.Rect(playersRow, "Pad", Vector2.zero, Vector2.one, new Vector2(18, 12), new Vector2(-18, -12));
             playersText = WWTheme.Label(textRow, "", 26, WWTheme.Parchment, TextAlignmentOptions.TopLeft);
             modeBtn[2] = WWTheme.MakeButton(WWTheme.Box(lobbyExtras, "ModeSpec", top, new Vector2(40, -596), new Vector2(380, 130)),
                                             "", 34, () => { selSpectate = true; waitingIn = false; PushChoice(); RefreshRole(); if (MatchManager.I.State == MatchState.Playing) pickOpen = false; });
@@ -932,8 +931,8 @@ namespace WWFlyers
             boxOutline.effectDistance = new Vector2(1.5f, -1.5f);
             var tick = WWTheme.Box(box, "Tick", new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(16, 16));
             WWTheme.Backing(tick, new Color(0.85f, 0.42f, 0.12f)).raycastTarget = false;
-            var lbl = WWTheme.Label(WWTheme.Rect(row, "Lbl", Vector2.zero, Vector2.one,
-                                                 new Vector2(42, 0), Vector2.zero), label, 24, new Color(0.85f, 0.88f, 0.94f), TextAlignmentOptions.Left);
+            WWTheme.Label(WWTheme.Rect(row, "Lbl", Vector2.zero, Vector2.one,
+                                       new Vector2(42, 0), Vector2.zero), label, 24, new Color(0.85f, 0.88f, 0.94f), TextAlignmentOptions.Left);
             Tips.Attach(row.gameObject, label);
 
             refresh = () => tick.gameObject.SetActive(get());
@@ -958,13 +957,13 @@ namespace WWFlyers
             foreach (var act in pauseChecks) act();
         }
 
-        int settingsEscFrame = -1;
+        int escapeConsumedFrame = -1;
 
         void HandleMenuEscape(MatchManager mm)
         {
             var kb = Keyboard.current;
             if (!((kb != null && kb.escapeKey.wasPressedThisFrame) || Controls.Pressed(Act.Menu))
-                || settingsEscFrame == Time.frameCount) return;
+                || escapeConsumedFrame == Time.frameCount) return;
             if ((mm.State == MatchState.Playing || mm.State == MatchState.Ended) && !selectRoot.activeSelf) return;
             if (ChatBox.IsComposing || ChatBox.EscapeConsumedFrame == Time.frameCount
                 || HelpCard.IsOpen || HelpCard.EscapeConsumedFrame == Time.frameCount) return;
@@ -1091,11 +1090,11 @@ namespace WWFlyers
                 {
                     WWTheme.Label(WWTheme.Box(panel, "CH" + i, new Vector2(0, 1), new Vector2(cx[i], -66), new Vector2(cw[i], 30)),
                                   cols[i], 20, WWTheme.Brass, i == 0 ? TextAlignmentOptions.Left : TextAlignmentOptions.Right, FontStyles.Bold);
-                    var t2 = WWTheme.Label(WWTheme.Box(panel, "C" + i, new Vector2(0, 1), new Vector2(cx[i], -100), new Vector2(cw[i], 520)),
-                                           "", 30, WWTheme.Parchment, i == 0 ? TextAlignmentOptions.TopLeft : TextAlignmentOptions.TopRight);
-                    t2.richText = true; t2.enableWordWrapping = false; t2.overflowMode = TextOverflowModes.Truncate; t2.lineSpacing = 8f;
-                    if (i == 0) sbName[t] = t2; else if (i == 1) sbKills[t] = t2; else if (i == 2) sbGround[t] = t2;
-                    else if (i == 3) sbDeaths[t] = t2; else sbScore[t] = t2;
+                    var column = WWTheme.Label(WWTheme.Box(panel, "C" + i, new Vector2(0, 1), new Vector2(cx[i], -100), new Vector2(cw[i], 520)),
+                                               "", 30, WWTheme.Parchment, i == 0 ? TextAlignmentOptions.TopLeft : TextAlignmentOptions.TopRight);
+                    column.richText = true; column.enableWordWrapping = false; column.overflowMode = TextOverflowModes.Truncate; column.lineSpacing = 8f;
+                    if (i == 0) sbName[t] = column; else if (i == 1) sbKills[t] = column; else if (i == 2) sbGround[t] = column;
+                    else if (i == 3) sbDeaths[t] = column; else sbScore[t] = column;
                 }
             }
 
@@ -1245,7 +1244,7 @@ namespace WWFlyers
                 CloseQuit();
                 // ESC belongs to this panel, not to the pause menu behind it: close only this and
                 // do not let the same press close the pause as well
-                settingsEscFrame = Time.frameCount;
+                escapeConsumedFrame = Time.frameCount;
                 return;
             }
             // stick or d-pad across to move between the two buttons
@@ -1393,7 +1392,7 @@ namespace WWFlyers
             UpdateControllerText();
             UpdateLinkWarning();
             if (settings.IsOpen && ((Keyboard.current != null && Keyboard.current.escapeKey.wasPressedThisFrame) || Controls.Pressed(Act.Menu)))
-                if (!PadInput.Listening) { settingsEscFrame = Time.frameCount; settings.Close(); }
+                if (!PadInput.Listening) { escapeConsumedFrame = Time.frameCount; settings.Close(); }
 
             if (Controls.Pressed(Act.Confirm))
             {
@@ -1408,8 +1407,8 @@ namespace WWFlyers
             HandleVote(mm);
             HandleMenuEscape(mm);
 
-            var kbCam = Keyboard.current;
-            if (kbCam != null && (kbCam.f11Key.wasPressedThisFrame || (kbCam.enterKey.wasPressedThisFrame && (kbCam.leftAltKey.isPressed || kbCam.rightAltKey.isPressed))))
+            var kb = Keyboard.current;
+            if (kb != null && (kb.f11Key.wasPressedThisFrame || (kb.enterKey.wasPressedThisFrame && (kb.leftAltKey.isPressed || kb.rightAltKey.isPressed))))
             {
                 DisplayMode.Toggle();
                 if (dispPauseBtn != null) WWTheme.SetText(dispPauseBtn, DisplayMode.Label());
@@ -1487,7 +1486,6 @@ namespace WWFlyers
             }
 
             // scoreboard panel (held)
-            var kb = Keyboard.current;
             // a key typed into chat must not open the panel
             bool boardHeld = Controls.Held(Act.Scoreboard) && !ChatOpen;
             scoreRoot.SetActive(boardHeld && mm.State == MatchState.Playing);
@@ -1497,7 +1495,7 @@ namespace WWFlyers
             {
                 // ESC here opens the pause menu, unless this same frame already closed chat,
                 // the key sheet or the settings page
-                if (settingsEscFrame != Time.frameCount)
+                if (escapeConsumedFrame != Time.frameCount)
                 {
                 var escCam = Camera.main != null ? Camera.main.GetComponent<SpectatorCam>() : null;
                 if (!ChatBox.IsComposing && ChatBox.EscapeConsumedFrame != Time.frameCount
@@ -1523,8 +1521,8 @@ namespace WWFlyers
             DrawEscortHud(mm, sec);
 
             bool spectating = mm.IsSpectating;
-            bool foot = mm.IsGunner || mm.OnFoot || mm.IsInfantry;
-            flightPanel.gameObject.SetActive(!spectating && !foot);
+            bool grounded = mm.IsGunner || mm.OnFoot || mm.IsInfantry;
+            flightPanel.gameObject.SetActive(!spectating && !grounded);
             var cam = Camera.main != null ? Camera.main.GetComponent<SpectatorCam>() : null;
             var followed = spectating && cam != null ? cam.Following : null;
             if (!spectating)
@@ -1560,7 +1558,7 @@ namespace WWFlyers
             FitPlate(specBack, specText);
             FitPlate(followBack, followText);
 
-            hintText.text = spectating || foot ? "" : FlyHint;
+            hintText.text = spectating || grounded ? "" : FlyHint;
 
             // cursor back for the scoreboard
             if (mm.State == MatchState.Ended && Cursor.lockState != CursorLockMode.None)
@@ -1630,7 +1628,7 @@ namespace WWFlyers
                 // killed on foot after leaving a plane: the respawn text differs from a plane loss
                 bool onResumeFoot = mm.State == MatchState.Playing && !spectating && you != null
                                     && you.lastOnFoot && !mm.OnFoot && you.diedAt >= 0f;
-                bool waiting = mm.State == MatchState.Playing && !spectating && !foot && !onResumeFoot;
+                bool waiting = mm.State == MatchState.Playing && !spectating && !grounded && !onResumeFoot;
                 string why = you != null && !string.IsNullOrEmpty(you.deathCause)
                     ? "\n<size=34><color=#E8B54A>" + you.deathCause +
                       (you.killerName.Length > 0 ? "</color>  <color=#FFFFFF>by <b>" + you.killerName + "</b></color>" : "</color>") + "</size>"
