@@ -7,7 +7,6 @@ static class Program
 {
     static int Main(string[] args)
     {
-        Engine.Args = args;
         Engine.Boot(Assembly.Load("Assembly-CSharp"), args, Environment.GetEnvironmentVariable("WWFLYERS_DATA"));
         Engine.Run(60);
         Engine.Shutdown();
