@@ -166,13 +166,13 @@ namespace WWFlyers
             var cat = BattleCatalog.I;
             if (fs == null || fs == placedFor || cat == null || !fs.OnGround || mm.Local == null)
                 return;
-            var target = Front(mm.Local.team, cls == 1) ?? Front(mm.Local.team, false) ?? Front(mm.Local.team, true);
+            var target = Front(mm.Local.team, cls == (int)SoldierClass.Support) ?? Front(mm.Local.team, false) ?? Front(mm.Local.team, true);
             if (target == null)
                 return;
             placedFor = fs;
             float mine = cat.TrenchZ(mm.Local.team);
             float dir = Mathf.Sign(cat.TrenchZ(mm.Local.team == Team.Allies ? Team.Central : Team.Allies) - mine);
-            float standoff = this.standoff > 0 ? this.standoff : cls == 2 ? 230 : cls == 1 ? 150 : 110;
+            float standoff = this.standoff > 0 ? this.standoff : cls == (int)SoldierClass.Sniper ? 230 : cls == (int)SoldierClass.Support ? 150 : 110;
             var p = target.transform.position;
             p.z -= dir * standoff;
             p.x += 12;
@@ -252,7 +252,7 @@ namespace WWFlyers
                     if (d == null || d.Dead || d.kind != TargetKind.Soldier || d.GetComponent<SoldierBot>() == null)
                         continue;
                     var sk = d.GetComponent<SoldierKind>();
-                    if (sk == null || sk.type != 2)
+                    if (sk == null || sk.type != (int)SoldierClass.Sniper)
                         continue;
                     var foe = Damageable.Nearest(d.team, d.transform.position, 4000f,
                                                   Damageable.Mask(TargetKind.Soldier, TargetKind.Tank));
@@ -291,7 +291,7 @@ namespace WWFlyers
                             continue;
                         var k = d.GetComponent<SoldierKind>();
                         // Prefer a nearby soldier, snipers first, and not the one already shown.
-                        float score = Vector3.Distance(d.transform.position, own) - (k != null && k.type == 2 ? 400f : 0f) +
+                        float score = Vector3.Distance(d.transform.position, own) - (k != null && k.type == (int)SoldierClass.Sniper ? 400f : 0f) +
                                        (d == sideOn ? 1000f : 0f);
                         if (score < bestD)
                         {
